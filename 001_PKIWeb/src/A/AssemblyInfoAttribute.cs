@@ -1,0 +1,7 @@
+using System;
+
+namespace A {
+    internal class AssemblyInfoAttribute : Attribute {
+        public AssemblyInfoAttribute(string str) { }
+    }
+}

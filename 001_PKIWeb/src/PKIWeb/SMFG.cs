@@ -1,0 +1,72 @@
+using System;
+using System.Linq;
+using IDTechSDK;
+
+namespace PKIWeb
+{
+    public class SMFG
+    {
+
+        public static RETURN_CODE DeviceClientCerts(string serialnum, ref string[] certlist, ref string[] certvalue, ref string response)
+        {
+            RETURN_CODE result = RETURN_CODE.RETURN_CODE_FAIL;
+
+            //Test for cert exists and get data
+
+            try
+            {
+                // Cert call
+                string webServiceError = "";
+                string operatorName = Environment.UserDomainName.ToString() + "\\" + Environment.UserName.ToString();
+
+                // Cert Request
+                PKIService.CertService certservice = new PKIService.CertService();
+
+                // Set Header for Request
+                PKIService.SecuredWebServiceHeader certheader = new PKIService.SecuredWebServiceHeader();
+                certheader.Username = operatorName;
+                certheader.Password = "";
+                certheader.DeviceSerialNumber = serialnum;
+                certheader.CertSerialNumber = serialnum;
+                certheader.ProductName = "DDynamo";
+
+                // Assign Header
+                certservice.SecuredWebServiceHeaderValue = certheader;
+
+                certlist = new string[0];
+                certvalue = new string[4];
+
+                webServiceError = certservice.DeviceClientCerts();
+
+                PKIWeb.XMLParser xmlparser = new XMLParser();
+
+                if (webServiceError.Contains("<Error_"))
+                {
+                    // Source not certified
+                    response = webServiceError;
+                    result = RETURN_CODE.RETURN_CODE_NAK;
+                }
+                else
+                {
+                    
+                    // found
+                    Array.Resize(ref certvalue, 0);
+                    Array.Resize(ref certvalue, 4);
+
+                    xmlparser.ParseXMLString(webServiceError, "<PKI_Client_Info>", ref certlist, ref certvalue);
+
+                    
+                }
+            }
+            catch (Exception ex)
+            {
+                response = "ERROR: " + ex.Message.ToString();
+                result = RETURN_CODE.RETURN_CODE_FAIL;
+            }
+
+
+            return result;
+        }
+
+    } // class SMFG
+}
