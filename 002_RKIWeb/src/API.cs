@@ -107,7 +107,7 @@ namespace RKIWeb {
                     }
                 }
 
-                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(URL);
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(PKIWeb.ServiceUrl.Resolve(URL));
                 request.ContentType = "application/json";
                 request.Method = "POST";
 
@@ -189,7 +189,7 @@ namespace RKIWeb {
                     strURL = "https://alt.keyserver-partner.example/" +
                         "AuthorizationServer/AKOWebservice.svc/AKO";
                 }
-                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(strURL);
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(PKIWeb.ServiceUrl.Resolve(strURL));
                 request.ContentType = "application/json";
                 request.Method = "POST";
 
@@ -270,7 +270,7 @@ namespace RKIWeb {
             // learns it even when the post fails.
             URLWebService = strURL;
             try {
-                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(strURL);
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(PKIWeb.ServiceUrl.Resolve(strURL));
                 request.ContentType = "application/json";
                 request.Method = "POST";
 
@@ -318,7 +318,7 @@ namespace RKIWeb {
                     strURL = "https://test.keyserver.example/" + strServer + "/LegacyWebservice.svc/RKI";
                 }
 
-                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(strURL);
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(PKIWeb.ServiceUrl.Resolve(strURL));
                 request.ContentType = "application/json";
                 request.Method = "POST";
 
@@ -380,7 +380,7 @@ namespace RKIWeb {
                 // their response variable here, so it holds the URL after the call.
                 postIP = strURL;
 
-                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(strURL);
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(PKIWeb.ServiceUrl.Resolve(strURL));
                 request.ContentType = "application/json";
                 request.Method = "POST";
 
@@ -424,7 +424,7 @@ namespace RKIWeb {
                     "https://gateway.example/ENDPOINT_ID_PLACEHOLDER";
                 }
 
-                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(strURL);
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(PKIWeb.ServiceUrl.Resolve(strURL));
                 request.ContentType = "application/json";
                 request.Method = "POST";
 
@@ -616,7 +616,7 @@ namespace RKIWeb {
 
             byteMessageToSend = Common.getByteArray(stringMessage);
             data = byteMessageToSend;
-            byte[] inputData = null;
+            byte[] inputData = byteMessageToSend;
             re_returncode = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("4D")[0], Common.getByteArray("29")[0],
                                                     inputData, ref responseData, messageLength, isTest, "");
 
@@ -826,7 +826,7 @@ namespace RKIWeb {
 
             byteMessageToSend = Common.getByteArray(stringMessage);
             data = byteMessageToSend;
-            byte[] inputData = null;
+            byte[] inputData = byteMessageToSend;
             re_returncode = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("4D")[0], Common.getByteArray("29")[0],
                                                     inputData, ref responseData, messageLength, isTest, "");
 
@@ -1474,9 +1474,8 @@ namespace RKIWeb {
                     return false;
                 }
 
-                // Legacy replies keep their quotes on success, so the status sits at index 2 and
-                // index 0 holds the quote.
-                if (msgdata.Substring(2, 2) != "89") {
+                // ProcessRKI_LegacyAPI has already stripped the quotes, so the status is at index 0.
+                if (msgdata.Substring(0, 2) != "89") {
                     strOutputLog += "Server timeout. Try again...\r\n";
                     return false;
                 }
@@ -1484,8 +1483,8 @@ namespace RKIWeb {
                 strOutputLog += "Received Symmetric KTK Key Request Successfully. . .\r\n";
 
 
-                // Keeps everything after the first two characters, so the reader receives the
-                // status digits and the remaining body.
+                // Keeps everything after the two status characters, so the reader receives the
+                // body.
                 msgdata = msgdata.Substring(2, msgdata.Length - 2);
 
                 msgnoneheader = "5103";
@@ -1524,7 +1523,7 @@ namespace RKIWeb {
                     return false;
                 }
 
-                if (msgdata.Substring(2, 2) != "89") {
+                if (msgdata.Substring(0, 2) != "89") {
                     strOutputLog += "Server timeout. Try again...\r\n";
                     return false;
                 }
@@ -1567,7 +1566,7 @@ namespace RKIWeb {
                     return false;
                 }
 
-                if (msgdata.Substring(2, 2) != "89") {
+                if (msgdata.Substring(0, 2) != "89") {
                     strOutputLog += msgdata.Substring(2, msgdata.Length - 2) + "\r\n";
                     return false;
                 }
@@ -1654,8 +1653,8 @@ namespace RKIWeb {
                     return false;
                 }
 
-                // The legacy service's status is at index 2, right after the leading quote.
-                if (msgdata.Substring(2, 2) != "89") {
+                // The legacy service's status is at index 0; the quotes were stripped.
+                if (msgdata.Substring(0, 2) != "89") {
                     strOutputLog += msgdata.Substring(2, msgdata.Length - 2) + "\r\n";
                     return false;
                 }
@@ -1697,11 +1696,9 @@ namespace RKIWeb {
                     return false;
                 }
 
-                if (msgdata.Substring(2, 2) != "89") {
+                if (msgdata.Substring(0, 2) != "89") {
                     strOutputLog += msgdata.Substring(2, msgdata.Length - 2) + "\r\n";
-                    // result is still true here, so a non-89 status at this final step is logged
-                    // but the method reports success.
-                    return result;
+                    return false;
                 }
                 strOutputLog += "Received Symmetric Verify Key Request Successfully. . .\r\n";
                 strOutputLog += "Symmetric RKI Process Finished!\r\n";
@@ -1755,8 +1752,7 @@ namespace RKIWeb {
                 return false;
             }
 
-            // Here the status is read at index 0, unlike the other legacy flows that read it at
-            // index 2.
+            // The status is read at index 0, as in the other legacy flows.
             if (strResponse.Substring(0, 2) != "89") {
                 strOutputLog = strOutputLog + strResponse + "\r\n";
                 return false;

@@ -467,6 +467,322 @@ namespace UniPayI_V_Demo
             USDKDemo.Decrypt frmDecrypt = new USDKDemo.Decrypt();
             frmDecrypt.Show();
         }
+        private void clearPanels()
+        {
+            neoPanel.Visible = false;
+            ngaPanel.Visible = false;
+            panelAPDU.Visible = false;
+            panelTrans.Visible = false;
+            panelAID.Visible = false;
+            panelTerm.Visible = false;
+            panelCAPK.Visible = false;
+            panelCRL.Visible = false;
+            panelRetrieveTags.Visible = false;
+        }
+        // The SDK keeps no extended error of its own; after a failure what is left to check is
+        // whether the reader can still be reached, so a lost link is reported and reopened.
+        private void checkLastExtendedErrorCode()
+        {
+            if (!Profile.discoverDevice())
+                tbOutput.AppendText("Reader not connected at " + IDTechComm.ReaderAddress + "\r\n");
+        }
+        private string tlvToValues(byte[] tlv)
+        {
+            Dictionary<string, string> tags = Common.processTLVUnencrypted(tlv);
+            if (tags == null)
+                return "Not valid TLV\r\n";
+            return string.Concat(tags.Select(t => t.Key + ": " + t.Value + "\r\n"));
+        }
+        // Hex typed into a panel; null when it is not hex.
+        private static byte[] hexInput(string text)
+        {
+            try
+            {
+                return Common.getByteArray(text);
+            }
+            catch (FormatException)
+            {
+                return null;
+            }
+        }
+        // At start: open the link to the reader at the ReaderAddress setting and print card events
+        // and firmware update progress, which the SDK reports from its own threads.
+        private void connectReader()
+        {
+            IDT_Device.setCallback(deviceCallback);
+            if (Profile.discoverDevice())
+                tbOutput.AppendText("Reader connected at " + IDTechComm.ReaderAddress + "\r\n");
+            else
+                tbOutput.AppendText("Reader not connected at " + IDTechComm.ReaderAddress + "\r\n");
+        }
+        private void deviceCallback(DeviceState state, byte[] data, RETURN_CODE rt)
+        {
+            if (state == DeviceState.DEVICE_CARD_ACT)
+                print(data != null && data.Length == 1 ? "Card Action: " + (CARD_ACTION)data[0] + "\r\n" : "Card Data: " + Common.getHexStringFromBytes(data) + "\r\n");
+            if (state != DeviceState.DEVICE_FIRMWARE_UPDATE)
+                return;
+            int first = data != null && data.Length == 4 ? (data[0] << 8) + data[1] : 0;
+            int last = data != null && data.Length == 4 ? (data[2] << 8) + data[3] : 0;
+            if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
+                print("Firmware Update: " + (first + 1) + " blocks to send\r\n");
+            else if (rt == RETURN_CODE.DO_FIRMWARE_PROGRESS)
+                print("Firmware Update: block " + (first + 1) + " of " + (last + 1) + " sent\r\n");
+            else if (rt == RETURN_CODE.DO_FIRMWARE_PROGRESS_100)
+                print("Firmware Update: all blocks sent\r\n");
+            else if (rt == RETURN_CODE.DO_FIRMWARE_COMPLETE)
+                print("Firmware Update Complete\r\n");
+            else
+                print("Firmware Update Failed Error Code: 0x" + String.Format("{0:X}", (UInt16)rt) + ": " + errorCode.getErrorString(rt) + "\r\n");
+        }
+        // Appends text from any thread, on the window's thread.
+        private void print(string text)
+        {
+            try
+            {
+                if (IsHandleCreated && !IsDisposed)
+                    BeginInvoke(new Action(() => tbOutput.AppendText(text)));
+            }
+            catch (InvalidOperationException)
+            {
+                // The window closed while the reader was reporting.
+            }
+        }
+        private void msrSwipe(IDTTransactionData card)
+        {
+            print("MSR Swipe Data:\r\nTrack 1: " + card.Track1 + "\r\nTrack 2: " + card.Track2 + "\r\nTrack 3: " + card.Track3 + "\r\n");
+        }
+        private void msrTimeout()
+        {
+            print("MSR Swipe Timeout: no card was swiped\r\n");
+        }
+        private void msrFailure(RETURN_CODE rt)
+        {
+            print("MSR Swipe failed Error Code: 0x" + String.Format("{0:X}", (UInt16)rt) + ": " + errorCode.getErrorString(rt) + "\r\n");
+        }
+        private void btnTurnOnMSR_Click(object sender, EventArgs e)
+        {
+            RETURN_CODE rt = IDT_UniPayI_V.SharedController.msr_startMSRSwipe(30, msrSwipe, msrTimeout, msrFailure);
+            if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
+            {
+                tbOutput.AppendText("Start MSR Successful, please swipe a card\r\n");
+            }
+            else
+            {
+                tbOutput.AppendText("Start MSR failed Error Code: 0x" + String.Format("{0:X}", (UInt16)rt) + ": " + errorCode.getErrorString(rt) + "\r\n");
+                checkLastExtendedErrorCode();
+            }
+        }
+        private void btnTurnOffMSR_Click(object sender, EventArgs e)
+        {
+            RETURN_CODE rt = IDT_UniPayI_V.SharedController.msr_cancelMSRSwipe();
+            if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
+            {
+                tbOutput.AppendText("Cancel MSR Successful\r\n");
+            }
+            else
+            {
+                tbOutput.AppendText("Cancel MSR failed Error Code: 0x" + String.Format("{0:X}", (UInt16)rt) + ": " + errorCode.getErrorString(rt) + "\r\n");
+                checkLastExtendedErrorCode();
+            }
+        }
+        private void btnFirmware_Click(object sender, EventArgs e)
+        {
+            string version = "";
+            RETURN_CODE rt = IDT_UniPayI_V.SharedController.device_getFirmwareVersion(ref version);
+            if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
+            {
+                tbOutput.AppendText("Firmware Version Successful: " + version + "\r\n");
+            }
+            else
+            {
+                tbOutput.AppendText("Firmware Version failed Error Code: 0x" + String.Format("{0:X}", (UInt16)rt) + ": " + errorCode.getErrorString(rt) + "\r\n");
+                checkLastExtendedErrorCode();
+            }
+        }
+        private void btnGetSerialNumber_Click(object sender, EventArgs e)
+        {
+            string serial = "";
+            RETURN_CODE rt = IDT_UniPayI_V.SharedController.device_getSerialNumber(ref serial);
+            if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
+            {
+                tbOutput.AppendText("Get Serial Number Successful: " + serial + "\r\n");
+            }
+            else
+            {
+                tbOutput.AppendText("Get Serial Number failed Error Code: 0x" + String.Format("{0:X}", (UInt16)rt) + ": " + errorCode.getErrorString(rt) + "\r\n");
+                checkLastExtendedErrorCode();
+            }
+        }
+        private void btnPingDevice_Click(object sender, EventArgs e)
+        {
+            RETURN_CODE rt = IDT_UniPayI_V.SharedController.device_pingDevice();
+            if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
+            {
+                tbOutput.AppendText("Ping Device Successful\r\n");
+            }
+            else
+            {
+                tbOutput.AppendText("Ping Device failed Error Code: 0x" + String.Format("{0:X}", (UInt16)rt) + ": " + errorCode.getErrorString(rt) + "\r\n");
+                checkLastExtendedErrorCode();
+            }
+        }
+        private void btnReboot_Click(object sender, EventArgs e)
+        {
+            RETURN_CODE rt = IDT_UniPayI_V.SharedController.device_rebootDevice();
+            if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
+            {
+                tbOutput.AppendText("Reboot Device Successful\r\n");
+            }
+            else
+            {
+                tbOutput.AppendText("Reboot Device failed Error Code: 0x" + String.Format("{0:X}", (UInt16)rt) + ": " + errorCode.getErrorString(rt) + "\r\n");
+                checkLastExtendedErrorCode();
+            }
+        }
+        private void btnEnablePassthrough_Click(object sender, EventArgs e)
+        {
+            RETURN_CODE rt = IDT_UniPayI_V.SharedController.device_enablePassThrough(true);
+            if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
+            {
+                tbOutput.AppendText("Enable Passthrough Successful\r\n");
+            }
+            else
+            {
+                tbOutput.AppendText("Enable Passthrough failed Error Code: 0x" + String.Format("{0:X}", (UInt16)rt) + ": " + errorCode.getErrorString(rt) + "\r\n");
+                checkLastExtendedErrorCode();
+            }
+        }
+        private void btnDisablePassthrough_Click(object sender, EventArgs e)
+        {
+            RETURN_CODE rt = IDT_UniPayI_V.SharedController.device_enablePassThrough(false);
+            if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
+            {
+                tbOutput.AppendText("Disable Passthrough Successful\r\n");
+            }
+            else
+            {
+                tbOutput.AppendText("Disable Passthrough failed Error Code: 0x" + String.Format("{0:X}", (UInt16)rt) + ": " + errorCode.getErrorString(rt) + "\r\n");
+                checkLastExtendedErrorCode();
+            }
+        }
+        private void btnP2_Click(object sender, EventArgs e)
+        {
+            // Command and sub-command are one hex byte each; the data may be empty.
+            byte[] command = hexInput(tbNeoCommand.Text);
+            byte[] subCommand = hexInput(tbNeoSubCommand.Text);
+            byte[] data = hexInput(tbNeoData.Text);
+            byte[] response = null;
+            RETURN_CODE rt = RETURN_CODE.INVALID_PARAMETERS;
+            if (command != null && command.Length == 1 && subCommand != null && subCommand.Length == 1 && data != null)
+                rt = IDT_UniPayI_V.SharedController.device_sendVivoCommandP2(command[0], subCommand[0], data, ref response);
+            if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
+            {
+                tbOutput.AppendText("Send NEO Command Successful - Response: " + Common.getHexStringFromBytes(response) + "\r\n");
+            }
+            else
+            {
+                tbOutput.AppendText("Send NEO Command failed Error Code: 0x" + String.Format("{0:X}", (UInt16)rt) + ": " + errorCode.getErrorString(rt) + "\r\n");
+                checkLastExtendedErrorCode();
+            }
+        }
+        private void btnSendDataCommand_Click(object sender, EventArgs e)
+        {
+            // The reader's check byte (LRC) is appended by the SDK.
+            byte[] response = null;
+            RETURN_CODE rt = RETURN_CODE.INVALID_PARAMETERS;
+            if (hexInput(tbNGACommand.Text) != null)
+                rt = IDT_UniPayI_V.SharedController.device_sendDataCommand(tbNGACommand.Text, true, ref response);
+            if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
+            {
+                tbOutput.AppendText("Send Data Command Successful - Response: " + Common.getHexStringFromBytes(response) + "\r\n");
+            }
+            else
+            {
+                tbOutput.AppendText("Send Data Command failed Error Code: 0x" + String.Format("{0:X}", (UInt16)rt) + ": " + errorCode.getErrorString(rt) + "\r\n");
+                checkLastExtendedErrorCode();
+            }
+        }
+        private void btnGetICCReaderStatus_Click(object sender, EventArgs e)
+        {
+            // Status bits: 0x01 a card is seated, 0x02 it is powered, 0x04 pass-through is on.
+            byte status = 0;
+            RETURN_CODE rt = IDT_UniPayI_V.SharedController.icc_getICCReaderStatus(ref status);
+            if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
+            {
+                tbOutput.AppendText("Get ICC Reader Status Successful: 0x" + status.ToString("X2") + "\r\n");
+                tbOutput.AppendText("Card Seated: " + ((status & 0x01) != 0 ? "Yes" : "No") + "\r\n");
+                tbOutput.AppendText("ICC Powered: " + ((status & 0x02) != 0 ? "Yes" : "No") + "\r\n");
+                tbOutput.AppendText("Passthrough: " + ((status & 0x04) != 0 ? "On" : "Off") + "\r\n");
+            }
+            else
+            {
+                tbOutput.AppendText("Get ICC Reader Status failed Error Code: 0x" + String.Format("{0:X}", (UInt16)rt) + ": " + errorCode.getErrorString(rt) + "\r\n");
+                checkLastExtendedErrorCode();
+            }
+        }
+        private void btnPowerOnICC_Click(object sender, EventArgs e)
+        {
+            byte[] atr = null;
+            RETURN_CODE rt = IDT_UniPayI_V.SharedController.icc_powerOnICC(ref atr);
+            if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
+            {
+                tbOutput.AppendText("Power On ICC Successful - ATR: " + Common.getHexStringFromBytes(atr) + "\r\n");
+            }
+            else
+            {
+                tbOutput.AppendText("Power On ICC failed Error Code: 0x" + String.Format("{0:X}", (UInt16)rt) + ": " + errorCode.getErrorString(rt) + "\r\n");
+                checkLastExtendedErrorCode();
+            }
+        }
+        private void btnPowerOffICC_Click(object sender, EventArgs e)
+        {
+            RETURN_CODE rt = IDT_UniPayI_V.SharedController.icc_powerOffICC();
+            if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
+            {
+                tbOutput.AppendText("Power Off ICC Successful\r\n");
+            }
+            else
+            {
+                tbOutput.AppendText("Power Off ICC failed Error Code: 0x" + String.Format("{0:X}", (UInt16)rt) + ": " + errorCode.getErrorString(rt) + "\r\n");
+                checkLastExtendedErrorCode();
+            }
+        }
+        private void btnSendAPDU_Click(object sender, EventArgs e)
+        {
+            // The card's reply ends with its two status word bytes.
+            string apdu = tbAPDU.Text.Replace(" ", "");
+            byte[] response = null;
+            RETURN_CODE rt = RETURN_CODE.INVALID_PARAMETERS;
+            if (apdu.Length >= 8 && apdu.Length % 2 == 0 && hexInput(apdu) != null)
+                rt = IDT_UniPayI_V.SharedController.icc_exchangeAPDU(apdu, ref response);
+            if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS && response.Length >= 2)
+            {
+                tbOutput.AppendText("Send APDU Successful - Response: " + Common.getHexStringFromBytes(response.Take(response.Length - 2).ToArray())
+                    + " SW: " + Common.getHexStringFromBytes(response.Skip(response.Length - 2).ToArray()) + "\r\n");
+            }
+            else
+            {
+                if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
+                    rt = RETURN_CODE.INVALID_DATA_RETURNED;
+                tbOutput.AppendText("Send APDU failed Error Code: 0x" + String.Format("{0:X}", (UInt16)rt) + ": " + errorCode.getErrorString(rt) + "\r\n");
+                checkLastExtendedErrorCode();
+            }
+        }
+        private void btnStartRKI_Click(object sender, EventArgs e)
+        {
+            string serial = "";
+            RETURN_CODE rt = IDT_UniPayI_V.SharedController.device_getSerialNumber(ref serial);
+            if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
+            {
+                tbOutput.AppendText("Execute RKI failed Error Code: 0x" + String.Format("{0:X}", (UInt16)rt) + ": " + errorCode.getErrorString(rt) + "\r\n");
+                checkLastExtendedErrorCode();
+                return;
+            }
+            string log = "";
+            bool result = RKIWeb.API.ProcessRKI_Legacy(true, serial, ref log);
+            tbOutput.AppendText(log.Replace("\r\n", "\n").Replace("\n", "\r\n") + "\r\n");
+            tbOutput.AppendText("Execute RKI " + (result ? "Successful" : "failed") + " for serial " + serial + "\r\n");
+        }
         protected override void Dispose(bool disposing)
         {
             // Designer components are released only on an explicit dispose, not from the finalizer

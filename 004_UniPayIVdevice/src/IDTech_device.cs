@@ -277,10 +277,7 @@ namespace UniPayI_V_device
 
             byte[] result = new byte[data.Length - 7];
 
-            for (int i = 7; i < data.Length - 5; i = i + 6)
-            {
-                result[i] = data[i + 2];
-            }
+            Array.Copy(data, 7, result, 0, result.Length);
 
             response = Encoding.ASCII.GetString(result);
 

@@ -66,7 +66,7 @@ namespace UniPayI_V_emv
 			byte[] data = new byte[0];
 			byte[] cmd = new byte[0];
 			cmd = Common.grsiP2Command(0xDF, 0x85);
-			if( cmd.Length < 0x8E)
+			if( cmd.Length < 12)
 				return RETURN_CODE.FAIL_INVALID_PARAMETER_DATA;
 
 			RETURN_CODE ret = IDTechComm.sendCommand(cmd, ref data, false);
@@ -112,7 +112,7 @@ namespace UniPayI_V_emv
 			byte[] data = new byte[0];
 			byte[] cmd = new byte[0];
 			cmd = Common.grsiP2Command(0xDF, 0x86);
-			if (cmd.Length < 0x8C)
+			if (cmd.Length < 12)
 				return RETURN_CODE.FAIL_INVALID_PARAMETER_DATA;
 
 			RETURN_CODE ret = IDTechComm.sendCommand(cmd, ref data, false);
@@ -155,7 +155,7 @@ namespace UniPayI_V_emv
 			byte[] data = new byte[0];
 			byte[] cmd = new byte[0];
 			cmd = Common.grsiP2Command(0xDF, 0xBE);
-			if (cmd.Length < 0x84)
+			if (cmd.Length < 12)
 				return RETURN_CODE.FAIL_INVALID_PARAMETER_DATA;
 			
 			RETURN_CODE ret = IDTechComm.sendCommand(cmd, ref data, false);
@@ -239,7 +239,7 @@ namespace UniPayI_V_emv
 			byte[] data = new byte[0];
 			byte[] cmd = new byte[0];
 			cmd = Common.grsiP2Command(0xDF, 0x82, AID);
-			if (cmd.Length < 0x93)
+			if (cmd.Length < 12)
 				return RETURN_CODE.FAIL_INVALID_PARAMETER_DATA;
 
 			RETURN_CODE ret = IDTechComm.sendCommand(cmd, ref data, false);
@@ -315,7 +315,7 @@ namespace UniPayI_V_emv
 			byte[] data = new byte[0];
 			byte[] cmd = new byte[0];
 			cmd = Common.grsiP2Command(0xDF, 0x84, capk);
-			if (cmd.Length < 0x93)
+			if (cmd.Length < 12)
 				return RETURN_CODE.FAIL_INVALID_PARAMETER_DATA;
 
 			RETURN_CODE ret = IDTechComm.sendCommand(cmd, ref data, false);
@@ -353,7 +353,7 @@ namespace UniPayI_V_emv
 			byte[] data = new byte[0];
 			byte[] cmd = new byte[0];
 			cmd = Common.grsiP2Command(0xDF, 0x92, crlList);
-			if (cmd.Length < 0x93)
+			if (cmd.Length < 12)
 				return RETURN_CODE.FAIL_INVALID_PARAMETER_DATA;
 			
 			RETURN_CODE ret = IDTechComm.sendCommand(cmd, ref data, false);
@@ -385,7 +385,7 @@ namespace UniPayI_V_emv
 			byte[] data = new byte[0];
 			byte[] cmd = new byte[0];
 			cmd = Common.grsiP2Command(0xDF, 0x94);
-			if (cmd.Length < 0x84)
+			if (cmd.Length < 12)
 				return RETURN_CODE.FAIL_INVALID_PARAMETER_DATA;
 			
 			RETURN_CODE ret = IDTechComm.sendCommand(cmd, ref data, false);
@@ -511,7 +511,7 @@ namespace UniPayI_V_emv
 			byte[] data = new byte[0];
 			byte[] cmd = new byte[0];
 			cmd = Common.grsiP2Command(0xDF, 0x88);
-			if (cmd.Length < 0x84)
+			if (cmd.Length < 12)
 				return RETURN_CODE.FAIL_INVALID_PARAMETER_DATA;
 
 			RETURN_CODE ret = IDTechComm.sendCommand(cmd, ref data, false);
@@ -543,7 +543,7 @@ namespace UniPayI_V_emv
 			byte[] data = new byte[0];
 			byte[] cmd = new byte[0];
 			cmd = Common.grsiP2Command(0xDF, 0x8C);
-			if (cmd.Length < 0x84)
+			if (cmd.Length < 12)
 				return RETURN_CODE.FAIL_INVALID_PARAMETER_DATA;
 
 			RETURN_CODE ret = IDTechComm.sendCommand(cmd, ref data, false);
@@ -652,7 +652,7 @@ namespace UniPayI_V_emv
 			byte[] data = new byte[0];
 			byte[] cmd = new byte[0];
 			cmd = Common.grsiP2Command(0xDF, 0x80);
-			if (cmd.Length < 0x84)
+			if (cmd.Length < 12)
 				return RETURN_CODE.FAIL_INVALID_PARAMETER_DATA;
 
 			RETURN_CODE ret = IDTechComm.sendCommand(cmd, ref data, false);
@@ -716,7 +716,7 @@ namespace UniPayI_V_emv
 			byte[] data = new byte[4];
 			byte[] cmd = new byte[0];
 			cmd = Common.grsiP2Command(0x82, 0x04, tags);
-			if (cmd.Length < 0x84)
+			if (cmd.Length < 12)
 				return RETURN_CODE.FAIL_INVALID_PARAMETER_DATA;
 
 			RETURN_CODE ret = IDTechComm.sendCommand(cmd, ref data, false);
@@ -737,7 +737,7 @@ namespace UniPayI_V_emv
 			if (data != null && data.Length > 0x40 && data[4 + index] != 0x00)
 				return Common.getIDGError(data[5], data[6 + index]);
 
-			temp = new byte[data.Length - (8 + index)];
+			temp = new byte[data.Length - (12 + index)];
 			Array.Copy(data, 12 + index, temp, 0, temp.Length);
 
 			tlv = new IDTTransactionData(null);
@@ -790,7 +790,7 @@ namespace UniPayI_V_emv
 					"00" + Common.getHexStringFromBytes(name) +
 					dict.Count.ToString("X2") + "00" + Common.getHexStringFromBytes(tlv)));
 
-			if (cmd.Length < 132)
+			if (cmd.Length < 12)
 				return RETURN_CODE.FAIL_INVALID_PARAMETER_DATA;
 
 			RETURN_CODE ret = IDTechComm.sendCommand(cmd, ref data, false, 2500);
@@ -895,7 +895,7 @@ namespace UniPayI_V_emv
 			byte[] data = new byte[4] { (byte)configuration, 0x00, 0x00, 0x00 };
 			byte[] cmd = new byte[4];
 			cmd = Common.grsiP2Command(0x84, 0x00, data);
-			if (cmd.Length < 0x84)
+			if (cmd.Length < 12)
 				return RETURN_CODE.FAIL_INVALID_PARAMETER_DATA;
 
 			RETURN_CODE ret = IDTechComm.sendCommand(cmd, ref data, false);
@@ -1404,7 +1404,7 @@ namespace UniPayI_V_emv
 					)
 				);
 
-			if (cmd.Length < 0x84)
+			if (cmd.Length < 12)
 				return RETURN_CODE.FAIL_INVALID_PARAMETER_DATA;
 
 			RETURN_CODE ret = IDTechComm.sendCommand(cmd, ref data, false);
@@ -1477,7 +1477,7 @@ namespace UniPayI_V_emv
 			byte[] data = new byte[4];
 			byte[] cmd = new byte[0];
 			cmd = Common.grsiP2Command(0x83, 0x00, Common.getByteArray(Common.getHexStringFromBytes(key)));
-			if (cmd.Length < 0x84)
+			if (cmd.Length < 12)
 				return RETURN_CODE.FAIL_INVALID_PARAMETER_DATA;
 
 			RETURN_CODE ret = IDTechComm.sendCommand(cmd, ref data, false);
@@ -1527,7 +1527,7 @@ namespace UniPayI_V_emv
 					)
 				);
 
-			if (cmd.Length < 0x84)
+			if (cmd.Length < 12)
 				return RETURN_CODE.FAIL_INVALID_PARAMETER_DATA;
 
 			RETURN_CODE ret = IDTechComm.sendCommand(cmd, ref data, false);
@@ -1599,7 +1599,7 @@ namespace UniPayI_V_emv
 			byte[] data = new byte[4];
 			byte[] cmd = new byte[0];
 			cmd = Common.grsiP2Command(0x82, 0x03, AID);
-			if (cmd.Length < 0x84)
+			if (cmd.Length < 12)
 				return RETURN_CODE.FAIL_INVALID_PARAMETER_DATA;
 
 			RETURN_CODE ret = IDTechComm.sendCommand(cmd, ref data, false);
@@ -1688,7 +1688,7 @@ namespace UniPayI_V_emv
 			byte[] data = new byte[4];
 			byte[] cmd = new byte[4];
 			cmd = Common.grsiP2Command(0x83, 0x03, capk);
-			if (cmd.Length < 0x84)
+			if (cmd.Length < 12)
 				return RETURN_CODE.FAIL_INVALID_PARAMETER_DATA;
 
 			RETURN_CODE ret = IDTechComm.sendCommand(cmd, ref data, false);
@@ -1708,7 +1708,7 @@ namespace UniPayI_V_emv
 			if (data != null && data.Length > 0x40 && data[4 + index] != 0x00)
 				return Common.getIDGError(data[5], data[6 + index]);
 
-			key = new byte[data.Length - (8 + index)];
+			key = new byte[data.Length - (12 + index)];
 			Array.Copy(data, 12 + index, key, 0, key.Length);
 			return ret;
 		}
@@ -1818,7 +1818,7 @@ namespace UniPayI_V_emv
 			byte[] data = new byte[4];
 			byte[] cmd = new byte[4];
 			cmd = Common.grsiP2Command(0x85, 0x03);
-			if (cmd.Length < 0x84)
+			if (cmd.Length < 12)
 				return RETURN_CODE.FAIL_INVALID_PARAMETER_DATA;
 
 			RETURN_CODE ret = IDTechComm.sendCommand(cmd, ref data, false);
@@ -1838,7 +1838,7 @@ namespace UniPayI_V_emv
 			if (data != null && data.Length > 0x40 && data[4 + index] != 0x00)
 				return Common.getIDGError(data[5], data[6 + index]);
 
-			keys = new byte[data.Length - (8 + index)];
+			keys = new byte[data.Length - (12 + index)];
 			Array.Copy(data, 12 + index, keys, 0, keys.Length);
 			return ret;
 		}
@@ -1852,7 +1852,7 @@ namespace UniPayI_V_emv
 			byte[] data = new byte[4];
 			byte[] cmd = new byte[4];
 			cmd = Common.grsiP2Command(0x85, 0x00);
-			if (cmd.Length < 0x84)
+			if (cmd.Length < 12)
 				return RETURN_CODE.FAIL_INVALID_PARAMETER_DATA;
 
 			RETURN_CODE ret = IDTechComm.sendCommand(cmd, ref data, false);
@@ -1893,7 +1893,7 @@ namespace UniPayI_V_emv
 			byte[] data = new byte[4];
 			byte[] cmd = new byte[0];
 			cmd = Common.grsiP2Command(0x82, 0x00);
-			if (cmd.Length < 0x84)
+			if (cmd.Length < 12)
 				return RETURN_CODE.FAIL_INVALID_PARAMETER_DATA;
 
 			RETURN_CODE ret = IDTechComm.sendCommand(cmd, ref data, false);
@@ -1913,7 +1913,7 @@ namespace UniPayI_V_emv
 			if (data != null && data.Length > 0x40 && data[4 + index] != 0x00)
 				return Common.getIDGError(data[5], data[6 + index]);
 
-			tlv = new byte[data.Length - (8 + index)];
+			tlv = new byte[data.Length - (12 + index)];
 			Array.Copy(data, 12 + index, tlv, 0, tlv.Length);
 
 			return ret;
@@ -2038,91 +2038,12 @@ namespace UniPayI_V_emv
 
 			if (tags == null) tags = new byte[0];
 			Dictionary<string, string> dict = Common.processTLVUnencrypted(tags, false);
-			char[] charComma = new char[1] { (char)0x2E };
 			string temp;
-			if (!dict.TryGetValue("5F2A", out temp))
-			{
-				String[] substr = amount.ToString().Split(charComma);
-				char[] num = new char[] { (char)0x00 };
-				if (substr.Length == 2)
-					num = substr[0].ToCharArray();
-
-				char[] exp = new char[exponent];
-				char[] pin = substr[1].ToCharArray();
-
-				for (int key = 0; key < exponent; key += 1)
-				{
-					exp[key] = (char)0x30;
-				}
-
-				int length = exp.Length;
-				if (num.Length < length)
-					length = num.Length;
-				for (int key = 0; key < length; key += 1)
-					exp[key] = num[key];
-
-				char[] secret = new char[6];
-				for (int key = 0; key < secret.Length; key += 1)
-					secret[key] = (char)0x30;
-
-				int e = 0;
-				int start = 6 - pin.Length - exp.Length;
-				while (e < pin.Length)
-				{
-					secret[start++] = pin[e++];
-				}
-
-				e = 0;
-				start = 6 - exp.Length;
-				while (e < exp.Length)
-				{
-					secret[start++] = exp[e++];
-				}
-
-				dict.Add("5F2A", new string(secret));
-			}
-
 			if (!dict.TryGetValue("9F02", out temp))
-			{
-				String[] substr = amtOther.ToString().Split(charComma);
-				char[] num = new char[] { (char)0x00 };
-				if (substr.Length == 2)
-					num = substr[0].ToCharArray();
+				dict.Add("9F02", ((long)Math.Round(amount * Math.Pow(10, exponent))).ToString("D12"));
 
-				char[] exp = new char[exponent];
-				char[] pin = substr[1].ToCharArray();
-
-				for (int key = 0; key < exponent; key += 1)
-				{
-					exp[key] = (char)0x30;
-				}
-
-				int length = exp.Length;
-				if (num.Length < length)
-					length = num.Length;
-				for (int key = 0; key < length; key += 1)
-					exp[key] = num[key];
-
-				char[] secret = new char[6];
-				for (int key = 0; key < secret.Length; key += 1)
-					secret[key] = (char)0x30;
-
-				int e = 0;
-				int start = 6 - pin.Length - exp.Length;
-				while (e < pin.Length)
-				{
-					secret[start++] = pin[e++];
-				}
-
-				e = 0;
-				start = 6 - exp.Length;
-				while (e < exp.Length)
-				{
-					secret[start++] = exp[e++];
-				}
-
-				dict.Add("9F02", new string(secret));
-			}
+			if (!dict.TryGetValue("9F03", out temp))
+				dict.Add("9F03", ((long)Math.Round(amtOther * Math.Pow(10, exponent))).ToString("D12"));
 
 			if (!dict.TryGetValue("9C", out temp))
 			{

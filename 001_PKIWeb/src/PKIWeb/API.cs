@@ -152,7 +152,7 @@ namespace PKIWeb {
                 if (deviceCSR.Length == 0) {
                     sign_StatusCode = RETURN_CODE.RETURN_CODE_INVALID_PARAMETERS;
                 } else {
-                    string username = SiteGlobal.username;
+                    string username = SiteGlobal.SiteUserName;
                     string deviceCSR_Hex = Common.getHexStringFromBytes(deviceCSR);
                     //begin signing
                     string certxmlfile = string.Empty;

@@ -366,7 +366,7 @@ namespace PKIWeb
             try
             {
 
-                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(webServiceURI);
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(ServiceUrl.Resolve(webServiceURI));
 
                 request.ContentType = "application/x-www-form-urlencoded;charset=UTF-8;";
                 request.Method = "POST";

@@ -53,7 +53,10 @@ namespace PKIWeb
                     Array.Resize(ref certvalue, 0);
                     Array.Resize(ref certvalue, 4);
 
-                    xmlparser.ParseXMLString(webServiceError, "<PKI_Client_Info>", ref certlist, ref certvalue);
+                    if (xmlparser.ParseXMLString(webServiceError, "<PKI_Client_Info>", ref certlist, ref certvalue))
+                    {
+                        result = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
+                    }
 
                     
                 }
