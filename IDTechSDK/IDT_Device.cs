@@ -138,12 +138,14 @@ namespace IDTechSDK
 
         public static void pauseListen(IDTechComm comm)
         {
-            comm.pauseEMVListen();
+            if (comm != null)
+                comm.pauseEMVListen();
         }
 
         public static void resumeListen(IDTechComm comm)
         {
-            comm.resumeEMVListen();
+            if (comm != null)
+                comm.resumeEMVListen();
         }
 
         /// <summary>Whether the reader takes EMV and VAS (wallet) data together; this reader does not.</summary>

@@ -16,6 +16,7 @@ namespace IDTechSDK
         public const int DefaultTimeout = 5000;
 
         private static IDTechComm current;
+        private static IDTechComm closed;
         public static bool calcNextITP;
         public static bool calcNextNGA;
         private static bool fastEMV;
@@ -89,6 +90,7 @@ namespace IDTechSDK
             {
                 if (current != null)
                     current.client.Close();
+                closed = current;
                 current = null;
             }
         }
@@ -360,10 +362,10 @@ namespace IDTechSDK
                 current.c_waitForAdditionalData(wait);
         }
 
-        /// <summary>Waits until the reader's link is closed (up to 5 s).</summary>
+        /// <summary>Waits until the link closed last is down (up to 5 s).</summary>
         public static void checkForDisconect()
         {
-            for (int i = 0; i < 50 && current != null && current.client.Connected; i++)
+            for (int i = 0; i < 50 && closed != null && closed.client.Connected; i++)
                 Common.pause(100);
         }
 

@@ -6,7 +6,10 @@
 // reads (most behind a 100-character header). It opens a session per device, makes the host
 // certificate, the keys and the 48-character key identifier per request, and checks each post
 // against what it issued and what the reader sent before; a mismatch is refused with another
-// status, the text, and the 100-character reference block last.
+// status, the text, and the 100-character reference block last. A device certificate whose issuer
+// names MFG is a manufacturing unit: its first reply carries the model block (the subject's name).
+// GetCustomKeys lists the key sets (KSIDs) made at start for the users "operator" and "demo"; a
+// KSID given to the symmetric flows must be one of them.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -23,7 +23,7 @@ namespace Stubs
         private bool usbKeyboard;
         private bool passthrough;
         private string firmwareVersion = "UniPay I V FW v1.00.037";
-        private readonly string serialNumber = "UP5V" + DateTime.Now.ToString("yyMMdd") + "0421";
+        private readonly string serialNumber = "UP5V1912160421";
         private bool iccPowered;
         private string selectedAid;
         private Timer pendingSwipe;

@@ -31,6 +31,23 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void DecryptWindowShowsTheClearTextOrTheError()
+        {
+            demo.Find<Button>("decryptButton").PerformClick();
+            Form window = Application.OpenForms.OfType<USDKDemo.Decrypt>().Last();
+            TextBox cipher = (TextBox)window.Controls.Find("tbCipher", false).Single();
+            Button decrypt = (Button)window.Controls.Find("btnDecrypt", false).Single();
+            Label result = (Label)window.Controls.Find("lblResult", false).Single();
+            cipher.Text = PKIWeb.CryptorEngine.Encrypt("clear text", true);
+            decrypt.PerformClick();
+            Assert.Equal("clear text", result.Text);
+            cipher.Text = "not base64!";
+            decrypt.PerformClick();
+            Assert.StartsWith("Decrypt failed: ", result.Text);
+            window.Close();
+        }
+
+        [Fact]
         public void AutoPollIsReadBack()
         {
             Assert.Contains("Set Poll Mode Auto Successful", demo.Run("Auto Poll"));

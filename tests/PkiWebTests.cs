@@ -56,6 +56,14 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void CryptorEngineEncryptsAndDecryptsBack()
+        {
+            string cipher = CryptorEngine.Encrypt("card data 123", true);
+            Assert.Equal("card data 123", CryptorEngine.Decrypt(cipher, true));
+            Assert.Equal(Common.getHexStringFromBytes(Convert.FromBase64String(cipher)), CryptorEngine.EncryptHEX("card data 123", true));
+        }
+
+        [Fact]
         public void SignCertFamilyReturnsTheCertificateMadeFromTheCsr()
         {
             RSA key = new RSACryptoServiceProvider(1024);

@@ -403,7 +403,8 @@ namespace UniPayI_V_Demo
                 Byte[] fileContent = File.ReadAllBytes(openFW.FileName);
 
                 // This call goes through IDT_Device, not IDT_UniPayI_V. Success here is shown only
-                // as the update having started, so the output box does not report completion.
+                // as the update having started; progress and completion come through the device
+                // callback.
                 RETURN_CODE rt = IDT_Device.SharedController.device_updateFirmware(fileContent, fn, 0, null, "");
                 if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 {
