@@ -93,6 +93,8 @@ namespace Stubs
         public void Stop()
         {
             listener.Stop();
+            if (client != null)
+                client.Close();
         }
 
         private void serveClient(TcpClient c)

@@ -25,6 +25,7 @@ namespace Security.Tests
 
         public void Dispose()
         {
+            IDTechSDK.Profile.closeAllDevices();
             service.Stop();
             Reader.Stop();
         }
