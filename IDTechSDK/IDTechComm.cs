@@ -173,6 +173,12 @@ namespace IDTechSDK
 
         private void write(byte[] data)
         {
+            writeMessage(stream, data);
+        }
+
+        /// <summary>Writes one message of the TCP link: its 2-byte length, then the bytes.</summary>
+        public static void writeMessage(Stream stream, byte[] data)
+        {
             lock (stream)
             {
                 byte[] message = new byte[data.Length + 2];
@@ -183,14 +189,20 @@ namespace IDTechSDK
             }
         }
 
+        /// <summary>Reads one message of the TCP link.</summary>
+        public static byte[] readMessage(Stream stream)
+        {
+            byte[] length = readExactly(stream, 2);
+            return readExactly(stream, (length[0] << 8) + length[1]);
+        }
+
         private void listen()
         {
             try
             {
                 while (true)
                 {
-                    byte[] length = readExactly(2);
-                    byte[] message = readExactly((length[0] << 8) + length[1]);
+                    byte[] message = readMessage(stream);
                     lock (replyLock)
                     {
                         if (awaitingReply && reply == null)
@@ -209,7 +221,7 @@ namespace IDTechSDK
             }
         }
 
-        private byte[] readExactly(int count)
+        private static byte[] readExactly(Stream stream, int count)
         {
             byte[] buffer = new byte[count];
             int read = 0;

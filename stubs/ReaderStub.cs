@@ -5,7 +5,6 @@
 // layout that the calling SDK method reads, and registers its answer method in `answers`.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -49,7 +48,6 @@ namespace Stubs
 
         private readonly TcpListener listener;
         private NetworkStream client;
-        private readonly object writeLock = new object();
 
         /// <summary>The track data a swipe after Start MSR delivers (track 1, 2 and 3, any may be empty).</summary>
         public string[] CardTracks;
@@ -105,11 +103,9 @@ namespace Stubs
             {
                 while (true)
                 {
-                    byte[] length = readExactly(stream, 2);
-                    byte[] message = readExactly(stream, (length[0] << 8) + length[1]);
-                    byte[] reply = Answer(message);
+                    byte[] reply = Answer(IDTechComm.readMessage(stream));
                     if (reply != null)
-                        send(stream, reply);
+                        IDTechComm.writeMessage(stream, reply);
                 }
             }
             catch (Exception)
@@ -145,33 +141,7 @@ namespace Stubs
         {
             NetworkStream stream = client;
             if (stream != null)
-                send(stream, data);
-        }
-
-        private void send(NetworkStream stream, byte[] data)
-        {
-            lock (writeLock)
-            {
-                byte[] message = new byte[data.Length + 2];
-                message[0] = (byte)(data.Length >> 8);
-                message[1] = (byte)data.Length;
-                Array.Copy(data, 0, message, 2, data.Length);
-                stream.Write(message, 0, message.Length);
-            }
-        }
-
-        private static byte[] readExactly(NetworkStream stream, int count)
-        {
-            byte[] buffer = new byte[count];
-            int read = 0;
-            while (read < count)
-            {
-                int n = stream.Read(buffer, read, count - read);
-                if (n <= 0)
-                    throw new EndOfStreamException();
-                read += n;
-            }
-            return buffer;
+                IDTechComm.writeMessage(stream, data);
         }
     }
 }
