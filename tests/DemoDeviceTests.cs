@@ -15,10 +15,6 @@ namespace Security.Tests
     {
         private readonly FormDriver demo = new FormDriver();
 
-        public DemoDeviceTests(StubFixture stubs)
-        {
-        }
-
         public void Dispose()
         {
             demo.Dispose();

@@ -16,9 +16,6 @@ namespace Security.Tests
         private const RETURN_CODE OK = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
         private const string Token = "user-token-1";
 
-        public PkiWebTests(StubFixture fixture)
-        {
-        }
 
         // A PKCS#10 request for CN=serial, signed with the device key.
         private static byte[] MakeCsr(RSA key, string serial)

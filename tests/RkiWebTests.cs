@@ -17,9 +17,6 @@ namespace Security.Tests
         private static readonly byte[] Cek = Cert("Test Encryption CA", "UP5V0001 CEK");
         private string id = "", log = "";
 
-        public RkiWebTests(StubFixture stubs)
-        {
-        }
 
         // A device certificate from the given issuer (the key server and isTestCert read the names).
         private static byte[] Cert(string issuer, string subject)
