@@ -230,23 +230,23 @@ namespace Stubs
 
         public static byte[] Encrypt(byte[] key, byte[] block)
         {
-            using (Aes aes = Aes.Create())
-            {
-                aes.Mode = CipherMode.ECB;
-                aes.Padding = PaddingMode.None;
-                aes.Key = key;
-                return aes.CreateEncryptor().TransformFinalBlock(block, 0, 16);
-            }
+            return transform(key, block, true);
         }
 
         public static byte[] Decrypt(byte[] key, byte[] block)
+        {
+            return transform(key, block, false);
+        }
+
+        // One AES-ECB block with the key, either way.
+        private static byte[] transform(byte[] key, byte[] block, bool encrypt)
         {
             using (Aes aes = Aes.Create())
             {
                 aes.Mode = CipherMode.ECB;
                 aes.Padding = PaddingMode.None;
                 aes.Key = key;
-                return aes.CreateDecryptor().TransformFinalBlock(block, 0, 16);
+                return (encrypt ? aes.CreateEncryptor() : aes.CreateDecryptor()).TransformFinalBlock(block, 0, 16);
             }
         }
 
