@@ -30,9 +30,10 @@ namespace Stubs
 
         private class Session
         {
-            public string Path, Serial, Model, Kind, DoneData, DoneReply;
+            public string Path, Serial, Model, Kind;
             public byte[] SessionId = RkiCrypto.Random(8), ServerRandom = RkiCrypto.Random(16), CekHash, Kcv, Ktk, Key, Material, Nonce;
             public byte KeyCommand;
+            public bool Nga;
         }
 
         private static readonly object sync = new object();
@@ -49,7 +50,7 @@ namespace Stubs
                 switch (path)
                 {
                     case CustomKeys: return customKeys(body);
-                    case Ako: return body.StartsWith("3D") || body.StartsWith("4E") || body.StartsWith("4F") ? pki(path, body, 2, true) : pki(path, body, 1, false);
+                    case Ako: return ako(body);
                     case Gateway: return body.StartsWith("{") ? gatewayStart(body) : pki(path, body, 4, false);
                     case Sym: return symmetric(path, body, new[] { "4901" }, new[] { "4C02", "5002" }, new[] { "4903", "5003" });
                     case Legacy: return symmetric(path, body, new[] { "5101", "5102" }, new[] { "5104" }, new[] { "5106" });
@@ -67,6 +68,15 @@ namespace Stubs
                 string.Join(",", keySets[user].Select(k => "{\"KSID\":\"" + k.Key + "\",\"Name\":\"" + k.Value + "\"}")) + "]}";
         }
 
+        // A post that continues a session this device has open keeps that session's form; any other
+        // post is NGA when it starts 3D, 4E or 4F.
+        private static string ako(string body)
+        {
+            Session open = sessions.Values.FirstOrDefault(x => x.Path == Ako && (x.Nga ? new[] { "4E", "4F" } : new[] { "2", "3" }).Any(op => body.StartsWith(op + x.Serial)));
+            bool nga = open != null ? open.Nga : body.StartsWith("3D") || body.StartsWith("4E") || body.StartsWith("4F");
+            return pki(Ako, body, nga ? 2 : 1, nga);
+        }
+
         // Step 1 of the PKI flows: op, serial, CSK certificate and, with a CEK, "1" (IDG) or "010" (NGA) and the CEK.
         private static string pkiStart(string path, string serial, string csk, string cek, bool nga)
         {
@@ -80,6 +90,7 @@ namespace Stubs
                 return Refuse("95", "The device certificate cannot be read");
             }
             Session s = open(path, serial, cek == null ? "PKI" : "PKI2");
+            s.Nga = nga;
             if (cert.Issuer.ToUpperInvariant().Contains("MFG"))
                 s.Model = cert.GetNameInfo(X509NameType.SimpleName, false).ToUpperInvariant();
             s.KeyCommand = (byte)(cek == null ? 0x11 : 0x12);
@@ -189,11 +200,11 @@ namespace Stubs
             if (starts.Contains(op))
             {
                 string ksid = null;
-                int k = body.LastIndexOf("KS", StringComparison.OrdinalIgnoreCase);
-                if (k > 4)
+                Match k = Regex.Match(body, "KS[0-9A-F]{8}$", RegexOptions.IgnoreCase);
+                if (k.Success && k.Index > 4)
                 {
-                    ksid = body.Substring(k).ToUpperInvariant();
-                    body = body.Substring(0, k);
+                    ksid = k.Value.ToUpperInvariant();
+                    body = body.Substring(0, k.Index);
                     if (!keySets.Values.Any(v => v.ContainsKey(ksid)))
                         return Refuse("97", "Unknown key set " + ksid);
                 }
@@ -231,14 +242,10 @@ namespace Stubs
             }
             if (keySteps.Contains(op) && session.Key != null)
             {
-                // A repeated verification of a finished key gets the same answer.
-                if (session.DoneData == data)
-                    return session.DoneReply;
                 if (!kcv.SequenceEqual(RkiCrypto.Kcv(session.Key)))
                     return Refuse("96", "The key check value does not match the key sent: " + data);
-                session.DoneData = data;
-                session.DoneReply = "89" + hex(RkiCrypto.Random(24));
-                return session.DoneReply;
+                sessions.Remove(path + session.Serial);
+                return "89" + hex(RkiCrypto.Random(24));
             }
             return Refuse("95", "Unexpected step " + op);
         }

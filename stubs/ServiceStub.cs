@@ -234,7 +234,7 @@ namespace Stubs
                 }
                 clientCerts[serial].Add(certificateHex);
             }
-            XElement root = new XElement("root", new XElement("Cert_" + XmlConvert.EncodeLocalName(serial), certificateHex));
+            XElement root = new XElement("root", new XElement(XmlConvert.EncodeLocalName("Cert_" + serial), certificateHex));
             if (withChain)
             {
                 root.Add(new XElement("CA_Cert", IDTechSDK.Common.getHexStringFromBytes(caCert).ToUpper()));

@@ -2038,12 +2038,91 @@ namespace UniPayI_V_emv
 
 			if (tags == null) tags = new byte[0];
 			Dictionary<string, string> dict = Common.processTLVUnencrypted(tags, false);
+			char[] charComma = new char[1] { (char)0x2E };
 			string temp;
 			if (!dict.TryGetValue("9F02", out temp))
-				dict.Add("9F02", ((long)Math.Round(amount * Math.Pow(10, exponent))).ToString("D12"));
+			{
+				String[] substr = amount.ToString().Split(charComma);
+				char[] num = new char[] { '0' };
+				if (substr.Length == 2)
+					num = substr[1].ToCharArray();
+
+				char[] exp = new char[exponent];
+				char[] pin = substr[0].ToCharArray();
+
+				for (int key = 0; key < exponent; key += 1)
+				{
+					exp[key] = (char)0x30;
+				}
+
+				int length = exp.Length;
+				if (num.Length < length)
+					length = num.Length;
+				for (int key = 0; key < length; key += 1)
+					exp[key] = num[key];
+
+				char[] secret = new char[12];
+				for (int key = 0; key < secret.Length; key += 1)
+					secret[key] = (char)0x30;
+
+				int e = 0;
+				int start = 12 - pin.Length - exp.Length;
+				while (e < pin.Length)
+				{
+					secret[start++] = pin[e++];
+				}
+
+				e = 0;
+				start = 12 - exp.Length;
+				while (e < exp.Length)
+				{
+					secret[start++] = exp[e++];
+				}
+
+				dict.Add("9F02", new string(secret));
+			}
 
 			if (!dict.TryGetValue("9F03", out temp))
-				dict.Add("9F03", ((long)Math.Round(amtOther * Math.Pow(10, exponent))).ToString("D12"));
+			{
+				String[] substr = amtOther.ToString().Split(charComma);
+				char[] num = new char[] { '0' };
+				if (substr.Length == 2)
+					num = substr[1].ToCharArray();
+
+				char[] exp = new char[exponent];
+				char[] pin = substr[0].ToCharArray();
+
+				for (int key = 0; key < exponent; key += 1)
+				{
+					exp[key] = (char)0x30;
+				}
+
+				int length = exp.Length;
+				if (num.Length < length)
+					length = num.Length;
+				for (int key = 0; key < length; key += 1)
+					exp[key] = num[key];
+
+				char[] secret = new char[12];
+				for (int key = 0; key < secret.Length; key += 1)
+					secret[key] = (char)0x30;
+
+				int e = 0;
+				int start = 12 - pin.Length - exp.Length;
+				while (e < pin.Length)
+				{
+					secret[start++] = pin[e++];
+				}
+
+				e = 0;
+				start = 12 - exp.Length;
+				while (e < exp.Length)
+				{
+					secret[start++] = exp[e++];
+				}
+
+				dict.Add("9F03", new string(secret));
+			}
 
 			if (!dict.TryGetValue("9C", out temp))
 			{

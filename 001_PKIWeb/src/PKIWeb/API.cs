@@ -250,7 +250,7 @@ namespace PKIWeb {
                         authvalue.AuthenticatedToken = System.Environment.UserDomainName + "\\" + Environment.UserName;
                         service.SecuredWebServiceHeaderValue = authvalue;
 
-                        certxmlString = service.MFGCommandSigning().ToString();
+                        certxmlString = service.Signing(deviceCSR_Hex).ToString();
                     }
 
                     certlist = new string[2];

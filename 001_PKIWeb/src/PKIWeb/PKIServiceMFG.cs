@@ -16,6 +16,14 @@ namespace PKIWeb.PKIServiceMFG
         }
 
         [SoapHeader("SecuredWebServiceHeaderValue")]
+        [SoapDocumentMethod("http://tempuri.org/Signing", RequestNamespace = "http://tempuri.org/", ResponseNamespace = "http://tempuri.org/", Use = System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
+        public string Signing(string deviceCSR)
+        {
+            object[] results = this.Invoke("Signing", new object[] { deviceCSR });
+            return ((string)(results[0]));
+        }
+
+        [SoapHeader("SecuredWebServiceHeaderValue")]
         [SoapDocumentMethod("http://tempuri.org/SigningSingleCert", RequestNamespace = "http://tempuri.org/", ResponseNamespace = "http://tempuri.org/", Use = System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
         public string SigningSingleCert(string deviceCSR)
         {
