@@ -151,7 +151,6 @@ namespace IDTechSDK
                     awaitingReply = false;
                     return RETURN_CODE.CMD_SEND_ERROR;
                 }
-                IDT_Device.sendDataSentCallback(getDeviceType(), command, IP);
                 lock (replyLock)
                 {
                     if (reply == null)

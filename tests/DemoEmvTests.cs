@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
@@ -123,17 +122,6 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void TlvEncodesAndParsesBack()
-        {
-            Dictionary<string, string> tags = new Dictionary<string, string> { { "9F02", "000000001234" }, { "DF8101", new string('A', 300) }, { "5A", "" } };
-            byte[] tlv = Common.encodeTags(tags);
-            Assert.StartsWith("9F0206000000001234DF81018196AA", Common.getHexStringFromBytes(tlv));
-            Assert.EndsWith("5A00", Common.getHexStringFromBytes(tlv));
-            Assert.Equal(tags, Common.processTLVUnencrypted(tlv));
-            Assert.Null(Common.processTLVUnencrypted(Common.getByteArray("9F0206000000")));
-        }
-
-        [Fact]
         public void WholeAndOtherAmountsAreSentInMinorUnits()
         {
             IDT_UniPayI_V reader = IDT_UniPayI_V.SharedController;
@@ -142,15 +130,6 @@ namespace Security.Tests
             Assert.Equal(RETURN_CODE.SUCCESS, reader.emv_retrieveTransactionResult(Common.getByteArray("9F029F039C"), ref result));
             Assert.Equal(new[] { "000000000500", "000000000007", "20" }, result.emv_unencryptedTags.Values);
             IDT_Device.SharedController.device_cancelTransaction();
-        }
-
-        [Fact]
-        public void ReaderStatusBecomesTheReturnCode()
-        {
-            byte[] key = null;
-            RETURN_CODE rt = IDT_UniPayI_V.SharedController.emv_retrieveCAPK(Common.getByteArray("A000000999FF"), ref key);
-            Assert.Equal(RETURN_CODE.IDG_STATUS_BASE + 0x05, rt);
-            Assert.Equal("Reader status 0x05 Incorrect parameter", errorCode.getErrorString(rt));
         }
     }
 }

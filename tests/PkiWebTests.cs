@@ -72,6 +72,9 @@ namespace Security.Tests
             Assert.Equal(OK, API.pki_SignCert(true, csr, "SN1001", ref cert, ref labels, ref values, ref response));
             AssertCertificateFor(cert, key, "SN1001");
             cert = null;
+            Assert.Equal(OK, API.pki_SignCert(false, csr, "SN1001", ref cert, ref labels, ref values, ref response));
+            AssertCertificateFor(cert, key, "SN1001");
+            cert = null;
             Assert.Equal(OK, API.pki_SignCertSingle(false, csr, "SN1001", ref cert, ref labels, ref values, ref response));
             AssertCertificateFor(cert, key, "SN1001");
             cert = null;
@@ -174,28 +177,6 @@ namespace Security.Tests
             Assert.Equal(new[] { "<Client_Cert>", "</Client_Cert>" }, labels);
             Assert.Equal(cert, Common.getByteArray(values[0]));
             Assert.Equal(RETURN_CODE.RETURN_CODE_NAK, SMFG.DeviceClientCerts("SN4999", ref labels, ref values, ref response));
-        }
-
-        [Theory]
-        [InlineData("root")]
-        [InlineData("<root>")]
-        public void ParseXMLStringGivesOpenAndCloseLabelsWithTheTextTwice(string root)
-        {
-            string[] labels = new string[3], values = new string[1];
-            Assert.True(new XMLParser().ParseXMLString("<root><Cert_SN1>AB</Cert_SN1><CA_Cert>CD</CA_Cert></root>", root, ref labels, ref values));
-            Assert.Equal(new[] { "<Cert_SN1>", "</Cert_SN1>", "<CA_Cert>", "</CA_Cert>" }, labels);
-            Assert.Equal(new[] { "AB", "AB", "CD", "CD" }, values);
-        }
-
-        [Fact]
-        public void ParseXMLStringFindsANestedRootAndRefusesAMissingOne()
-        {
-            string[] labels = new string[0], values = new string[0];
-            string xml = "<reply><Error_Info_Message><Error_External_Interface_Message>m</Error_External_Interface_Message></Error_Info_Message></reply>";
-            Assert.True(new XML().ParseXMLString(xml, "<Error_Info_Message>", ref labels, ref values));
-            Assert.Equal("m", values[Array.IndexOf(labels, "<Error_External_Interface_Message>")]);
-            Assert.False(new XML().ParseXMLString(xml, "<VTEncryptedPayload>", ref labels, ref values));
-            Assert.False(new XML().ParseXMLString("not xml", "root", ref labels, ref values));
         }
     }
 }

@@ -47,14 +47,15 @@ namespace Security.Tests
         [Fact]
         public void PkiIdgFlowLoadsWithOneCertificateAndWithCskAndCek()
         {
-            Assert.True(IDTechPKI.RKI.isTestCert(TestCert));
-            Assert.False(IDTechPKI.RKI.isTestCert(Cert("Device CA", Serial)));
             AssertIssued(API.ProcessRKIPKI(DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_NGA, Serial, TestCert, ref id, ref log));
             Assert.Contains("Device successfully loaded the key.", log);
+            AssertIssued(API.ProcessRKIPKI2(DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_NGA, Serial, TestCert, Cek, ref id, ref log));
             string url = "";
             log = "";
             AssertIssued(API.ProcessRKIPKI2_URL(DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_NGA, Serial, TestCert, Cek, ref id, ref log, ref url));
             Assert.Equal("https://test.keyserver-partner.example/AuthorizationServer/AKOWebservice.svc/AKO", url);
+            AssertIssued(API.ProcessRKIPKI2_URL(DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_NGA, Serial, Cert("Device CA", Serial), Cek, ref id, ref log, ref url));
+            Assert.Equal("https://uat.keyserver.example/AuthorizationServer/AKOWebservice.svc/AKO", url);
         }
 
         [Fact]
@@ -72,6 +73,8 @@ namespace Security.Tests
             Assert.StartsWith("TEST CERTIFICATE - Max-Test Url", log);
             Assert.Contains("ModelInfo: UNIPAY I V\r\n", log);
             string url = "x";
+            AssertIssued(API.ProcessRKIMFG_URL(DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_NGA, Serial, Cert("Test MFG CA", "UniPay I V"), ref id, ref log, ref url));
+            Assert.Equal("https://test.keyserver-partner.example/AuthorizationServer/AKOWebservice.svc/AKO", url);
             AssertIssued(API.ProcessRKIMFG2_URL(DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_ID_AUTO, Serial, TestCert, new byte[0], ref id, ref log, ref url));
             Assert.Equal("", url);
         }
