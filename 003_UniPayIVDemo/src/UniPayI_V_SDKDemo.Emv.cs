@@ -301,8 +301,9 @@ namespace UniPayI_V_Demo
             if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
                 tbOutput.AppendText("List CAPK Successful: " + keys.Length / 6 + " CAPK(s)\r\n");
+                string hex = Common.getHexStringFromBytes(keys);
                 for (int i = 0; i + 6 <= keys.Length; i += 6)
-                    tbOutput.AppendText(Common.getHexStringFromBytes(keys).Substring(i * 2, 12) + "\r\n");
+                    tbOutput.AppendText(hex.Substring(i * 2, 12) + "\r\n");
             }
             else
             {
@@ -374,8 +375,9 @@ namespace UniPayI_V_Demo
             if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
                 tbOutput.AppendText("List CRL Successful: " + list.Length / 9 + " entries\r\n");
+                string hex = Common.getHexStringFromBytes(list);
                 for (int i = 0; i + 9 <= list.Length; i += 9)
-                    tbOutput.AppendText(Common.getHexStringFromBytes(list).Substring(i * 2, 18) + "\r\n");
+                    tbOutput.AppendText(hex.Substring(i * 2, 18) + "\r\n");
             }
             else
             {
