@@ -187,8 +187,8 @@ namespace Stubs
                     return new byte[] { 0x6A, 0x82 };
                 selectedAid = aid;
                 byte[] label = Encoding.ASCII.GetBytes(aid.StartsWith("A000000003") ? "VISA" : aid.StartsWith("A000000004") ? "MASTERCARD" : "AMEX");
-                byte[] a5 = tlv(0x50, label);
-                byte[] fci = tlv(0x6F, tlv(0x84, Common.getByteArray(aid)).Concat(tlv(0xA5, a5)).ToArray());
+                byte[] a5 = Der.Tlv(0x50, label);
+                byte[] fci = Der.Tlv(0x6F, Der.Tlv(0x84, Common.getByteArray(aid)), Der.Tlv(0xA5, a5));
                 return fci.Concat(new byte[] { 0x90, 0x00 }).ToArray();
             }
             if (ins == 0xB2)
@@ -199,15 +199,10 @@ namespace Stubs
                 string track2 = (CardTracks.Length > 1 ? CardTracks[1] : "").Trim(';', '?').Replace('=', 'D');
                 if (p1 != 1 || p2 != 0x0C || track2.Length == 0)
                     return new byte[] { 0x6A, 0x83 };
-                byte[] record = tlv(0x70, tlv(0x57, Common.getByteArray(track2.Length % 2 == 0 ? track2 : track2 + "F")));
+                byte[] record = Der.Tlv(0x70, Der.Tlv(0x57, Common.getByteArray(track2.Length % 2 == 0 ? track2 : track2 + "F")));
                 return record.Concat(new byte[] { 0x90, 0x00 }).ToArray();
             }
             return new byte[] { 0x6D, 0x00 };
-        }
-
-        private static byte[] tlv(byte tag, byte[] value)
-        {
-            return new byte[] { tag, (byte)value.Length }.Concat(value).ToArray();
         }
 
         private void cancelSwipe()
