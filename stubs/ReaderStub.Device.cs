@@ -90,10 +90,6 @@ namespace Stubs
                     return ReplyFrame(m.Command, 0, null);
                 // The swipe reader's commands (msr_switchUSBInterfaceMode, msr_startMSRSwipe,
                 // msr_cancelMSRSwipe) read a result byte at 10 and the status at 11.
-                case 0x7E00:
-                    // Poll configuration tag DF7E, sent when leaving keyboard mode.
-                    pollMode = d.FirstOrDefault();
-                    return msrReply(m.Command, 0);
                 case 0x80C9:
                     usbKeyboard = d.Length > 0 && d[0] == 0x14;
                     return msrReply(m.Command, 0);

@@ -85,6 +85,11 @@ namespace Security.Tests
             demo.Run("USB KB Mode");
             Assert.Contains("MSR Enter into USB HID Mode successfully", demo.Run("USB HID Mode"));
             Assert.Matches("\r\n[0-9A-F]{2}00[0-9A-F]{8}\r\n", demo.Run("Get DRS"));
+            // From poll on demand, polling is turned off and the mode still switches.
+            demo.Run("Poll On Demand");
+            demo.Run("USB KB Mode");
+            Assert.Contains("MSR Enter into USB HID Mode successfully", demo.Run("USB HID Mode"));
+            Assert.Matches("\r\n0000[0-9A-F]{8}\r\n", demo.Run("Get DRS"));
         }
 
         [Fact]
@@ -241,13 +246,24 @@ namespace Security.Tests
         [Fact]
         public void UpdateFirmwareSendsTheFilesBlocks()
         {
-            // Start, header (the image's version text), three blocks, end.
-            string records = "S70000000000FFEE\nS80017" + Common.getHexStringFromBytes(System.Text.Encoding.ASCII.GetBytes("UniPay I V FW v2.00.001"))
+            // Start, header (the image's version text, over 256 bytes), three blocks, end.
+            string version = "UniPay I V FW v2.00.001 " + new string('x', 240) + " end";
+            string records = "S70000000000FFEE\nS8010C" + Common.getHexStringFromBytes(System.Text.Encoding.ASCII.GetBytes(version))
                 + "\nS20004DEADBEEF\nS20004CAFEBABE\nS2000412345678\nS10000000000000000\n";
             Assert.Contains("Firmware Update Started...", updateFirmware("SP K21 APP V2.00.001.bin.sig", records));
             Assert.True(demo.WaitFor("Firmware Update Complete", 15000), demo.Output.Text);
             Assert.Contains("block 3 of 3 sent", demo.Output.Text);
-            Assert.Contains("Firmware Version Successful: UniPay I V FW v2.00.001", demo.Run("Firmware Version"));
+            Assert.Contains("Firmware Version Successful: " + version + "\r\n", demo.Run("Firmware Version"));
+        }
+
+        [Fact]
+        public void UpdateFirmwareSendsAnImageOfS0Records()
+        {
+            // One-byte record lengths; the blocks' bytes follow a 4-byte prefix, every fifth byte dropped.
+            string records = "S70000000000FFEE\nS8040000000000000000\nS004000000AAFFBBCCDD\nS004000000EEFF112233\nS10000000000000000\n";
+            updateFirmware("SP K21 APP V2.00.002.bin.sig", records);
+            Assert.True(demo.WaitFor("Firmware Update Complete", 15000), demo.Output.Text);
+            Assert.Contains("block 2 of 2 sent", demo.Output.Text);
         }
 
         [Fact]

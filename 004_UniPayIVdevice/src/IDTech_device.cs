@@ -48,6 +48,11 @@ namespace UniPayI_V_device
 
             rt = IDTechComm.sendCommand(command, ref response, false, "");
 
+            if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
+            {
+                return rt;
+            }
+
             if (response.Length == 1 && response[0] == 0x00)//return for device USB3_FF
             {    		
                 return RETURN_CODE.DEVICE_RESPONSE_NAK;
@@ -161,7 +166,7 @@ namespace UniPayI_V_device
                 return RETURN_CODE.INVALID_DATA_RETURNED;
             }
 
-            int dataLength = response[9 + modif] + response[8 + modif] * 255;
+            int dataLength = response[9 + modif] + response[8 + modif] * 256;
             if (dataLength > response.Length - (10 + modif))
             {
                 return RETURN_CODE.INVALID_DATA_RETURNED;
@@ -213,9 +218,9 @@ namespace UniPayI_V_device
                 return rt;
             }
 
-            if (response[5] != 0x00)
+            if (response.Length < 6 || response[5] != 0x00)
             {
-                if (response.Length == 8 || response.Length == 6)
+                if (response.Length > 8)
                 {
                     if (response[6] == 0x00)
                     {
@@ -258,9 +263,9 @@ namespace UniPayI_V_device
                 return rt;
             }
 
-            if (data[5] != 0x00 || data.Length < 7)
+            if (data.Length < 7 || data[5] != 0x00)
             {
-                if (data.Length == 8 || data.Length == 6)
+                if (data.Length > 8)
                 {
                     if (data[6] == 0x00)
                     {
@@ -374,7 +379,7 @@ namespace UniPayI_V_device
 					int bytecount;
 					byte[] tempBuffer = Common.getByteArray(s.Substring(2));
 
-					bytecount = tempBuffer[0 - indexMod] * 255 + tempBuffer[1 - indexMod];
+					bytecount = (indexMod == 0 ? tempBuffer[0] * 256 : 0) + tempBuffer[1 - indexMod];
 
 					data[modif] = new byte[bytecount + 2];
 
@@ -403,7 +408,7 @@ namespace UniPayI_V_device
 				{
 					byte[] tempBuffer = Common.getByteArray(s.Substring(2));
 
-					header = new byte[tempBuffer[0 - indexMod] * 255 + tempBuffer[1 - indexMod] + 2];
+					header = new byte[(indexMod == 0 ? tempBuffer[0] * 256 : 0) + tempBuffer[1 - indexMod] + 2];
 
 					if (delAvail)
 					{
@@ -427,7 +432,7 @@ namespace UniPayI_V_device
 				{
 					byte[] tempBuffer = Common.getByteArray(s.Substring(2));
 
-					start = new byte[tempBuffer[0 - indexMod] * 255 + tempBuffer[1 - indexMod] + 5];
+					start = new byte[(indexMod == 0 ? tempBuffer[0] * 256 : 0) + tempBuffer[1 - indexMod] + 5];
 
 					Array.Copy(tempBuffer, 2 - indexMod, start, 0, start.Length);
 				}
@@ -435,7 +440,7 @@ namespace UniPayI_V_device
 				{
 					byte[] tempBuffer = Common.getByteArray(s.Substring(2));
 
-					end = new byte[tempBuffer[0 - indexMod] * 255 + tempBuffer[1 - indexMod] + 6];
+					end = new byte[(indexMod == 0 ? tempBuffer[0] * 256 : 0) + tempBuffer[1 - indexMod] + 6];
 
 					Array.Copy(tempBuffer, 2 - indexMod, end, 0, end.Length);
 				}

@@ -336,13 +336,13 @@ namespace UniPayI_V_icc
             }
 
             // A nonzero byte at index 5 marks a device error, and bytes 6 and 7 then hold the IDG
-            // error pair.
+            // error pair; a reply too short to hold the pair is a general error.
             if (response.Length > 5 && response[5] != 0)
             {
-                return Common.getIDGError(response[6], response[7]);
+                return response.Length > 7 ? Common.getIDGError(response[6], response[7]) : RETURN_CODE.GEN_ERR;
             }
 
-            if(response.Length > 7)
+            if(response.Length > 8)
             {
                 // The reader status byte sits at index 8. When the response is too short, status
                 // keeps its incoming value.
@@ -479,9 +479,9 @@ namespace UniPayI_V_icc
                 return RETURN_CODE.KSN_ERR;
             }
 
-            // Every other byte is copied, from response indexes 5, 7, 9, 11 and 13 into ksn
-            // indexes 0, 2, 4, 6 and 8. The odd slots and indexes 10 to 19 stay zero.
-            for (int j = 5; j < len; j = j + 2)
+            // The 10 KSN bytes at response indexes 5 to 14 are copied into ksn indexes 0 to 9.
+            // Indexes 10 to 19 stay zero.
+            for (int j = 5; j < len; j = j + 1)
             {
                 ksn[j - 5] = resp_single[j];
             }

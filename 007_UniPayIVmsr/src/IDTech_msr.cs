@@ -135,6 +135,14 @@ namespace UniPayI_V_msr
                 rc = RETURN_CODE.DEVICE_RESPONSE_TIMEOUT;
             }
 
+            // Without a reply the swipe never started: the wait armed above is cancelled and no
+            // card-action event is raised.
+            if (rc != RETURN_CODE.DEVICE_SUCCESS)
+            {
+                comm.c_cancelWaitForAdditionalData();
+                return rc;
+            }
+
             // The reply payload normally starts at offset 6. When bytes 6 and 7 are DF DF or F0
             // 0F, two marker bytes come first, so the payload starts at 8. The status byte is then
             // read at start+4 and the error code at start+5.
@@ -146,7 +154,7 @@ namespace UniPayI_V_msr
             // A nonzero status byte means the reader refused the swipe request. The
             // additional-data wait armed above is cancelled before returning, so the connection is
             // not left expecting swipe data that will never arrive.
-            if (retBytes != null && retBytes.Length > 6 && retBytes[4 + start] != 0)
+            if (retBytes != null && retBytes.Length > 5 + start && retBytes[4 + start] != 0)
             {
                 comm.c_cancelWaitForAdditionalData();
                 return Common.getIDGError(retBytes[3], retBytes[5 + start]);
@@ -279,8 +287,8 @@ namespace UniPayI_V_msr
             // In keyboard mode the first payload byte is 0x14; otherwise all five bytes are zero.
             data = Common.grsiP2Command(0x80, 0xC9, ableKSN);//0x80, 0xc9
 
-            // When leaving keyboard mode while the reader is polling, the command built above is
-            // replaced by one that disables polling, so only that command is sent.
+            // When leaving keyboard mode while the reader is polling, polling (the poll mode tag
+            // DF7E) is disabled first; the command built above is sent after it.
             if (bIsUSBKeyboardMode == false)
             {
                 byte bPollMode = 0;
@@ -288,10 +296,8 @@ namespace UniPayI_V_msr
                 RETURN_CODE rc1 = IDT_Device.SharedController.device_getPollMode(ref bPollMode);
                 if (bPollMode > 0)
                 {
-                    int tag = 0xDF7E;
                     int val = (int)POLLING_STATUS.POLLING_DISABLED;
-                    byte[] pollBytes = { (byte)val };
-                    data = Common.grsiP2Command((byte)tag, (byte)val, pollBytes);
+                    rc1 = UniPayI_V_device.IDTech_device.device_setPollMode((byte)val);
                 }
             }
 
@@ -315,7 +321,7 @@ namespace UniPayI_V_msr
                     if ((retBytes[6] == 0xDF && retBytes[7] == 0xDF) || (retBytes[6] == 0xF0 && retBytes[7] == 0x0F))
                         start = 8;
 
-                if (retBytes != null && retBytes.Length > 6 && retBytes[4 + start] != 0)
+                if (retBytes != null && retBytes.Length > 5 + start && retBytes[4 + start] != 0)
                     return Common.getIDGError(retBytes[3], retBytes[5 + start]);
             }
             else
@@ -424,14 +430,14 @@ namespace UniPayI_V_msr
 
             // Status 0x03 is not treated as a failure in this check. It is handled by the next
             // block, which depends on whether the connection is in manual mode.
-            if (retBytes != null && retBytes.Length > 6 && retBytes[4 + start] != 0 && retBytes[5 + start] != 0x03)
+            if (retBytes != null && retBytes.Length > 5 + start && retBytes[4 + start] != 0 && retBytes[4 + start] != 0x03)
             {
                 return Common.getIDGError(retBytes[3], retBytes[5 + start]);
             }
 
             // When the connection is not manual, a status byte of 0x03 still maps to an IDG error.
             // In manual mode, withRespTags is true and that reply counts as a successful cancel.
-            if (retBytes != null && retBytes.Length > 6 && !withRespTags)
+            if (retBytes != null && retBytes.Length > 5 + start && !withRespTags)
             {
                 if (retBytes[4 + start] == 0x03)
                 {
