@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
@@ -125,11 +126,31 @@ namespace Security.Tests
         public void WholeAndOtherAmountsAreSentInMinorUnits()
         {
             IDT_UniPayI_V reader = IDT_UniPayI_V.SharedController;
-            Assert.Equal(RETURN_CODE.SUCCESS, reader.emv_startTransaction(5, 0.07, 2, 0x20, 30, null, false));
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(RETURN_CODE.SUCCESS, reader.emv_startTransaction(5, 0.07, 2, 0x20, 30, null, false));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
             IDTTransactionData result = null;
             Assert.Equal(RETURN_CODE.SUCCESS, reader.emv_retrieveTransactionResult(Common.getByteArray("9F029F039C"), ref result));
             Assert.Equal(new[] { "000000000500", "000000000007", "20" }, result.emv_unencryptedTags.Values);
             IDT_Device.SharedController.device_cancelTransaction();
+        }
+
+        [Fact]
+        public void CompletionTlvReachesTheReaderUnchanged()
+        {
+            IDT_UniPayI_V reader = IDT_UniPayI_V.SharedController;
+            Assert.Equal(RETURN_CODE.SUCCESS, reader.emv_startTransaction(1, 0, 2, 0, 30, null, false));
+            Assert.Equal(RETURN_CODE.SUCCESS, reader.emv_completeTransaction(false, Encoding.ASCII.GetBytes("00"), null, null, Common.getByteArray("9F1A020710")));
+            IDTTransactionData result = null;
+            Assert.Equal(RETURN_CODE.SUCCESS, reader.emv_retrieveTransactionResult(Common.getByteArray("9F1A"), ref result));
+            Assert.Equal(new[] { "0710" }, result.emv_unencryptedTags.Values);
         }
     }
 }

@@ -2042,7 +2042,7 @@ namespace UniPayI_V_emv
 			string temp;
 			if (!dict.TryGetValue("9F02", out temp))
 			{
-				String[] substr = amount.ToString().Split(charComma);
+				String[] substr = amount.ToString(System.Globalization.CultureInfo.InvariantCulture).Split(charComma);
 				char[] num = new char[] { '0' };
 				if (substr.Length == 2)
 					num = substr[1].ToCharArray();
@@ -2084,7 +2084,7 @@ namespace UniPayI_V_emv
 
 			if (!dict.TryGetValue("9F03", out temp))
 			{
-				String[] substr = amtOther.ToString().Split(charComma);
+				String[] substr = amtOther.ToString(System.Globalization.CultureInfo.InvariantCulture).Split(charComma);
 				char[] num = new char[] { '0' };
 				if (substr.Length == 2)
 					num = substr[1].ToCharArray();
@@ -2426,11 +2426,11 @@ namespace UniPayI_V_emv
 				return RETURN_CODE.FAIL_GENERAL_ERROR;
 
 			IDTechComm idtComm = Profile.getComm(IDT_Device._deviceType, IDT_Device._connectionType);
-			if (idtComm != null)
-			{
-				if (idtComm.injectEMVCommand(pin))
-					return RETURN_CODE.SUCCESS;
-			}
+			if (idtComm == null)
+				return RETURN_CODE.FAIL_NOT_CONNECTED;
+
+			if (idtComm.injectEMVCommand(pin))
+				return RETURN_CODE.SUCCESS;
 
 			bool ret = idtComm.pauseEMVListen();
 
@@ -2605,7 +2605,6 @@ namespace UniPayI_V_emv
 			if(tlvData.Contains("71"))	
 			{
 				IDT_Device._bypassCompletion = true;
-				tlvData = tlvData.Replace("71", "");
 			}
 
 			byte[] tlvHex = Common.getByteArray("05ff8a" + onlineResult + authResponse + iadData + scriptData + tlvData);
