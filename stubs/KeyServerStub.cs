@@ -6,8 +6,10 @@
 // reads (most behind a 100-character header). It opens a session per device, makes the host
 // certificate, the keys and the 48-character key identifier per request, and checks each post
 // against what it issued and what the reader sent before; a mismatch is refused with another
-// status, the text, and the 100-character reference block last. A device certificate whose issuer
-// names MFG is a manufacturing unit: its first reply carries the model block (the subject's name).
+// status, the text, and the 100-character reference block last (a gateway request without a serial
+// number or certificate names no session and gets the status and text alone). A device certificate
+// whose issuer names MFG is a manufacturing unit: its first reply carries the model block (the
+// subject's name).
 // GetCustomKeys lists the key sets (KSIDs) made at start for the users "operator" and "demo"; a
 // KSID given to the symmetric flows must be one of them.
 using System;
@@ -107,7 +109,7 @@ namespace Stubs
         {
             string cek = Json(body, "ServerSessionKey");
             if (Json(body, "SerialNumber").Length == 0 || Json(body, "Certificate").Length == 0)
-                return Refuse("95", "A serial number and a certificate are required");
+                return "95 A serial number and a certificate are required.";
             Session s = open(Gateway, Json(body, "SerialNumber"), cek.Length == 0 ? "CALE" : "CALE2");
             s.KeyCommand = 0x21;
             s.CekHash = RkiCrypto.Sha(Common.getByteArray(cek)).Take(4).ToArray();

@@ -114,6 +114,8 @@ namespace Security.Tests
         {
             Assert.False(API.ProcessRKISYM(true, Serial, "KS00000000", ref log));
             Assert.Contains("97 UNKNOWN KEY SET KS00000000.", log);
+            Assert.False(API.ProcessRKICALE(true, Serial, new byte[0], ref id, ref log));
+            Assert.StartsWith("95 A SERIAL NUMBER AND A CERTIFICATE ARE REQUIRED.\r\n", log);
         }
 
         [Fact]

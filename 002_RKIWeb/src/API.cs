@@ -121,6 +121,7 @@ namespace RKIWeb {
                 StreamWriter sw = new StreamWriter(request.GetRequestStream());
                 sw.Write(postData);
                 sw.Flush();
+                sw.Close();
 
                 using (StreamReader reader = 
                     new StreamReader(((HttpWebResponse)request.GetResponse()).
@@ -199,6 +200,7 @@ namespace RKIWeb {
                 StreamWriter sw = new StreamWriter(request.GetRequestStream());
                 sw.Write(postData);
                 sw.Flush();
+                sw.Close();
 
                 using (StreamReader reader = 
                     new StreamReader(((HttpWebResponse)request.GetResponse()).GetResponseStream())) {
@@ -280,6 +282,7 @@ namespace RKIWeb {
                 StreamWriter sw = new StreamWriter(request.GetRequestStream());
                 sw.Write(postData);
                 sw.Flush();
+                sw.Close();
 
                 using (StreamReader reader =
                     new StreamReader(((HttpWebResponse)request.GetResponse()).GetResponseStream())) {
@@ -328,6 +331,7 @@ namespace RKIWeb {
                 StreamWriter sw = new StreamWriter(request.GetRequestStream());
                 sw.Write(postData);
                 sw.Flush();
+                sw.Close();
 
                 using (StreamReader reader =
                     new StreamReader(((HttpWebResponse)request.GetResponse()).GetResponseStream())) {
@@ -390,6 +394,7 @@ namespace RKIWeb {
                 StreamWriter sw = new StreamWriter(request.GetRequestStream());
                 sw.Write(postData);
                 sw.Flush();
+                sw.Close();
 
                 using (StreamReader reader =
                     new StreamReader(((HttpWebResponse)request.GetResponse()).GetResponseStream())) {
@@ -434,6 +439,7 @@ namespace RKIWeb {
                 StreamWriter sw = new StreamWriter(request.GetRequestStream());
                 sw.Write(postData);
                 sw.Flush();
+                sw.Close();
 
                 using (StreamReader reader = 
                     new StreamReader(((HttpWebResponse)request.GetResponse()).GetResponseStream())) {
@@ -506,7 +512,7 @@ namespace RKIWeb {
             string saCode = strResponse.Substring(0, 2);
             string successCode = "89";
             if (saCode != successCode) {
-                strOutputLog = strOutputLog + strResponse.Substring(0, (strResponse.Length - RESPONSE_PARSE_LENGTH)) + "\r\n";
+                strOutputLog = strOutputLog + (strResponse.Length > RESPONSE_PARSE_LENGTH ? strResponse.Substring(0, strResponse.Length - RESPONSE_PARSE_LENGTH) : strResponse) + "\r\n";
                 strOutputLog = strOutputLog + "Failed to communicate with the RKICALE web server.";
                 return false;
             }
@@ -718,7 +724,7 @@ namespace RKIWeb {
             string saCode = strResponse.Substring(strResponse.IndexOf("\"") + 1, 2);
             string successCode = "89";
             if (saCode != successCode) {
-                strOutputLog = strOutputLog + strResponse.Substring(0, (strResponse.Length - RESPONSE_PARSE_LENGTH)) + "\r\n";
+                strOutputLog = strOutputLog + (strResponse.Length > RESPONSE_PARSE_LENGTH ? strResponse.Substring(0, strResponse.Length - RESPONSE_PARSE_LENGTH) : strResponse) + "\r\n";
                 strOutputLog = strOutputLog + "Failed to communicate with the RKICALE web server.";
                 return false;
             }
@@ -1572,10 +1578,6 @@ namespace RKIWeb {
                 }
                 strOutputLog += "Received Symmetric Verify Key Request Successfully. . .\r\n";
                 strOutputLog += "Symmetric RKI Process Finished!\r\n";
-
-                // After the finish message, the last verification message is posted again, and
-                // that call's result is the method's return value.
-                result = ProcessRKI_LegacyAPI(isTest, msgnoneheader, ref msgdata);
             }
             catch (System.Exception e) {
                 strOutputLog += e.Message.ToString();
@@ -2008,9 +2010,9 @@ namespace RKIWeb {
 
             saCode = strResponse.Substring(0, 2);
             if (saCode != "89") {
-                // This slice needs the reply to be at least 100 characters long, or Substring
-                // throws.
-                strOutputLog += strResponse.Substring(0, strResponse.Length - RESPONSE_PARSE_LENGTH) + "\r\n";
+                // A reply of 100 characters or fewer has no reference block to cut and is logged
+                // whole.
+                strOutputLog += (strResponse.Length > RESPONSE_PARSE_LENGTH ? strResponse.Substring(0, strResponse.Length - RESPONSE_PARSE_LENGTH) : strResponse) + "\r\n";
                 return RETURN_CODE.RETURN_CODE_RECEIVED_TIMEOUT;
             }
 
@@ -2224,7 +2226,7 @@ namespace RKIWeb {
 
             saCode = strResponse.Substring(0, 2);
             if (saCode != "89") {
-                strOutputLog += strResponse.Substring(0, strResponse.Length - RESPONSE_PARSE_LENGTH) + "\r\n";
+                strOutputLog += (strResponse.Length > RESPONSE_PARSE_LENGTH ? strResponse.Substring(0, strResponse.Length - RESPONSE_PARSE_LENGTH) : strResponse) + "\r\n";
                 return RETURN_CODE.RETURN_CODE_RECEIVED_TIMEOUT;
             }
 
@@ -2393,9 +2395,9 @@ namespace RKIWeb {
             strMessageSeparator = "  --------===== END Key Request Response Exchange ===========";
             strOutputLog += strResponse + "\r\n" + strMessageSeparator + "\r\n";
             string PAD_METHOD = strResponse.Substring(2, 2);
-            // Four trailing characters are excluded from the key data. For example, a 60-character
-            // body gives 52 characters starting at index 4.
-            string keyData = strResponse.Substring(4, strResponse.Length - 8);
+            // Leaves out the final two characters, as ProcessRKI_IDG2_URL does. For a 60-character
+            // body, that gives 54 characters of key data.
+            string keyData = strResponse.Substring(4, strResponse.Length - 6);
             modelMsg = "";
 
             strOutputLog = strOutputLog + "\r\nParsing key data and CBC-MAC data received.\r\n";
@@ -2442,7 +2444,7 @@ namespace RKIWeb {
 
             saCode = strResponse.Substring(0, 2);
             if (saCode != "89") {
-                strOutputLog += strResponse.Substring(0, strResponse.Length - RESPONSE_PARSE_LENGTH) + "\r\n";
+                strOutputLog += (strResponse.Length > RESPONSE_PARSE_LENGTH ? strResponse.Substring(0, strResponse.Length - RESPONSE_PARSE_LENGTH) : strResponse) + "\r\n";
                 return RETURN_CODE.RETURN_CODE_RECEIVED_TIMEOUT;
             }
 
@@ -2656,7 +2658,7 @@ namespace RKIWeb {
 
             saCode = strResponse.Substring(0, 2);
             if (saCode != "89") {
-                strOutputLog += strResponse.Substring(0, strResponse.Length - RESPONSE_PARSE_LENGTH) + "\r\n";
+                strOutputLog += (strResponse.Length > RESPONSE_PARSE_LENGTH ? strResponse.Substring(0, strResponse.Length - RESPONSE_PARSE_LENGTH) : strResponse) + "\r\n";
                 return RETURN_CODE.RETURN_CODE_RECEIVED_TIMEOUT;
             }
 
@@ -2742,7 +2744,7 @@ namespace RKIWeb {
             // from just past the first quote instead.
             string saCode = strResponse.Substring(strResponse.IndexOf("\"") + 1, 2);
             if (saCode != "89") {
-                strOutputLog = strOutputLog + strResponse.Substring(0, (strResponse.Length - 12)) + "\r\n";
+                strOutputLog = strOutputLog + (strResponse.Length > 12 ? strResponse.Substring(0, strResponse.Length - 12) : strResponse) + "\r\n";
                 strOutputLog = strOutputLog + "Failed";
 
                 return RETURN_CODE.RETURN_CODE_RECEIVED_TIMEOUT;
@@ -3009,7 +3011,7 @@ namespace RKIWeb {
             string saCode = strResponse.Substring(strResponse.IndexOf("\"") + 1, 2);
 
             if (saCode != "89") {
-                strOutputLog = strOutputLog + strResponse.Substring(0, (strResponse.Length - RESPONSE_PARSE_LENGTH)) + "\r\n";
+                strOutputLog = strOutputLog + (strResponse.Length > RESPONSE_PARSE_LENGTH ? strResponse.Substring(0, strResponse.Length - RESPONSE_PARSE_LENGTH) : strResponse) + "\r\n";
                 strOutputLog = strOutputLog + "Failed";
                 return RETURN_CODE.RETURN_CODE_RECEIVED_TIMEOUT;
             }
