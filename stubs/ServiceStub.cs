@@ -132,6 +132,11 @@ namespace Stubs
             {
                 case "Signing":
                 case "PKISigning":
+                    // PKISigning carries the user's password; the service refuses a call without one
+                    if (method == "PKISigning" && Field(fields, "Password").Length == 0)
+                    {
+                        throw new InvalidOperationException("Login failed: no password given for user " + Field(fields, "UserName"));
+                    }
                     result = SignCsr(fields, true);
                     break;
                 case "SigningSingleCert":

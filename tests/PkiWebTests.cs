@@ -3,6 +3,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Threading.Tasks;
 using IDTechSDK;
 using PKIWeb;
 using Stubs;
@@ -91,6 +92,8 @@ namespace Security.Tests
             Assert.Equal(RETURN_CODE.RETURN_CODE_ERROR, API.pki_SignCert(true, new byte[] { 1, 2, 3 }, "SN1002", ref cert, ref labels, ref values, ref response));
             Assert.Contains("<errormessage>", response);
             Assert.Null(cert);
+            Assert.Equal(RETURN_CODE.RETURN_CODE_ERROR, API.pki_SignCertProduction("operator", "", new byte[] { 1, 2, 3 }, "SN1002", ref cert, ref labels, ref values, ref response));
+            Assert.Contains("password", response);
         }
 
         [Fact]
@@ -163,6 +166,30 @@ namespace Security.Tests
             Assert.False(AuthAPI.Login(false, "nobody", "S", "O", "nobody", ref sessionKey, ref supervisor, ref operatorLevel, ref response));
             Assert.False(AuthAPI.PostLogin(true, "nobody", "S", "O", "nobody", ref sessionKey, ref supervisor, ref operatorLevel, ref response));
             Assert.Equal("Unknown user token: nobody ", response);
+        }
+
+        [Fact]
+        public void ConcurrentLoginsAndSigningsGetTheirOwnResults()
+        {
+            RSA serviceKey = ServiceKey();
+            Task.WaitAll(Enumerable.Range(0, 8).Select(i => Task.Factory.StartNew(() =>
+            {
+                for (int round = 0; round < 20; round++)
+                {
+                    string sessionKey = "", supervisor = "", operatorLevel = "", response = "";
+                    Assert.True(AuthAPI.Login(true, Token, "S" + i, "O" + i, Token, ref sessionKey, ref supervisor, ref operatorLevel, ref response), response);
+                    Assert.Equal("S" + i, supervisor);
+                    Assert.Equal(OK, API.pki_SignMFGCommand(true, new byte[] { (byte)i }, new byte[] { 0x05 }, new byte[] { 0x01 }, "SN5001", null, ref response));
+                    AssertSigned(serviceKey, i.ToString("X2") + AsciiHex("SN5001") + "0501", response);
+                }
+            }, TaskCreationOptions.LongRunning)).ToArray());
+        }
+
+        [Fact]
+        public void RemoveNamespacesKeepsPrefixedElementsOfAServiceReply()
+        {
+            string reply = "<soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body><r:Result xmlns:r=\"http://tempuri.org/\" r:id=\"1\">ok</r:Result></soap:Body></soap:Envelope>";
+            Assert.Equal("<Envelope><Body><Result id=\"1\">ok</Result></Body></Envelope>", Utils.RemoveNamespaces(reply).ToString(System.Xml.Linq.SaveOptions.DisableFormatting));
         }
 
         [Fact]

@@ -8,10 +8,7 @@ using PKIWeb.PKIService;
 namespace PKIWeb {
     public class API {
         // initialize properties
-        private static WebServiceAuth AuthAPISvc = new WebServiceAuth("http://certservice.example:4011/CertService.asmx");
-        private static WebServiceCASigning webSvc = new WebServiceCASigning("http://certservice.example:4011/CertService.asmx");
-        private static WebServiceCASigningProduction webSvcProduction = new WebServiceCASigningProduction("http://certservice.example:4011/CertService.asmx");
-        private const string webSvcURL = "http://certservice.example:4011/CertService.asmx";
+        private static string webSvcURL = "http://certservice.example:4011/CertService.asmx";
         private const string CE_PaddingMethod = "2";
         private const string SA_SaltLength = "2";
         private const string FC_ServerSessionKey = "1";
@@ -20,11 +17,12 @@ namespace PKIWeb {
         private const string SuccessCode = "89";
 
         public static void ChangeUrl(string webserviceEndpoint) {
-            AuthAPISvc = new WebServiceAuth(webserviceEndpoint);
+            webSvcURL = webserviceEndpoint;
         }
         // initialize methods
 
         public static string AuthenticateUser(WebParamAuth authParam, bool isTest, ref string errString) {
+            WebServiceAuth AuthAPISvc = new WebServiceAuth(webSvcURL);
             AuthAPISvc.PreInvoke();
 
             AuthAPISvc.IsTest = isTest;
@@ -51,6 +49,7 @@ namespace PKIWeb {
         }
 
         public static string Signing(WebParamCASigning param, ref string errString) {
+            WebServiceCASigning webSvc = new WebServiceCASigning(webSvcURL);
             webSvc.PreInvoke();
             webSvc.AddParameter(WebParamCASigning.PARM_USERNAME, param.UserName);
             webSvc.AddParameter(WebParamCASigning.PARM_PASSWORD, param.Password);
@@ -75,6 +74,7 @@ namespace PKIWeb {
         }
 
         public static string SigningProduction(WebParamCASigning param, ref string errString) {
+            WebServiceCASigningProduction webSvcProduction = new WebServiceCASigningProduction(webSvcURL);
             webSvcProduction.PreInvoke();
             webSvcProduction.AddParameter(WebParamCASigning.PARM_USERNAME, param.UserName);
             webSvcProduction.AddParameter(WebParamCASigning.PARM_PASSWORD, param.Password);
@@ -99,6 +99,7 @@ namespace PKIWeb {
         }
 
         public static string SigningSingleCert(WebParamCASigning param, ref string errString) {
+            WebServiceCASigning webSvc = new WebServiceCASigning(webSvcURL);
             webSvc.PreInvoke();
             webSvc.AddParameter(WebParamCASigning.PARM_USERNAME, param.UserName);
             webSvc.AddParameter(WebParamCASigning.PARM_PASSWORD, param.Password);
@@ -123,6 +124,7 @@ namespace PKIWeb {
         }
 
         public static string MFGCommandSigning(WebParamCASigning param, ref string errString) {
+            WebServiceCASigning webSvc = new WebServiceCASigning(webSvcURL);
             webSvc.PreInvoke();
             webSvc.AddParameter(WebParamCASigning.PARM_USERNAME, param.UserName);
             webSvc.AddParameter(WebParamCASigning.PARM_PASSWORD, param.Password);
@@ -312,9 +314,9 @@ namespace PKIWeb {
 
                     XMLParser m_xmlparser = new XMLParser();
 
-                    if (certxmlString.Contains("<errormessage>"))
+                    if (certxmlString.Contains("<errormessage>") || string.IsNullOrEmpty(certxmlString))
                     {
-                        response = certxmlString;
+                        response = certxmlString + errString;
                         sign_StatusCode = RETURN_CODE.RETURN_CODE_ERROR;
                     } else {
                         System.Array.Resize<string>(ref certlist, 3);

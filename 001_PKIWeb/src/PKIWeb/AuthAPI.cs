@@ -8,12 +8,12 @@ namespace PKIWeb
 {
     public class AuthAPI
     {
-        private static WebServiceAuth AuthAPISvc = new WebServiceAuth("https://auth.example/service");
+        private static string AuthAPIUrl = "https://auth.example/service";
         
         public static void ChangeUrl(string webserviceEndpoint)
         {
 
-            AuthAPISvc = new WebServiceAuth(webserviceEndpoint);
+            AuthAPIUrl = webserviceEndpoint;
 
         }
 
@@ -26,6 +26,7 @@ namespace PKIWeb
         /// <returns>Returns a VTEncryptedPayload in XML form before it's decrypted.</returns>
         public static string AuthenticateUser(WebParamAuth authParam, bool isTest, ref string errString)
         {
+            WebServiceAuth AuthAPISvc = new WebServiceAuth(AuthAPIUrl);
             AuthAPISvc.PreInvoke();
             AuthAPISvc.IsTest = isTest;
 
@@ -111,6 +112,12 @@ namespace PKIWeb
                     webServiceResult = webservice.AuthenticateUser(); // Send SOAP call
                 }
 
+                if (webServiceResultTemp.Length > 0) // the test service call failed
+                {
+                    response = webServiceResultTemp;
+                    return false;
+                }
+
                 // Content
                 string[] outLabel = new string[0];
                 string[] outValue = new string[4];
@@ -152,6 +159,11 @@ namespace PKIWeb
                         if (resultum == true)
                         {
                             // Check for User Token
+                            if (!outLabel.Contains("<User_Token>"))
+                            {
+                                response = "Failed at User Token. ";
+                                return false;
+                            }
                             for (int i = 0; i < outLabel.Length; i += 2)
                             {
                                 if (outLabel[i].Contains("<User_Token>"))
@@ -250,6 +262,11 @@ namespace PKIWeb
                 return false ; // return false out of function
 
             }
+            else if (!result)
+            {
+                strOutputLog = response; // the post to the servlet failed
+                return false;
+            }
             else
             {
 
@@ -277,6 +294,11 @@ namespace PKIWeb
                     if (result == true)
                     {
                         // Check for User Token
+                        if (!outLabel.Contains("<User_Token>"))
+                        {
+                            strOutputLog = "Failed at User Token. ";
+                            return false; // return false out of function
+                        }
                         for (int i = 0; i < outLabel.Length; i += 2)
                         {
                             if (outLabel[i].Contains("<User_Token>"))
@@ -377,9 +399,11 @@ namespace PKIWeb
 
 
                 request.ContentLength = byteArray.Length;
-                StreamWriter postStreamWriter = new StreamWriter(request.GetRequestStream());
-                postStreamWriter.Write(postData);
-                postStreamWriter.Flush();
+                using (StreamWriter postStreamWriter = new StreamWriter(request.GetRequestStream()))
+                {
+                    postStreamWriter.Write(postData);
+                    postStreamWriter.Flush();
+                }
 
 
                 using (var sr = new StreamReader(((HttpWebResponse)request.GetResponse()).GetResponseStream()))

@@ -292,7 +292,7 @@ namespace PKIWeb
 
         public static string getUTCDateString()
         {
-            DateTime utcDateTime = DateTime.Now;
+            DateTime utcDateTime = DateTime.UtcNow;
             string year, hr, min, yr, utctime, month, day;
 
             year = utcDateTime.Year.ToString();

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Text.RegularExpressions;
 using System.Xml;
 using System.Xml.Linq;
@@ -18,7 +19,13 @@ namespace PKIWeb
         {
             try
             {
-                return XDocument.Parse(Regex.Replace(oldXml.ToString(), "xmlns:?[^=]*=[\"][^\"]*[\"]", "", RegexOptions.Multiline));
+                XDocument newXml = new XDocument(oldXml);
+                foreach (XElement element in newXml.Descendants())
+                {
+                    element.ReplaceAttributes(element.Attributes().Where(a => !a.IsNamespaceDeclaration).Select(a => new XAttribute(a.Name.LocalName, a.Value)));
+                    element.Name = element.Name.LocalName;
+                }
+                return XDocument.Parse(newXml.ToString());
             }
             catch (XmlException ex)
             {
