@@ -308,6 +308,12 @@ namespace RKIWeb {
             return false;
         }
 
+        // A refused reply without its trailing reference block; a reply too short to hold one is
+        // given whole.
+        private static string RefusalText(string reply, int referenceLength) {
+            return reply.Length > referenceLength ? reply.Substring(0, reply.Length - referenceLength) : reply;
+        }
+
         /// <summary>
         /// Posts to the legacy service. The failure text is the server's error body when there is
         /// one.
@@ -512,7 +518,7 @@ namespace RKIWeb {
             string saCode = strResponse.Substring(0, 2);
             string successCode = "89";
             if (saCode != successCode) {
-                strOutputLog = strOutputLog + (strResponse.Length > RESPONSE_PARSE_LENGTH ? strResponse.Substring(0, strResponse.Length - RESPONSE_PARSE_LENGTH) : strResponse) + "\r\n";
+                strOutputLog = strOutputLog + RefusalText(strResponse, RESPONSE_PARSE_LENGTH) + "\r\n";
                 strOutputLog = strOutputLog + "Failed to communicate with the RKICALE web server.";
                 return false;
             }
@@ -724,7 +730,7 @@ namespace RKIWeb {
             string saCode = strResponse.Substring(strResponse.IndexOf("\"") + 1, 2);
             string successCode = "89";
             if (saCode != successCode) {
-                strOutputLog = strOutputLog + (strResponse.Length > RESPONSE_PARSE_LENGTH ? strResponse.Substring(0, strResponse.Length - RESPONSE_PARSE_LENGTH) : strResponse) + "\r\n";
+                strOutputLog = strOutputLog + RefusalText(strResponse, RESPONSE_PARSE_LENGTH) + "\r\n";
                 strOutputLog = strOutputLog + "Failed to communicate with the RKICALE web server.";
                 return false;
             }
@@ -2012,7 +2018,7 @@ namespace RKIWeb {
             if (saCode != "89") {
                 // A reply of 100 characters or fewer has no reference block to cut and is logged
                 // whole.
-                strOutputLog += (strResponse.Length > RESPONSE_PARSE_LENGTH ? strResponse.Substring(0, strResponse.Length - RESPONSE_PARSE_LENGTH) : strResponse) + "\r\n";
+                strOutputLog += RefusalText(strResponse, RESPONSE_PARSE_LENGTH) + "\r\n";
                 return RETURN_CODE.RETURN_CODE_RECEIVED_TIMEOUT;
             }
 
@@ -2226,7 +2232,7 @@ namespace RKIWeb {
 
             saCode = strResponse.Substring(0, 2);
             if (saCode != "89") {
-                strOutputLog += (strResponse.Length > RESPONSE_PARSE_LENGTH ? strResponse.Substring(0, strResponse.Length - RESPONSE_PARSE_LENGTH) : strResponse) + "\r\n";
+                strOutputLog += RefusalText(strResponse, RESPONSE_PARSE_LENGTH) + "\r\n";
                 return RETURN_CODE.RETURN_CODE_RECEIVED_TIMEOUT;
             }
 
@@ -2444,7 +2450,7 @@ namespace RKIWeb {
 
             saCode = strResponse.Substring(0, 2);
             if (saCode != "89") {
-                strOutputLog += (strResponse.Length > RESPONSE_PARSE_LENGTH ? strResponse.Substring(0, strResponse.Length - RESPONSE_PARSE_LENGTH) : strResponse) + "\r\n";
+                strOutputLog += RefusalText(strResponse, RESPONSE_PARSE_LENGTH) + "\r\n";
                 return RETURN_CODE.RETURN_CODE_RECEIVED_TIMEOUT;
             }
 
@@ -2658,7 +2664,7 @@ namespace RKIWeb {
 
             saCode = strResponse.Substring(0, 2);
             if (saCode != "89") {
-                strOutputLog += (strResponse.Length > RESPONSE_PARSE_LENGTH ? strResponse.Substring(0, strResponse.Length - RESPONSE_PARSE_LENGTH) : strResponse) + "\r\n";
+                strOutputLog += RefusalText(strResponse, RESPONSE_PARSE_LENGTH) + "\r\n";
                 return RETURN_CODE.RETURN_CODE_RECEIVED_TIMEOUT;
             }
 
@@ -2744,7 +2750,7 @@ namespace RKIWeb {
             // from just past the first quote instead.
             string saCode = strResponse.Substring(strResponse.IndexOf("\"") + 1, 2);
             if (saCode != "89") {
-                strOutputLog = strOutputLog + (strResponse.Length > 12 ? strResponse.Substring(0, strResponse.Length - 12) : strResponse) + "\r\n";
+                strOutputLog = strOutputLog + RefusalText(strResponse, 12) + "\r\n";
                 strOutputLog = strOutputLog + "Failed";
 
                 return RETURN_CODE.RETURN_CODE_RECEIVED_TIMEOUT;
@@ -3011,7 +3017,7 @@ namespace RKIWeb {
             string saCode = strResponse.Substring(strResponse.IndexOf("\"") + 1, 2);
 
             if (saCode != "89") {
-                strOutputLog = strOutputLog + (strResponse.Length > RESPONSE_PARSE_LENGTH ? strResponse.Substring(0, strResponse.Length - RESPONSE_PARSE_LENGTH) : strResponse) + "\r\n";
+                strOutputLog = strOutputLog + RefusalText(strResponse, RESPONSE_PARSE_LENGTH) + "\r\n";
                 strOutputLog = strOutputLog + "Failed";
                 return RETURN_CODE.RETURN_CODE_RECEIVED_TIMEOUT;
             }
