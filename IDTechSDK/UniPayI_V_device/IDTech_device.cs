@@ -81,7 +81,7 @@ namespace UniPayI_V_device
 
                     comm.autoPoll = false;
 
-                    Profile.resumeListen((comm));
+                    Profile.resumeListen(comm);
                     return rt;
                 }
                 else if (comm.burstMode && !comm.autoPoll && mode == 0x02)
@@ -307,7 +307,7 @@ namespace UniPayI_V_device
 
             byte[] response = new byte[0];
             byte[] command = new byte[0];
-            byte[] timeout = { (byte)Vivopay_Protocol.SetUID, (byte)(sessionTimeout & (int)0xFF), (byte)(sessionTimeout >> 8 & (int)0xFF) };
+            byte[] timeout = { (byte)Vivopay_Protocol.SetUID, (byte)(sessionTimeout & 0xFF), (byte)(sessionTimeout >> 8 & 0xFF) };
             command = Common.grsiP2Command((byte)Vivopay_Protocol.DeviceCommand, (byte)(Vivopay_Protocol.DeviceCommand | Vivopay_Protocol.OpenSessionCmd), timeout);	
 
             if (command.Length < 6)
@@ -446,9 +446,7 @@ namespace UniPayI_V_device
 				}
 			}
 			int packetTotal = data.Length;
-			byte[] hexPackets = { (byte)((packetTotal - 1) >> 8 & 255), (byte)(packetTotal - 1 & 255), 0, 0 };
-
-			byte[] indexes = hexPackets;
+			byte[] indexes = { (byte)((packetTotal - 1) >> 8 & 255), (byte)(packetTotal - 1 & 255), 0, 0 };
 
 		    RETURN_CODE tempRt = RETURN_CODE.NULL;
 			IDT_DEVICE_Types temp_deviceType = IDT_Device._deviceType;
