@@ -76,7 +76,7 @@ namespace PKIWeb
         public static bool Login(bool isTest, string _userToken, string _supervisorSecurity, string _operatorSecurity, string _userTokenClear, ref string _serverSessionKey, ref string _supervisor, ref string _operator, ref string response)
         {
 
-            bool resultum = false;
+            bool result = false;
 
             try
             {
@@ -91,12 +91,10 @@ namespace PKIWeb
 
                 string webServiceResult = string.Empty;
                 
-                bool IsTest = isTest;
-                
-                string webServiceResultTemp = responseText;
+                string webServiceError = responseText;
 
-                if (IsTest) // Test
-                    webServiceResult = AuthAPI.AuthenticateUser(authParam, IsTest, ref webServiceResultTemp);
+                if (isTest) // Test
+                    webServiceResult = AuthAPI.AuthenticateUser(authParam, isTest, ref webServiceError);
                 else // PROD
                 {
                     PKIWeb.AuthServiceMFG.WebService webservice = new PKIWeb.AuthServiceMFG.WebService();
@@ -112,9 +110,9 @@ namespace PKIWeb
                     webServiceResult = webservice.AuthenticateUser(); // Send SOAP call
                 }
 
-                if (webServiceResultTemp.Length > 0) // the test service call failed
+                if (webServiceError.Length > 0) // the test service call failed
                 {
-                    response = webServiceResultTemp;
+                    response = webServiceError;
                     return false;
                 }
 
@@ -129,8 +127,7 @@ namespace PKIWeb
                 {
 
                     //Lets parse the error string from the webservice
-                    XML xmlParser_Error = new XML();
-                    bool resultum2 = ExtraErrorXML(webServiceResult, ref response);
+                    ExtractErrorXML(webServiceResult, ref response);
 
 
 
@@ -146,8 +143,7 @@ namespace PKIWeb
                     {
 
                         //Lets parse the error string from the webservice
-                        XML xmlParser_Error = new XML();
-                        bool resultum2 = ExtraErrorXML(responseText, ref response);
+                        ExtractErrorXML(responseText, ref response);
 
 
                     }
@@ -155,8 +151,8 @@ namespace PKIWeb
                     {
                         //Parse the xml file
                         XML xmlParser = new XML();
-                        resultum = xmlParser.ParseXMLString(responseText, "<VTEncryptedPayload>", ref outLabel, ref outValue);
-                        if (resultum == true)
+                        result = xmlParser.ParseXMLString(responseText, "<VTEncryptedPayload>", ref outLabel, ref outValue);
+                        if (result == true)
                         {
                             // Check for User Token
                             if (!outLabel.Contains("<User_Token>"))
@@ -170,9 +166,9 @@ namespace PKIWeb
                                 {
                                     if (outValue[i].ToString() != _userTokenClear)
                                     {
-                                        resultum = false;
+                                        result = false;
                                         response = "Failed at User Token. ";
-                                        return resultum;
+                                        return result;
                                     }
                                     break;
 
@@ -180,7 +176,7 @@ namespace PKIWeb
 
                             }// end for
 
-                            if (resultum == true)
+                            if (result == true)
                             {
                                 
                                 for (int i = 0; i < outLabel.Length; i += 2)
@@ -255,8 +251,7 @@ namespace PKIWeb
             {
 
                 //Lets parse the error string from the webservice
-                XML xmlParser_Error = new XML();
-                bool result3 = ExtraErrorXML(response, ref strOutputLog);
+                ExtractErrorXML(response, ref strOutputLog);
 
 
                 return false ; // return false out of function
@@ -278,8 +273,7 @@ namespace PKIWeb
                 {
 
                     //Lets parse the error string from the webservice
-                    XML xmlParser_Error = new XML();
-                    bool result3x = ExtraErrorXML(responseText, ref strOutputLog);
+                    ExtractErrorXML(responseText, ref strOutputLog);
 
                
 
@@ -365,17 +359,17 @@ namespace PKIWeb
         /// <summary>
         /// Posts the authentication data to the authentication servlet.
         /// </summary>
-        /// <param name="IsTest"></param>
+        /// <param name="isTest"></param>
         /// <param name="postData"></param>
         /// <param name="responseText"></param>
         /// <returns></returns>
-        private static bool ProcessAuth(bool IsTest , string postData, ref string responseText)
+        private static bool ProcessAuth(bool isTest , string postData, ref string responseText)
         {
             string responseFromServer = "";
 
             string webServiceURI;
 
-            if (IsTest)
+            if (isTest)
             {
                 webServiceURI = "https://auth-test.example/servlet";
             }
@@ -438,7 +432,7 @@ namespace PKIWeb
 
         }
 
-        private static bool ExtraErrorXML(string strXML, ref string _response)
+        private static bool ExtractErrorXML(string strXML, ref string _response)
         {
 
             string[] outLabel = new string[1];
@@ -448,9 +442,9 @@ namespace PKIWeb
 
 
             XML xmlParser_Error = new XML();
-            bool result3 = xmlParser_Error.ParseXMLString(strXML, "<Error_Info_Message>", ref outLabel, ref outValue);
+            bool result = xmlParser_Error.ParseXMLString(strXML, "<Error_Info_Message>", ref outLabel, ref outValue);
 
-            if (result3 == true)
+            if (result == true)
             {
 
                 for (int i = 0; i < outLabel.Length; i++)
@@ -467,9 +461,9 @@ namespace PKIWeb
                 } // end for
 
 
-            } // result3
+            } // result
 
-            return result3;
+            return result;
         }
     } // end class
 }
