@@ -58,17 +58,17 @@ namespace UniPayI_V_device
                 return RETURN_CODE.DEVICE_RESPONSE_NAK;
             }
 
-            int modif = 0;
+            int offset = 0;
             if (response.Length > 1)
             {
                 if (response[0] == 0x02 || response[1] == 0x02)
                 {
-                    modif = 2;
+                    offset = 2;
                 }
             }
-            if (response != null && response.Length > 6 + modif && response[6 + modif] != 0x00)
+            if (response != null && response.Length > 6 + offset && response[6 + offset] != 0x00)
             {
-                return Common.getIDGError(response[5], response[6 + modif]);
+                return Common.getIDGError(response[5], response[6 + offset]);
             }
 
             //Set device values
@@ -143,37 +143,37 @@ namespace UniPayI_V_device
                 return RETURN_CODE.DEVICE_RESPONSE_NAK;
             }
 
-            int modif = 0;
+            int offset = 0;
             if (response.Length > 1)
             {
                 if (response[0] == 0x02 || response[1] == 0x02)
                 {
-                    modif = 2;
+                    offset = 2;
                 }
             }
-            if (response.Length < 8 + modif)
+            if (response.Length < 8 + offset)
             {
                 return RETURN_CODE.INVALID_DATA_RETURNED;
             }
 
-            if (response[6 + modif] != 0x00)
+            if (response[6 + offset] != 0x00)
             {
-                return Common.getIDGError(response[5], response[7 + modif]);
+                return Common.getIDGError(response[5], response[7 + offset]);
             }
 
-            if (response.Length < 10 + modif)
+            if (response.Length < 10 + offset)
             {
                 return RETURN_CODE.INVALID_DATA_RETURNED;
             }
 
-            int dataLength = response[9 + modif] + response[8 + modif] * 256;
-            if (dataLength > response.Length - (10 + modif))
+            int dataLength = response[9 + offset] + response[8 + offset] * 256;
+            if (dataLength > response.Length - (10 + offset))
             {
                 return RETURN_CODE.INVALID_DATA_RETURNED;
             }
 
             byte[] data = new byte[dataLength];
-            Array.Copy(response, 10 + modif, data, 0, data.Length);
+            Array.Copy(response, 10 + offset, data, 0, data.Length);
 
             Dictionary<string, string> dict = Common.processTLVUnencrypted(data);
 
@@ -307,8 +307,8 @@ namespace UniPayI_V_device
 
             byte[] response = new byte[0];
             byte[] command = new byte[0];
-            byte[] timeout = { (byte)Vivopay_Protocol.SetUID, (byte)(sessionTimeout & 0xFF), (byte)(sessionTimeout >> 8 & 0xFF) };
-            command = Common.grsiP2Command((byte)Vivopay_Protocol.DeviceCommand, (byte)(Vivopay_Protocol.DeviceCommand | Vivopay_Protocol.OpenSessionCmd), timeout);	
+            byte[] sessionData = { (byte)Vivopay_Protocol.SetUID, (byte)(sessionTimeout & 0xFF), (byte)(sessionTimeout >> 8 & 0xFF) };
+            command = Common.grsiP2Command((byte)Vivopay_Protocol.DeviceCommand, (byte)(Vivopay_Protocol.DeviceCommand | Vivopay_Protocol.OpenSessionCmd), sessionData);	
 
             if (command.Length < 6)
             {
@@ -324,7 +324,7 @@ namespace UniPayI_V_device
 		{
             IDTechComm comm = IDTechComm.currentComm("");
 			string connection_string = IDT_Device._ip;
-			int modif = 0;
+			int recordCount = 0;
 
 			String str = Encoding.UTF8.GetString(firmwareFile);
 
@@ -334,29 +334,29 @@ namespace UniPayI_V_device
 			{
 				if (s.StartsWith("S2"))
 				{
-					modif = modif + 1;
+					recordCount = recordCount + 1;
 				}
 			}
 
 			bool delAvail = false;
 			int indexMod = 0;
-			if (modif == 0)
+			if (recordCount == 0)
 			{
 				foreach (String s in firmware)
 				{
 					if (s.StartsWith("S0"))
 					{
-						modif = modif + 1;
+						recordCount = recordCount + 1;
 					}
 				}
-				if (modif > 1)
+				if (recordCount > 1)
 				{
 					delAvail = true;
 					indexMod = 1;
 				}
 			}
 
-            if (modif == 0)
+            if (recordCount == 0)
             {
 				if(comm != null)
 				{
@@ -367,10 +367,10 @@ namespace UniPayI_V_device
                 return;
             }
 
-			byte[][] data = new byte[modif][];
+			byte[][] data = new byte[recordCount][];
 			byte[] start = null, header = null, end = null;
 
-			modif = 0;
+			recordCount = 0;
 
 			foreach (String s in firmware)
 			{ 
@@ -381,28 +381,28 @@ namespace UniPayI_V_device
 
 					bytecount = (indexMod == 0 ? tempBuffer[0] * 256 : 0) + tempBuffer[1 - indexMod];
 
-					data[modif] = new byte[bytecount + 2];
+					data[recordCount] = new byte[bytecount + 2];
 
 					if (delAvail)
 					{
 						int iterator = 2;
 						int iterator2 = 4;
 
-						while (iterator < data[modif].Length)
+						while (iterator < data[recordCount].Length)
 						{
 							if ((iterator2 % 5) != 0)
 							{
-								data[modif][iterator++] = tempBuffer[iterator2];
+								data[recordCount][iterator++] = tempBuffer[iterator2];
 							}
 							iterator2++;
 						}
 					}
 					else
 					{
-						Array.Copy(tempBuffer, data[modif], data[modif].Length);
+						Array.Copy(tempBuffer, data[recordCount], data[recordCount].Length);
 					}
 
-					modif = modif + 1;
+					recordCount = recordCount + 1;
 				}
 				else if (s.StartsWith("S8") || s.StartsWith("S3"))
 				{
