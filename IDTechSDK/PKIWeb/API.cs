@@ -191,7 +191,7 @@ namespace PKIWeb {
                     certlist = new string[2];
                     string[] elementvalue = new string[2];
 
-                    XMLParser m_xmlparser = new XMLParser();
+                    XMLParser xmlParser = new XMLParser();
 
                     if (certxmlString.Contains("<errormessage>")) {
                         response = certxmlString;
@@ -200,7 +200,7 @@ namespace PKIWeb {
                         System.Array.Resize<string>(ref certlist, 3);
                         System.Array.Resize<string>(ref elementvalue, 3);
                         //pull root
-                        if (m_xmlparser.ParseXMLString(certxmlString, "root", ref certlist, ref certvalue)) {
+                        if (xmlParser.ParseXMLString(certxmlString, "root", ref certlist, ref certvalue)) {
                             for (int i = 0; i < certlist.Length; i = i + 2) {
                                 if (certlist[i].Contains(serialnum))
                                 {
@@ -258,7 +258,7 @@ namespace PKIWeb {
                     certlist = new string[2];
                     string[] elementvalue = new string[2];
 
-                    XMLParser m_xmlparser = new XMLParser();
+                    XMLParser xmlParser = new XMLParser();
 
                     if (certxmlString.Contains("<errormessage>")  || string.IsNullOrEmpty(certxmlString)) {
                         if (string.IsNullOrEmpty(certxmlString))
@@ -275,7 +275,7 @@ namespace PKIWeb {
                         System.Array.Resize<string>(ref certlist, 3);
                         System.Array.Resize<string>(ref elementvalue, 3);
                         //pull root
-                        if (m_xmlparser.ParseXMLString(certxmlString, "root", ref certlist, ref certvalue)) {
+                        if (xmlParser.ParseXMLString(certxmlString, "root", ref certlist, ref certvalue)) {
                             for (int i = 0; i < certlist.Length; i = i + 2) {
                                 if (certlist[i].Contains(serialnum))
                                 {
@@ -302,17 +302,16 @@ namespace PKIWeb {
                 } else {
                     string deviceCSR_Hex = Common.getHexStringFromBytes(deviceCSR);
                     //begin signing
-                    string pki_password = encryptedpwd;
 
                     String errString = "";
                     string certxmlString = string.Empty;
 
-                    certxmlString = SigningProduction(new WebParamCASigning() {UserName=username, Password=pki_password, DeviceSerialNumber=serialnum, CertSerialNumber=serialnum, ProductName="JSDK", ModelNumber="JSDK", AuthenticatedToken=username, DataContent="", EchoMsg="", IsTobeHashed="", FileContent= deviceCSR_Hex }, ref errString);
+                    certxmlString = SigningProduction(new WebParamCASigning() {UserName=username, Password=encryptedpwd, DeviceSerialNumber=serialnum, CertSerialNumber=serialnum, ProductName="JSDK", ModelNumber="JSDK", AuthenticatedToken=username, DataContent="", EchoMsg="", IsTobeHashed="", FileContent= deviceCSR_Hex }, ref errString);
 
                     certlist = new string[2];
                     string[] elementvalue = new string[2];
 
-                    XMLParser m_xmlparser = new XMLParser();
+                    XMLParser xmlParser = new XMLParser();
 
                     if (certxmlString.Contains("<errormessage>") || string.IsNullOrEmpty(certxmlString))
                     {
@@ -322,7 +321,7 @@ namespace PKIWeb {
                         System.Array.Resize<string>(ref certlist, 3);
                         System.Array.Resize<string>(ref elementvalue, 3);
                         //pull root
-                        if (m_xmlparser.ParseXMLString(certxmlString, "root", ref certlist, ref certvalue)) {
+                        if (xmlParser.ParseXMLString(certxmlString, "root", ref certlist, ref certvalue)) {
                             for (int i = 0; i < certlist.Length; i = i + 2) {
                                 if (certlist[i].Contains(serialnum))
                                 {
@@ -344,7 +343,6 @@ namespace PKIWeb {
         public static RETURN_CODE pki_SignMFGCommand(bool isTest, byte[] nouncebyte, byte[] commandbyte, byte[] subcommandbyte, string serialnum, byte[] commandData, ref string response) {
             RETURN_CODE sign_StatusCode = RETURN_CODE.RETURN_CODE_OK;
             try {
-                //step1. nounce
                 string noncestr = "";
 
                 byte[] cmd = new byte[1] { 0x05 };
@@ -369,7 +367,7 @@ namespace PKIWeb {
                 string certxmlString = string.Empty;
 
                 string username = Environment.UserDomainName + "\\" + Environment.UserName;
-                string FileStr = string.Empty;
+                string errString = string.Empty;
 
                 if (SiteGlobal.isStageServer)
                 {
@@ -387,7 +385,7 @@ namespace PKIWeb {
                         AuthenticatedToken = Environment.UserDomainName + "\\" + Environment.UserName,
                         EchoMsg = noncestr + serialnum,
                         DataContent = bytestr.ToUpper(),
-                        FileContent = "" }, ref FileStr);
+                        FileContent = "" }, ref errString);
                 } else {
                     PKIWeb.PKIServiceMFG.CertService service = new PKIWeb.PKIServiceMFG.CertService();
                     PKIWeb.PKIServiceMFG.SecuredWebServiceHeader authvalue = new PKIWeb.PKIServiceMFG.SecuredWebServiceHeader();
@@ -409,7 +407,7 @@ namespace PKIWeb {
                 if (string.IsNullOrEmpty(certxmlString))
                 {
                     sign_StatusCode = RETURN_CODE.RETURN_CODE_ERROR;
-                    response = FileStr;
+                    response = errString;
                 }
 
             } catch (Exception ex) {
@@ -476,7 +474,6 @@ namespace PKIWeb {
         public static RETURN_CODE pki_SignSecureMSG(bool isTest, byte[] nouncebyte, byte[] commandbyte, byte[] subcommandbyte, string serialnum, byte[] commandData, ref string response) {
             RETURN_CODE sign_StatusCode = RETURN_CODE.RETURN_CODE_OK;
             try {
-                //step1. nounce
                 string noncestr = "";
 
                 byte[] cmd = new byte[1] { 0x05 };
