@@ -16,7 +16,7 @@ namespace PKIWeb
             try
             {
                 // Cert call
-                string webServiceError = "";
+                string webServiceResult = "";
                 string operatorName = Environment.UserDomainName.ToString() + "\\" + Environment.UserName.ToString();
 
                 // Cert Request
@@ -36,14 +36,14 @@ namespace PKIWeb
                 certlist = new string[0];
                 certvalue = new string[4];
 
-                webServiceError = certservice.DeviceClientCerts();
+                webServiceResult = certservice.DeviceClientCerts();
 
                 PKIWeb.XMLParser xmlparser = new XMLParser();
 
-                if (webServiceError.Contains("<Error_"))
+                if (webServiceResult.Contains("<Error_"))
                 {
                     // Source not certified
-                    response = webServiceError;
+                    response = webServiceResult;
                     result = RETURN_CODE.RETURN_CODE_NAK;
                 }
                 else
@@ -53,7 +53,7 @@ namespace PKIWeb
                     Array.Resize(ref certvalue, 0);
                     Array.Resize(ref certvalue, 4);
 
-                    if (xmlparser.ParseXMLString(webServiceError, "<PKI_Client_Info>", ref certlist, ref certvalue))
+                    if (xmlparser.ParseXMLString(webServiceResult, "<PKI_Client_Info>", ref certlist, ref certvalue))
                     {
                         result = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
                     }
