@@ -29,11 +29,11 @@ namespace PKIWeb
             //We choose ECB(electronic code book)
             //padding mode(if pay of is required so a full block is sent)
 
-            byte[] len = Encoding.UTF8.GetBytes(toEncrypt);
+            byte[] toEncryptBytes = Encoding.UTF8.GetBytes(toEncrypt);
 
             TripleDESCryptoServiceProvider tdes = new TripleDESCryptoServiceProvider() { Key = keyByte, Mode = CipherMode.ECB, Padding = PaddingMode.PKCS7 };
             ICryptoTransform cTransform = tdes.CreateEncryptor();
-            byte[] cipher = cTransform.TransformFinalBlock(len, 0, len.Length);
+            byte[] cipher = cTransform.TransformFinalBlock(toEncryptBytes, 0, toEncryptBytes.Length);
             tdes.Clear();
             return Convert.ToBase64String(cipher, 0, cipher.Length);
         }
@@ -60,7 +60,7 @@ namespace PKIWeb
             //We choose ECB(electronic code book)
             //padding mode(if pay of is required so a full block is sent)
 
-            byte[] len = Encoding.UTF8.GetBytes(toEncrypt);
+            byte[] toEncryptBytes = Encoding.UTF8.GetBytes(toEncrypt);
 
             TripleDESCryptoServiceProvider tdes = new TripleDESCryptoServiceProvider();
             tdes.Key = keyByte;
@@ -69,7 +69,7 @@ namespace PKIWeb
             tdes.Padding = PaddingMode.PKCS7;
             ICryptoTransform cTransform = tdes.CreateEncryptor();
 
-            byte[] cipher = cTransform.TransformFinalBlock(len, 0, len.Length);
+            byte[] cipher = cTransform.TransformFinalBlock(toEncryptBytes, 0, toEncryptBytes.Length);
             tdes.Clear();
             return IDTechSDK.Common.getHexStringFromBytes(cipher);
         }
