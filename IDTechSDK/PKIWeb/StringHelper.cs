@@ -13,9 +13,7 @@ namespace PKIWeb
 
         public string CleanStringArray(string hexstring)
         {
-            string cipherString = hexstring;
-            
-            string[] ipaddy = cipherString.Split('~');
+            string[] values = hexstring.Split('~');
 
             string retval = "";
             StringBuilder sb = new StringBuilder();
@@ -23,7 +21,7 @@ namespace PKIWeb
             // cycle through ea. byte, convert to hex string, and append
 
             int i = 0;
-            foreach (string tmpString in ipaddy)
+            foreach (string tmpString in values)
             {
                 if (!(string.IsNullOrEmpty(tmpString.Trim())))
                 {
@@ -112,7 +110,7 @@ namespace PKIWeb
                     tempHex = "";
                     for (int i = 0; i < arrayByte.Count(); i++)
                     {
-                        tempHex = (int.Parse(arrayByte[i].ToString())).ToString("x2");
+                        tempHex = arrayByte[i].ToString("x2");
                         
                         HexString += tempHex;
                     }
@@ -142,8 +140,7 @@ namespace PKIWeb
                 int cnt = arrayByte.Count();
                 for (int i = 0; i < cnt; i++)
                 {
-                    int dec_val = int.Parse(arrayByte[i].ToString());
-                    arrayHex[i] += dec_val.ToString("x2");
+                    arrayHex[i] += arrayByte[i].ToString("x2");
                 }
                 if (cnt > 0)
                     return true;
@@ -203,7 +200,7 @@ namespace PKIWeb
         public bool StringToArray(string hexString, ref string[] arrayString)
         {
             string newString = "";
-            bool error = false;
+            bool result = false;
 
             if (hexString.Length == 32)
             // this is used to cycle through hex string and get hex strings as two digits
@@ -212,7 +209,7 @@ namespace PKIWeb
             {
                 Array.Resize(ref arrayString, 1);
                 arrayString[0] = "95" + hexString;
-                error = true;
+                result = true;
             }
             else
             {
@@ -252,10 +249,10 @@ namespace PKIWeb
                     }
                     cnt1 += 2;
                 }
-                error = true;
+                result = true;
             } // end length check
 
-            return error;
+            return result;
 
         } // end function StringToArray
 
@@ -297,8 +294,8 @@ namespace PKIWeb
 
             year = utcDateTime.Year.ToString();
 
-            hr = Int16.Parse(utcDateTime.Hour.ToString()).ToString("x2");
-            min = Int16.Parse(utcDateTime.Minute.ToString()).ToString("x2");
+            hr = utcDateTime.Hour.ToString("x2");
+            min = utcDateTime.Minute.ToString("x2");
 
             yr = utcDateTime.Year.ToString();
 
@@ -306,8 +303,8 @@ namespace PKIWeb
             utctime = Int16.Parse(year.Substring(2, year.Length - 2)).ToString("x2");
             yr = Int16.Parse(year.Substring(2, year.Length - 2)).ToString("x2");
 
-            month = Int16.Parse(utcDateTime.Month.ToString()).ToString("x2");
-            day = Int16.Parse(utcDateTime.Day.ToString()).ToString("x2");
+            month = utcDateTime.Month.ToString("x2");
+            day = utcDateTime.Day.ToString("x2");
 
             return hr + min + yr + utctime + month + day;
         }
