@@ -221,7 +221,7 @@ namespace UniPayI_V_Demo
                 checkLastExtendedErrorCode();
             }
         }
-        private void btnDefaultADI_Click(object sender, EventArgs e)
+        private void btnDefaultAID_Click(object sender, EventArgs e)
         {
             foreach (string[] aid in defaultAIDs)
             {
@@ -337,8 +337,7 @@ namespace UniPayI_V_Demo
                 checkLastExtendedErrorCode();
             }
         }
-        // "Load Default CAPK"
-        private void button1_Click(object sender, EventArgs e)
+        private void btnLoadDefaultCAPK_Click(object sender, EventArgs e)
         {
             foreach (string key in defaultCAPKs)
             {

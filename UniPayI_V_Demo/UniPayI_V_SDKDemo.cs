@@ -95,7 +95,7 @@ namespace UniPayI_V_Demo
             if (selectedCommand.Equals("Remove All AID"))
                 btnRemoveAids_Click(null, null);
             if (selectedCommand.Equals("Load Default AID"))
-                btnDefaultADI_Click(null, null);
+                btnDefaultAID_Click(null, null);
             if (selectedCommand.Equals("Get Terminal Data"))
                 btnRetriveTerm_Click(null, null);
             if (selectedCommand.Equals("Save Terminal Data"))
@@ -110,9 +110,8 @@ namespace UniPayI_V_Demo
                 btnSaveCAPK_Click(null, null);
             if (selectedCommand.Equals("Remove All CAPK"))
                 btnRemoveAllCAPK_Click(null, null);
-            // The "Load Default CAPK" label is handled by button1_Click.
             if (selectedCommand.Equals("Load Default CAPK"))
-                button1_Click(null, null);
+                btnLoadDefaultCAPK_Click(null, null);
             if (selectedCommand.Equals("Remove CRL"))
                 btnRemoveCRL_Click(null, null);
             if (selectedCommand.Equals("List CRL"))
@@ -418,14 +417,14 @@ namespace UniPayI_V_Demo
         }
         private void btnGet_DRS_Click(object sender, EventArgs e)
         {
-            Byte[] _DRS = null;
-            RETURN_CODE rt = IDT_UniPayI_V.SharedController.device_getDRS(ref _DRS);
+            Byte[] drs = null;
+            RETURN_CODE rt = IDT_UniPayI_V.SharedController.device_getDRS(ref drs);
             if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
                 tbOutput.AppendText("Get DRS successfully\r\n");
-                // _DRS is read only after success, so it is not formatted while still null from a
+                // drs is read only after success, so it is not formatted while still null from a
                 // failed call.
-                tbOutput.AppendText(Common.getHexStringFromBytes(_DRS) + "\r\n");
+                tbOutput.AppendText(Common.getHexStringFromBytes(drs) + "\r\n");
             }
             else
             {
