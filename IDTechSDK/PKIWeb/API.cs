@@ -42,7 +42,7 @@ namespace PKIWeb {
             } catch (Exception ex) {
                 errString = ex.Message.ToString();
             } finally {
-                AuthAPISvc.PosInvoke();
+                AuthAPISvc.PostInvoke();
             }
             errString = errString + AuthAPISvc.ErrorString;
             return AuthAPISvc.ResultString;
@@ -67,7 +67,7 @@ namespace PKIWeb {
             } catch (Exception ex) {
                 errString = ex.Message.ToString() + " (signing service)";
             } finally {
-                webSvc.PosInvoke();
+                webSvc.PostInvoke();
             }
             errString = errString + webSvc.ErrorString;
             return webSvc.ResultString;
@@ -92,7 +92,7 @@ namespace PKIWeb {
             } catch (Exception ex) {
                 errString = ex.Message.ToString();
             } finally {
-                webSvcProduction.PosInvoke();
+                webSvcProduction.PostInvoke();
             }
             errString = errString + webSvcProduction.ErrorString;
             return webSvcProduction.ResultString;
@@ -117,7 +117,7 @@ namespace PKIWeb {
             } catch (Exception ex) {
                 errString = ex.Message.ToString();
             } finally {
-                webSvc.PosInvoke();
+                webSvc.PostInvoke();
             }
             errString = errString + webSvc.ErrorString;
             return webSvc.ResultString;
@@ -142,7 +142,7 @@ namespace PKIWeb {
             } catch (Exception ex) {
                 errString = ex.Message.ToString();
             } finally {
-                webSvc.PosInvoke();
+                webSvc.PostInvoke();
             }
             errString = errString + webSvc.ErrorString;
             return webSvc.ResultString;

@@ -53,7 +53,7 @@ namespace PKIWeb
             }
             finally
             {
-                AuthAPISvc.PosInvoke();
+                AuthAPISvc.PostInvoke();
             }
 
 
@@ -150,7 +150,7 @@ namespace PKIWeb
                     else
                     {
                         //Parse the xml file
-                        XML xmlParser = new XML();
+                        XMLParser xmlParser = new XMLParser();
                         result = xmlParser.ParseXMLString(responseText, "<VTEncryptedPayload>", ref outLabel, ref outValue);
                         if (result == true)
                         {
@@ -283,7 +283,7 @@ namespace PKIWeb
                 else
                 {
                     //Parse the xml file
-                    XML xmlParser = new XML();
+                    XMLParser xmlParser = new XMLParser();
                     result = xmlParser.ParseXMLString(responseText, "<VTEncryptedPayload>", ref outLabel, ref outValue);
                     if (result == true)
                     {
@@ -441,7 +441,7 @@ namespace PKIWeb
 
 
 
-            XML xmlParser_Error = new XML();
+            XMLParser xmlParser_Error = new XMLParser();
             bool result = xmlParser_Error.ParseXMLString(strXML, "<Error_Info_Message>", ref outLabel, ref outValue);
 
             if (result == true)

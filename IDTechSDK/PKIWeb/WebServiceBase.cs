@@ -86,7 +86,7 @@ namespace PKIWeb
             }
         }
 
-        public void PosInvoke()
+        public void PostInvoke()
         {
             parameters.Clear();
         }

@@ -43,8 +43,4 @@ namespace PKIWeb
             return true;
         }
     }
-
-    public class XML : XMLParser
-    {
-    }
 }
