@@ -30,14 +30,12 @@ namespace UniPayI_V_icc
         {
             byte[] response = new byte[0];
             byte[] data = new byte[0];
-            int ins = 0x2F;
-            int p1 = 0x01;
             byte[] custData = new byte[6];
             // Only the last of the six custom bytes carries the interface selector. The first five
             // stay zero.
             custData[5] = interfaces;
 
-            data = Common.grsiP2Command((byte)ins, (byte)p1, custData);
+            data = Common.grsiP2Command(0x2F, 0x01, custData);
             // A built command shorter than 3 bytes means grsiP2Command could not form a frame, so
             // nothing is sent.
             if (data.Length < 3)
@@ -82,7 +80,7 @@ namespace UniPayI_V_icc
             // For example, bytes 0x00 and 0x13 give a 19-byte ATR, copied from index 5 + offset.
             // The response must hold at least that many bytes past the header, or Array.Copy
             // throws.
-            ATR = new byte[((int)response[3 + offset] * 256) + (int)response[4 + offset]];
+            ATR = new byte[(response[3 + offset] * 256) + response[4 + offset]];
             Array.Copy(response, 5 + offset, ATR, 0, ATR.Length);
 
             return rt;
@@ -93,7 +91,7 @@ namespace UniPayI_V_icc
             byte[] response = new byte[0];
             byte[] data = new byte[0];
 
-            data = Common.grsiP2Command((byte)0x34, (byte)0x15, new byte[0]);
+            data = Common.grsiP2Command(0x34, 0x15, new byte[0]);
             if (data.Length < 3)
             {
                 return RETURN_CODE.PARAM_ERR;
@@ -147,7 +145,7 @@ namespace UniPayI_V_icc
             byte[] response = new byte[0];
             byte[] data = new byte[0];
 
-            data = Common.grsiP2Command((byte)0x35, (byte)0x15, new byte[] { (byte)mode });
+            data = Common.grsiP2Command(0x35, 0x15, new byte[] { (byte)mode });
             if (data.Length < 3)
             {
                 return RETURN_CODE.PARAM_ERR;
@@ -207,7 +205,7 @@ namespace UniPayI_V_icc
             byte[] data = new byte[0];
 
             // The payload is the byte array Common.getByteArray makes from the string "2".
-            data = Common.grsiP2Command((byte)0x30, (byte)0x00, Common.getByteArray("2"));
+            data = Common.grsiP2Command(0x30, 0x00, Common.getByteArray("2"));
             if (data.Length < 3)
             {
                 return RETURN_CODE.PARAM_ERR;
@@ -247,7 +245,7 @@ namespace UniPayI_V_icc
             byte[] response = new byte[0];
             byte[] data = new byte[0];
 
-            data = Common.grsiP2Command((byte)0x35, (byte)0x01, new byte[0]);
+            data = Common.grsiP2Command(0x35, 0x01, new byte[0]);
             if (data.Length < 3)
             {
                 return RETURN_CODE.PARAM_ERR;
@@ -296,7 +294,7 @@ namespace UniPayI_V_icc
 
             byte[] custData = new byte[1];
             custData[0] = 0x33;
-            data = Common.grsiP2Command((byte)0x35, (byte)0x04, custData);
+            data = Common.grsiP2Command(0x35, 0x04, custData);
             if (data.Length < 3)
             {
                 return RETURN_CODE.PARAM_ERR;
@@ -363,7 +361,7 @@ namespace UniPayI_V_icc
 
             // The APDU string is prefixed with "2" before conversion, the same leading value the
             // power-off command sends.
-            data = Common.grsiP2Command((byte)0x36, (byte)0x00, Common.getByteArray("2" + c_APDU));
+            data = Common.grsiP2Command(0x36, 0x00, Common.getByteArray("2" + c_APDU));
             if (data.Length < 3)
             {
                 return RETURN_CODE.PARAM_ERR;
@@ -442,7 +440,7 @@ namespace UniPayI_V_icc
             byte[] response = new byte[0];
             byte[] data = new byte[0];
 
-            data = Common.grsiP2Command((byte)0x36, (byte)0x01, new byte[0]);
+            data = Common.grsiP2Command(0x36, 0x01, new byte[0]);
             if (data.Length < 3)
             {
                 return RETURN_CODE.PARAM_ERR;
@@ -494,7 +492,7 @@ namespace UniPayI_V_icc
             byte[] response = new byte[0];
             byte[] data = new byte[0];
 
-            data = Common.grsiP2Command((byte)0x34, (byte)0x01, new byte[0]);
+            data = Common.grsiP2Command(0x34, 0x01, new byte[0]);
             if (data.Length < 3)
             {
                 return RETURN_CODE.PARAM_ERR;
@@ -541,7 +539,7 @@ namespace UniPayI_V_icc
                 return RETURN_CODE.BAD_ARGUMENT_USED;
             }
 
-            data = Common.grsiP2Command((byte)0x38, (byte)0x00, new byte[] { encryption });
+            data = Common.grsiP2Command(0x38, 0x00, new byte[] { encryption });
             if (data.Length < 3)
             {
                 return RETURN_CODE.PARAM_ERR;
@@ -579,7 +577,7 @@ namespace UniPayI_V_icc
             byte[] response = new byte[0];
             byte[] data = new byte[0];
 
-            data = Common.grsiP2Command((byte)0x36, (byte)0x06, new byte[0]);
+            data = Common.grsiP2Command(0x36, 0x06, new byte[0]);
             if (data.Length < 3)
             {
                 return RETURN_CODE.PARAM_ERR;
@@ -620,7 +618,7 @@ namespace UniPayI_V_icc
             byte[] response = new byte[0];
             byte[] data = new byte[0];
 
-            data = Common.grsiP2Command((byte)0x34, (byte)0x06, new byte[0]);
+            data = Common.grsiP2Command(0x34, 0x06, new byte[0]);
             if (data.Length < 3)
             {
                 return RETURN_CODE.PARAM_ERR;
@@ -667,7 +665,7 @@ namespace UniPayI_V_icc
                 return RETURN_CODE.BAD_ARGUMENT_USED;
             }
 
-            data = Common.grsiP2Command((byte)0x38, (byte)0x06, new byte[] { encryption });
+            data = Common.grsiP2Command(0x38, 0x06, new byte[] { encryption });
             if (data.Length < 3)
             {
                 return RETURN_CODE.PARAM_ERR;
@@ -705,7 +703,7 @@ namespace UniPayI_V_icc
             byte[] response = new byte[0];
             byte[] data = new byte[0];
 
-            data = Common.grsiP2Command((byte)0x35, (byte)0x31, new byte[] {prePan, postPan});
+            data = Common.grsiP2Command(0x35, 0x31, new byte[] {prePan, postPan});
             if (data.Length < 3)
             {
                 return RETURN_CODE.PARAM_ERR;
@@ -745,7 +743,7 @@ namespace UniPayI_V_icc
             byte[] response = new byte[0];
             byte[] data = new byte[0];
 
-            data = Common.grsiP2Command((byte)0x34, (byte)0x31, new byte[0]);
+            data = Common.grsiP2Command(0x34, 0x31, new byte[0]);
             if (data.Length < 3)
             {
                 return RETURN_CODE.PARAM_ERR;
@@ -788,7 +786,7 @@ namespace UniPayI_V_icc
             byte[] data = new byte[0];
 
             // Convert.ToByte maps true to 1 and false to 0.
-            data = Common.grsiP2Command((byte)0x34, (byte)0x03, new byte[] { Convert.ToByte( turnOn ) } );
+            data = Common.grsiP2Command(0x34, 0x03, new byte[] { Convert.ToByte( turnOn ) } );
             if (data.Length < 3)
             {
                 return RETURN_CODE.PARAM_ERR;
@@ -893,7 +891,7 @@ namespace UniPayI_V_icc
             byte[] response = new byte[0];
             byte[] data = new byte[0];
 
-            data = Common.grsiP2Command((byte)0xE2, (byte)0x01, new byte[0]);
+            data = Common.grsiP2Command(0xE2, 0x01, new byte[0]);
             if (data.Length < 3)
             {
                 return RETURN_CODE.PARAM_ERR;
