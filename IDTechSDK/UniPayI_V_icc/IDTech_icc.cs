@@ -465,7 +465,6 @@ namespace UniPayI_V_icc
                 return RETURN_CODE.GEN_ERR;
             }
 
-            byte[] resp_single = response;
             int len = response.Length;
             ksn = new byte[20];
 
@@ -481,7 +480,7 @@ namespace UniPayI_V_icc
             // Indexes 10 to 19 stay zero.
             for (int j = 5; j < len; j = j + 1)
             {
-                ksn[j - 5] = resp_single[j];
+                ksn[j - 5] = response[j];
             }
 
             return rt;
@@ -709,9 +708,7 @@ namespace UniPayI_V_icc
                 return RETURN_CODE.PARAM_ERR;
             }
 
-            RETURN_CODE rt=RETURN_CODE.RETURN_CODE_DO_SUCCESS;
-
-            rt = IDTechSDK.IDTechComm.sendCommand(data, ref response, Profile.isEmvVas(), "");
+            RETURN_CODE rt = IDTechSDK.IDTechComm.sendCommand(data, ref response, Profile.isEmvVas(), "");
             if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
                 return rt;
@@ -749,8 +746,7 @@ namespace UniPayI_V_icc
                 return RETURN_CODE.PARAM_ERR;
             }
 
-            RETURN_CODE rt = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
-            rt = IDTechSDK.IDTechComm.sendCommand(data, ref response, Profile.isEmvVas(), "");
+            RETURN_CODE rt = IDTechSDK.IDTechComm.sendCommand(data, ref response, Profile.isEmvVas(), "");
             if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
                 return rt;
@@ -771,8 +767,8 @@ namespace UniPayI_V_icc
 
             // Both values are counted from the end of the response, not from a fixed header. For a
             // 10-byte response, prePan is read from index 6 and postPan from index 4.
-            prePan = (response[response.Length - 4]);
-            postPan = (response[response.Length - 6]);
+            prePan = response[response.Length - 4];
+            postPan = response[response.Length - 6];
             return rt;
         }
 
@@ -818,14 +814,13 @@ namespace UniPayI_V_icc
         {
             byte[] response = new byte[0];
             byte[] data = new byte[0];
-            bool secureEntryData = false;
 
             if (data.Length < 3)
             {
                 return RETURN_CODE.PARAM_ERR;
             }
 
-            RETURN_CODE rt = IDTechSDK.IDTechComm.sendCommand(data, ref response, secureEntryData, "");
+            RETURN_CODE rt = IDTechSDK.IDTechComm.sendCommand(data, ref response, false, "");
             if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
                 return rt;
@@ -851,14 +846,13 @@ namespace UniPayI_V_icc
         {
             byte[] response = new byte[0];
             byte[] data = new byte[0];
-            bool secureEntryData = false;
 
             if (data.Length < 3)
             {
                 return RETURN_CODE.PARAM_ERR;
             }
 
-            RETURN_CODE rt = IDTechSDK.IDTechComm.sendCommand(data, ref response, secureEntryData, "");
+            RETURN_CODE rt = IDTechSDK.IDTechComm.sendCommand(data, ref response, false, "");
             if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
                 return rt;
@@ -922,17 +916,17 @@ namespace UniPayI_V_icc
             byte status = response[4];
             if (status == 0x01)
             {
-                enabled = (response[5] == 0x01 ? true : false);
+                enabled = response[5] == 0x01;
             }
             if (status == 0x02)
             {
-                enabled = (response[5] == 0x01 ? true : false);
-                withNotification = (response[9] == 0x01 ? true : false);
+                enabled = response[5] == 0x01;
+                withNotification = response[9] == 0x01;
             }
             if (status == 0x03 || status == 0x04)
             {
-                enabled = (response[5] == 0x01 ? true : false);
-                withNotification = (response[6] == 0x01 ? true : false);
+                enabled = response[5] == 0x01;
+                withNotification = response[6] == 0x01;
             }
 
             return rt;
