@@ -119,7 +119,7 @@ namespace UniPayI_V_msr
 
             // Non-USB links wait 4096 for the reply, while USB waits 300000, so a USB swipe can
             // block for a long time until a card is swiped or the reader times out.
-            if ((int)comm.getDeviceConnection() != (int)IDT_DEVICE_Connections.DEVICE_USB)
+            if (comm.getDeviceConnection() != IDT_DEVICE_Connections.DEVICE_USB)
             {
                 rc = comm.executeCommand(data, ref retBytes, retbool, 4096);
             }
@@ -162,12 +162,9 @@ namespace UniPayI_V_msr
 
             // After a successful start, one card-action event carrying the single byte 0x0e is
             // raised through the device callback. It is raised before cardSwiped is reset.
-            CARD_ACTION evt = (CARD_ACTION)0x0e;
-            int state = (int)DeviceState.DEVICE_CARD_ACT;
-
             byte[] dataCopied = new byte[1];
-            dataCopied[0] = (byte)evt;
-            IDT_Device.sendCallback((DeviceState)state, dataCopied, null, null, RETURN_CODE.DEVICE_SUCCESS, "");
+            dataCopied[0] = (byte)CARD_ACTION.CARD_ACTION_MSR_START;
+            IDT_Device.sendCallback(DeviceState.DEVICE_CARD_ACT, dataCopied, null, null, RETURN_CODE.DEVICE_SUCCESS, "");
 
             if (comm != null)
             {
@@ -282,7 +279,7 @@ namespace UniPayI_V_msr
             byte[] ableKSN = new byte[5];
             if (bIsUSBKeyboardMode == true)
             {
-                ableKSN[0] = (byte)(0x14);
+                ableKSN[0] = 0x14;
             }
             // In keyboard mode the first payload byte is 0x14; otherwise all five bytes are zero.
             data = Common.grsiP2Command(0x80, 0xC9, ableKSN);//0x80, 0xc9
@@ -296,8 +293,7 @@ namespace UniPayI_V_msr
                 RETURN_CODE rc1 = IDT_Device.SharedController.device_getPollMode(ref bPollMode);
                 if (bPollMode > 0)
                 {
-                    int val = (int)POLLING_STATUS.POLLING_DISABLED;
-                    rc1 = UniPayI_V_device.IDTech_device.device_setPollMode((byte)val);
+                    rc1 = UniPayI_V_device.IDTech_device.device_setPollMode((byte)POLLING_STATUS.POLLING_DISABLED);
                 }
             }
 
@@ -375,7 +371,7 @@ namespace UniPayI_V_msr
         {
             // withRespTags starts false. It becomes true only for a manual connection, and it
             // decides how a 0x03 status is treated further down.
-            bool withRespTags = (byte)0x00 != 0;
+            bool withRespTags = false;
             if (comm != null)
             {
                 // A manual connection stops waiting for a second response, so the cancel reply is
@@ -383,7 +379,7 @@ namespace UniPayI_V_msr
                 if (comm.manual)
                 {
                     comm._waitForSecondResponse = false;
-                    withRespTags = (byte)0x01 != 0;
+                    withRespTags = true;
                 }
 
                 comm.cardSwiped = false;
