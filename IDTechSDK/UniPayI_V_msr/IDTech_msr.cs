@@ -103,7 +103,6 @@ namespace UniPayI_V_msr
             startMSR[0] = (byte)(timeout & 0xFF);
 
             RETURN_CODE rc;
-            data = startMSR;
 
             // The listen window is the swipe timeout plus two seconds, in milliseconds. For
             // example, a 30 second timeout gives (30+2)*1000 = 32000 ms, so the reader's own
@@ -276,13 +275,13 @@ namespace UniPayI_V_msr
                 return RETURN_CODE.COMM_ERROR;
 
 
-            byte[] ableKSN = new byte[5];
+            byte[] modeData = new byte[5];
             if (bIsUSBKeyboardMode == true)
             {
-                ableKSN[0] = 0x14;
+                modeData[0] = 0x14;
             }
             // In keyboard mode the first payload byte is 0x14; otherwise all five bytes are zero.
-            data = Common.grsiP2Command(0x80, 0xC9, ableKSN);//0x80, 0xc9
+            data = Common.grsiP2Command(0x80, 0xC9, modeData);//0x80, 0xc9
 
             // When leaving keyboard mode while the reader is polling, polling (the poll mode tag
             // DF7E) is disabled first; the command built above is sent after it.
@@ -369,9 +368,9 @@ namespace UniPayI_V_msr
 
         private RETURN_CODE msr_cancelMSRSwipe(string ip, IDTechComm comm)
         {
-            // withRespTags starts false. It becomes true only for a manual connection, and it
+            // isManual starts false. It becomes true only for a manual connection, and it
             // decides how a 0x03 status is treated further down.
-            bool withRespTags = false;
+            bool isManual = false;
             if (comm != null)
             {
                 // A manual connection stops waiting for a second response, so the cancel reply is
@@ -379,7 +378,7 @@ namespace UniPayI_V_msr
                 if (comm.manual)
                 {
                     comm._waitForSecondResponse = false;
-                    withRespTags = true;
+                    isManual = true;
                 }
 
                 comm.cardSwiped = false;
@@ -432,8 +431,8 @@ namespace UniPayI_V_msr
             }
 
             // When the connection is not manual, a status byte of 0x03 still maps to an IDG error.
-            // In manual mode, withRespTags is true and that reply counts as a successful cancel.
-            if (retBytes != null && retBytes.Length > 5 + start && !withRespTags)
+            // In manual mode that reply counts as a successful cancel.
+            if (retBytes != null && retBytes.Length > 5 + start && !isManual)
             {
                 if (retBytes[4 + start] == 0x03)
                 {
@@ -520,16 +519,12 @@ namespace UniPayI_V_msr
             byte[] cmdBytes = new byte[32];
             bool retbool = false;
 
-            // A null list is rejected. A null MAC is replaced with a single zero byte, so its
-            // length is always at least 1.
+            // A null list is rejected. A null MAC is replaced with a single zero byte.
             if (val == null)
                 return RETURN_CODE.MISSING_INPUTS;
 
             if (MAC == null)
                 MAC = new byte[1];
-
-            int valLength = val.Length;
-            int macLength = MAC.Length;
 
             retbool = true;
 
@@ -704,8 +699,6 @@ namespace UniPayI_V_msr
             // A null value array is rejected with MISSING_INPUTS before anything is sent.
             if (val == null)
                 return RETURN_CODE.MISSING_INPUTS;
-
-            int valLength = val.Length;
 
             retbool = true;
 
