@@ -782,9 +782,7 @@ namespace UniPayI_V_emv
 			if (dict.Count == 0)
 				return RETURN_CODE.FAIL_INVALID_PARAMETER_DATA;
 
-			int p1 = 0x84;
-			int p2 = 0x84;
-			cmd = Common.grsiP2Command((byte)p1, (byte)p2, 
+			cmd = Common.grsiP2Command(0x84, 0x84, 
 				Common.getByteArray(
 					name.Length.ToString("X2") +
 					"00" + Common.getHexStringFromBytes(name) +
@@ -1238,7 +1236,7 @@ namespace UniPayI_V_emv
 				record = new byte[data.Length - 18];
 				Array.Copy(data, 22 + index, record, 0, record.Length);
 
-				remaining = (int)(data[14 + index] + data[15 + index] * 256 + data[16 + index] * (256 * 256) + data[17 + index] * (256 * 256 * 256));
+				remaining = data[14 + index] + data[15 + index] * 256 + data[16 + index] * (256 * 256) + data[17 + index] * (256 * 256 * 256);
 			}
 			return ret;
 		}
@@ -1516,8 +1514,8 @@ namespace UniPayI_V_emv
 			byte[] cmd = new byte[0];
 
 			int length = list.Length;
-			int a = (int)length & 0x00FF;
-			int b = (int)(length >> 8) & 0x00FF;
+			int a = length & 0x00FF;
+			int b = (length >> 8) & 0x00FF;
 
 			cmd = Common.grsiP2Command(0x85, 0x00, 
 				Common.getByteArray(
@@ -1875,7 +1873,7 @@ namespace UniPayI_V_emv
 			if (data.Length < 12 + index)
 				return RETURN_CODE.FAIL_GENERAL_ERROR;
 
-			int length = (int)data[7 + index] * 256 + data[8 + index] - 4;
+			int length = data[7 + index] * 256 + data[8 + index] - 4;
 			if (length < 0 || data.Length - (12 + index) < length)
 				return RETURN_CODE.FAIL_GENERAL_ERROR;
 
@@ -1938,8 +1936,7 @@ namespace UniPayI_V_emv
 			}
 
 			byte[] data = new byte[4];
-			byte[] pinString = new byte[3] { 0x00, 0x00, (byte)result };
-			byte[] cmd = pinString;
+			byte[] cmd = new byte[3] { 0x00, 0x00, (byte)result };
 
 			if (pinblock != null && pinblock.Length != 0)
 			{
@@ -1961,7 +1958,7 @@ namespace UniPayI_V_emv
 			{
 				if (cmd != null)
 				{
-					new IDTech_parse().processReceivedData((IDT_DEVICE_Types)1, cmd, IDTechComm.currentComm());
+					new IDTech_parse().processReceivedData(IDT_DEVICE_Types.IDT_DEVICE_UNIPAYI_V, cmd, IDTechComm.currentComm());
 					Array.Clear(cmd, 0, cmd.Length);
 				}
 
