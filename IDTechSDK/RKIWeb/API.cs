@@ -1205,7 +1205,7 @@ namespace RKIWeb {
             // the service, after the "4901" prefix and the serial number.
             IDTechSDK.RETURN_CODE returncode = IDTechSDK.IDTechComm.sendCommand(Common.getByteArray("4A01"),
                                         ref sResult, true, "");
-            if (returncode != 0) {
+            if (returncode != RETURN_CODE.RETURN_CODE_DO_SUCCESS) {
                 strMessage = "Symmetric RKI Failed. Issue getting serial number: " +
                                 String.Format("0x{0:X4}", (UInt16)returncode) + "/" +
                                         IDTechSDK.errorCode.getErrorString(returncode) +
@@ -1245,7 +1245,7 @@ namespace RKIWeb {
             // the reader.
             returncode = IDTechSDK.IDTechComm.sendCommand(Common.getByteArray("4C02" + strMessage.Substring(2, strMessage.Length - 2)),
                                         ref sResult, true, "");
-            if (returncode != 0) {
+            if (returncode != RETURN_CODE.RETURN_CODE_DO_SUCCESS) {
                 strMessage = "Symmetric RKI Failed. Issue receiving key request response: " +
                                 String.Format("0x{0:X4}", (UInt16)returncode) + "/" +
                                         IDTechSDK.errorCode.getErrorString(returncode) +
@@ -1276,7 +1276,7 @@ namespace RKIWeb {
             // characters.
             returncode = IDTechSDK.IDTechComm.sendCommand(Common.getByteArray("4903" + strMessage.Substring(2, strMessage.Length - 2)),
             ref sResult, true, "");
-            if (returncode != 0) {
+            if (returncode != RETURN_CODE.RETURN_CODE_DO_SUCCESS) {
                 strMessage = "Symmetric RKI Failed. Issue receiving verification response: " +
                                 String.Format("0x{0:X4}", (UInt16)returncode) + "/" +
                                         IDTechSDK.errorCode.getErrorString(returncode) +
@@ -1319,7 +1319,7 @@ namespace RKIWeb {
             // Same sequence as ProcessRKISYM_NGA, using the 50xx command family.
             IDTechSDK.RETURN_CODE returncode = IDTechSDK.IDTechComm.sendCommand(Common.getByteArray("5001"),
                                         ref sResult, true, "");
-            if (returncode != 0) {
+            if (returncode != RETURN_CODE.RETURN_CODE_DO_SUCCESS) {
                 strMessage = "Symmetric RKI Failed. Issue getting serial number: " +
                                 String.Format("0x{0:X4}", (UInt16)returncode) + "/" +
                                         IDTechSDK.errorCode.getErrorString(returncode) +
@@ -1352,7 +1352,7 @@ namespace RKIWeb {
             // Forwards the service reply minus its "89" to the reader under command "5002".
             returncode = IDTechSDK.IDTechComm.sendCommand(Common.getByteArray("5002" + strMessage.Substring(2, strMessage.Length - 2)),
                                         ref sResult, true, "");
-            if (returncode != 0) {
+            if (returncode != RETURN_CODE.RETURN_CODE_DO_SUCCESS) {
                 strMessage = "Symmetric RKI Failed. Issue receiving key request response: " +
                                 String.Format("0x{0:X4}", (UInt16)returncode) + "/" +
                                         IDTechSDK.errorCode.getErrorString(returncode) +
@@ -1380,7 +1380,7 @@ namespace RKIWeb {
             // The final reader step uses "5003" with the status-stripped service reply.
             returncode = IDTechSDK.IDTechComm.sendCommand(Common.getByteArray("5003" + strMessage.Substring(2, strMessage.Length - 2)),
             ref sResult, true, "");
-            if (returncode != 0) {
+            if (returncode != RETURN_CODE.RETURN_CODE_DO_SUCCESS) {
                 strMessage = "Symmetric RKI Failed. Issue receiving verification response: " +
                                 String.Format("0x{0:X4}", (UInt16)returncode) + "/" +
                                         IDTechSDK.errorCode.getErrorString(returncode) +
@@ -1457,7 +1457,7 @@ namespace RKIWeb {
                 data = new byte[4096];
                 int ssMessageLength = 0;
                 returncode = IDTechSDK.IDT_Device.SharedController.device_sendDataCommand_ext(msgnoneheader, IsNextLRC, ref data, ssMessageLength, true, "");
-                if (returncode != 0) {
+                if (returncode != RETURN_CODE.RETURN_CODE_DO_SUCCESS) {
                     strOutputLog += "RKI Syymetric Failed. Need to check the connection: " +
                                 String.Format("0x{0:X4}", (UInt16)returncode) + "/" +
                                         IDTechSDK.errorCode.getErrorString(returncode) +
@@ -1504,7 +1504,7 @@ namespace RKIWeb {
                 data = new byte[4096];
                 ssMessageLength = 0;
                 returncode = IDTechSDK.IDT_Device.SharedController.device_sendDataCommand_ext(msgnoneheader + msgdata, IsNextLRC, ref data, ssMessageLength, true, "");
-                if (returncode != 0) {
+                if (returncode != RETURN_CODE.RETURN_CODE_DO_SUCCESS) {
                     strOutputLog += "RKI Symmetric Failed. Need to check the connection: " +
                                 String.Format("0x{0:X4}", (UInt16)returncode) + "/" +
                                         IDTechSDK.errorCode.getErrorString(returncode) +
@@ -1546,7 +1546,7 @@ namespace RKIWeb {
                 msgdata = msgdata.Substring(2, msgdata.Length - 2).ToUpper();
                 msgnoneheader = "5105";
                 returncode = IDTechSDK.IDT_Device.SharedController.device_sendDataCommand_ext(msgnoneheader + msgdata, IsNextLRC, ref data, ssMessageLength, true, "");
-                if (returncode != 0) {
+                if (returncode != RETURN_CODE.RETURN_CODE_DO_SUCCESS) {
                     strOutputLog += "RKI Symmetric Failed. Need to check the connection: " +
                                 String.Format("0x{0:X4}", (UInt16)returncode) + "/" +
                                         IDTechSDK.errorCode.getErrorString(returncode) +
@@ -1738,7 +1738,7 @@ namespace RKIWeb {
             byte[] Null_array = new byte[512];
             IDTechSDK.RETURN_CODE returncode = IDTechSDK.IDTechComm.sendCommand(Common.getByteArray("56"),
                                         ref sResult, true, "");
-            if (returncode != 0) {
+            if (returncode != RETURN_CODE.RETURN_CODE_DO_SUCCESS) {
                 strMessage = "Symmetric RKI Failed. Issue getting serial number: " +
                                 String.Format("0x{0:X4}", (UInt16)returncode) + "/" +
                                         IDTechSDK.errorCode.getErrorString(returncode) +
@@ -1772,7 +1772,7 @@ namespace RKIWeb {
             // data.
             returncode = IDTechSDK.IDTechComm.sendCommand(Common.getByteArray("5103" + strResponse.Substring(2, strResponse.Length - 2)),
                                         ref sResult, true, "");
-            if (returncode != 0) {
+            if (returncode != RETURN_CODE.RETURN_CODE_DO_SUCCESS) {
                 strMessage = "Symmetric RKI Failed. Issue receiving key request response: " +
                                 String.Format("0x{0:X4}", (UInt16)returncode) + "/" +
                                         IDTechSDK.errorCode.getErrorString(returncode) +
@@ -1799,7 +1799,7 @@ namespace RKIWeb {
             strOutputLog = strOutputLog + "3. Received Symmetric Key Request Successfully. . .\r\n";
             returncode = IDTechSDK.IDTechComm.sendCommand(Common.getByteArray("5105" + strResponse.Substring(2, strResponse.Length - 2)),
             ref sResult, true, "");
-            if (returncode != 0) {
+            if (returncode != RETURN_CODE.RETURN_CODE_DO_SUCCESS) {
                 strMessage = "Symmetric RKI Failed. Issue receiving verification response: " +
                                 String.Format("0x{0:X4}", (UInt16)returncode) + "/" +
                                         IDTechSDK.errorCode.getErrorString(returncode) +
@@ -2800,7 +2800,7 @@ namespace RKIWeb {
 
             }
 
-            if (returncode != 0) {
+            if (returncode != RETURN_CODE.RETURN_CODE_DO_SUCCESS) {
 
 
                 strOutputLog = strOutputLog + "Device Updated ACM with Certificate Key. . .\r\n" +
@@ -2855,7 +2855,7 @@ namespace RKIWeb {
 
             }
 
-            if (returncode != 0) {
+            if (returncode != RETURN_CODE.RETURN_CODE_DO_SUCCESS) {
                 strOutputLog = strOutputLog + "3. Parsing device certificate for HOST/PCI ONLY. . .\r\n";
                 strOutputLog = strOutputLog + "                    serialnum = " + serialnum + "\r\n";
                 strOutputLog = strOutputLog + "                     stringCFD = " + sResult + "\r\n";
@@ -2922,7 +2922,7 @@ namespace RKIWeb {
             // Resets the length argument after the KCV send. It is not used again in this method.
             ssMessageLength = 512;
 
-            if (returncode != 0) {
+            if (returncode != RETURN_CODE.RETURN_CODE_DO_SUCCESS) {
                 strOutputLog = strOutputLog + "6. Verification response received. . .\r\n";
                 strOutputLog = strOutputLog + "                    serialnum = " + serialnum + "\r\n";
                 strOutputLog = strOutputLog + "                   symKCV = " + symKCV + "\r\n";
@@ -3056,7 +3056,7 @@ namespace RKIWeb {
                 }
             }
 
-            if (returncode != 0)
+            if (returncode != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
                 // This log text names SpectrumPro whatever the device type, and it includes the
                 // length argument used.
