@@ -2035,17 +2035,17 @@ namespace UniPayI_V_emv
 
 			if (tags == null) tags = new byte[0];
 			Dictionary<string, string> dict = Common.processTLVUnencrypted(tags, false);
-			char[] charComma = new char[1] { (char)0x2E };
+			char[] decimalPoint = new char[1] { (char)0x2E };
 			string temp;
 			if (!dict.TryGetValue("9F02", out temp))
 			{
-				String[] substr = amount.ToString(System.Globalization.CultureInfo.InvariantCulture).Split(charComma);
+				String[] substr = amount.ToString(System.Globalization.CultureInfo.InvariantCulture).Split(decimalPoint);
 				char[] num = new char[] { '0' };
 				if (substr.Length == 2)
 					num = substr[1].ToCharArray();
 
 				char[] exp = new char[exponent];
-				char[] pin = substr[0].ToCharArray();
+				char[] whole = substr[0].ToCharArray();
 
 				for (int key = 0; key < exponent; key += 1)
 				{
@@ -2058,36 +2058,36 @@ namespace UniPayI_V_emv
 				for (int key = 0; key < length; key += 1)
 					exp[key] = num[key];
 
-				char[] secret = new char[12];
-				for (int key = 0; key < secret.Length; key += 1)
-					secret[key] = (char)0x30;
+				char[] amountDigits = new char[12];
+				for (int key = 0; key < amountDigits.Length; key += 1)
+					amountDigits[key] = (char)0x30;
 
 				int e = 0;
-				int start = 12 - pin.Length - exp.Length;
-				while (e < pin.Length)
+				int start = 12 - whole.Length - exp.Length;
+				while (e < whole.Length)
 				{
-					secret[start++] = pin[e++];
+					amountDigits[start++] = whole[e++];
 				}
 
 				e = 0;
 				start = 12 - exp.Length;
 				while (e < exp.Length)
 				{
-					secret[start++] = exp[e++];
+					amountDigits[start++] = exp[e++];
 				}
 
-				dict.Add("9F02", new string(secret));
+				dict.Add("9F02", new string(amountDigits));
 			}
 
 			if (!dict.TryGetValue("9F03", out temp))
 			{
-				String[] substr = amtOther.ToString(System.Globalization.CultureInfo.InvariantCulture).Split(charComma);
+				String[] substr = amtOther.ToString(System.Globalization.CultureInfo.InvariantCulture).Split(decimalPoint);
 				char[] num = new char[] { '0' };
 				if (substr.Length == 2)
 					num = substr[1].ToCharArray();
 
 				char[] exp = new char[exponent];
-				char[] pin = substr[0].ToCharArray();
+				char[] whole = substr[0].ToCharArray();
 
 				for (int key = 0; key < exponent; key += 1)
 				{
@@ -2100,25 +2100,25 @@ namespace UniPayI_V_emv
 				for (int key = 0; key < length; key += 1)
 					exp[key] = num[key];
 
-				char[] secret = new char[12];
-				for (int key = 0; key < secret.Length; key += 1)
-					secret[key] = (char)0x30;
+				char[] amountDigits = new char[12];
+				for (int key = 0; key < amountDigits.Length; key += 1)
+					amountDigits[key] = (char)0x30;
 
 				int e = 0;
-				int start = 12 - pin.Length - exp.Length;
-				while (e < pin.Length)
+				int start = 12 - whole.Length - exp.Length;
+				while (e < whole.Length)
 				{
-					secret[start++] = pin[e++];
+					amountDigits[start++] = whole[e++];
 				}
 
 				e = 0;
 				start = 12 - exp.Length;
 				while (e < exp.Length)
 				{
-					secret[start++] = exp[e++];
+					amountDigits[start++] = exp[e++];
 				}
 
-				dict.Add("9F03", new string(secret));
+				dict.Add("9F03", new string(amountDigits));
 			}
 
 			if (!dict.TryGetValue("9C", out temp))
