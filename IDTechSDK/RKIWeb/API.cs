@@ -540,7 +540,7 @@ namespace RKIWeb {
             byte[] certCKDBytes = Common.getByteArray(certCKDstring);
             data = certCKDBytes;
             int messageLength = 0;
-            IDTechSDK.RETURN_CODE re_returncode = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("4D")[0], Common.getByteArray("41")[0],
+            IDTechSDK.RETURN_CODE re_returncode = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x4D, 0x41,
                                                     certCKDBytes, ref responseData, messageLength, isTest, "");
             ret_code = re_returncode;
             if (ret_code != IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS) {
@@ -562,7 +562,7 @@ namespace RKIWeb {
 
             byteMessageToSend = Common.getByteArray(stringMessage);
             data = byteMessageToSend;
-            re_returncode = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("4D")[0], Common.getByteArray("24")[0],
+            re_returncode = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x4D, 0x24,
                                                     byteMessageToSend, ref responseData, messageLength, isTest, "");
 
             stringResponse = Common.getHexStringFromBytes(responseData);
@@ -629,7 +629,7 @@ namespace RKIWeb {
             byteMessageToSend = Common.getByteArray(stringMessage);
             data = byteMessageToSend;
             byte[] inputData = byteMessageToSend;
-            re_returncode = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("4D")[0], Common.getByteArray("29")[0],
+            re_returncode = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x4D, 0x29,
                                                     inputData, ref responseData, messageLength, isTest, "");
 
             ret_code = re_returncode;
@@ -749,7 +749,7 @@ namespace RKIWeb {
             byte[] certCKDBytes = Common.getByteArray(certCKDstring);
             data = certCKDBytes;
             int messageLength = 0;
-            IDTechSDK.RETURN_CODE re_returncode = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("4D")[0], Common.getByteArray("41")[0],
+            IDTechSDK.RETURN_CODE re_returncode = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x4D, 0x41,
                                                     certCKDBytes, ref responseData, messageLength, isTest, "");
             ret_code = re_returncode;
             if (ret_code != IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS) {
@@ -771,7 +771,7 @@ namespace RKIWeb {
 
             byteMessageToSend = Common.getByteArray(stringMessage);
             data = byteMessageToSend;
-            re_returncode = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("4D")[0], Common.getByteArray("24")[0],
+            re_returncode = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x4D, 0x24,
                                                     byteMessageToSend, ref responseData, messageLength, isTest, "");
 
             stringResponse = Common.getHexStringFromBytes(responseData);
@@ -839,7 +839,7 @@ namespace RKIWeb {
             byteMessageToSend = Common.getByteArray(stringMessage);
             data = byteMessageToSend;
             byte[] inputData = byteMessageToSend;
-            re_returncode = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("4D")[0], Common.getByteArray("29")[0],
+            re_returncode = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x4D, 0x29,
                                                     inputData, ref responseData, messageLength, isTest, "");
 
             ret_code = re_returncode;
@@ -1902,7 +1902,7 @@ namespace RKIWeb {
             byte[] certCKDBytes = Common.getByteArray(certCKDstring);
             data = certCKDBytes;
             int messageLength = 0;
-            ret_code = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("4D")[0], Common.getByteArray("41")[0],
+            ret_code = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x4D, 0x41,
                                                 certCKDBytes, ref responseData, messageLength, isTest, "");
             if (ret_code != RETURN_CODE.RETURN_CODE_DO_SUCCESS) {
                 strOutputLog += "Certificate exchange unsuccessful. . .\r\n";
@@ -1925,7 +1925,7 @@ namespace RKIWeb {
 
             byteMessageToSend = Common.getByteArray(modelMsg);
             data = byteMessageToSend;
-            ret_code = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("4D")[0], Common.getByteArray("24")[0],
+            ret_code = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x4D, 0x24,
                                                 byteMessageToSend, ref responseData, messageLength, isTest, "");
 
             // Converted before the status check, so a failed reply still gets decoded but is not
@@ -1985,7 +1985,7 @@ namespace RKIWeb {
             byteMessageToSend = Common.getByteArray(modelMsg);
             data = byteMessageToSend;
 
-            ret_code = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("4D")[0], Common.getByteArray("29")[0],
+            ret_code = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x4D, 0x29,
                                                     byteMessageToSend, ref responseData, messageLength, isTest, "");
 
 
@@ -2120,7 +2120,7 @@ namespace RKIWeb {
             byte[] certCKDBytes = Common.getByteArray(certCKDstring);
             data = certCKDBytes;
             int messageLength = 0;
-            ret_code = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("4D")[0], Common.getByteArray("41")[0],
+            ret_code = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x4D, 0x41,
                                                 certCKDBytes, ref responseData, messageLength, isTest, "");
             if (ret_code != RETURN_CODE.RETURN_CODE_DO_SUCCESS) {
                 strOutputLog += "Certificate exchange unsuccessful. . .\r\n";
@@ -2143,7 +2143,7 @@ namespace RKIWeb {
 
             byteMessageToSend = Common.getByteArray(modelMsg);
             data = byteMessageToSend;
-            ret_code = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("4D")[0], Common.getByteArray("24")[0],
+            ret_code = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x4D, 0x24,
                                                 byteMessageToSend, ref responseData, messageLength, isTest, "");
 
             string stringResponse = Common.getHexStringFromBytes(responseData);
@@ -2199,7 +2199,7 @@ namespace RKIWeb {
             byteMessageToSend = Common.getByteArray(modelMsg);
             data = byteMessageToSend;
 
-            ret_code = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("4D")[0], Common.getByteArray("29")[0],
+            ret_code = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x4D, 0x29,
                                                     byteMessageToSend, ref responseData, messageLength, isTest, "");
 
 
@@ -2330,7 +2330,7 @@ namespace RKIWeb {
             byte[] certCKDBytes = Common.getByteArray(certCKDstring);
             data = certCKDBytes;
             int messageLength = 0;
-            ret_code = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("4D")[0], Common.getByteArray("41")[0],
+            ret_code = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x4D, 0x41,
                                                     certCKDBytes, ref responseData, messageLength, isTest, "");
             if (ret_code != RETURN_CODE.RETURN_CODE_DO_SUCCESS) {
                 strOutputLog += "Certificate exchange unsuccessful. . .\r\n";
@@ -2358,7 +2358,7 @@ namespace RKIWeb {
 
             byteMessageToSend = Common.getByteArray(modelMsg);
             data = byteMessageToSend;
-            ret_code = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("4D")[0], Common.getByteArray("24")[0],
+            ret_code = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x4D, 0x24,
                                                     byteMessageToSend, ref responseData, messageLength, isTest, "");
 
             string stringResponse = Common.getHexStringFromBytes(responseData);
@@ -2417,7 +2417,7 @@ namespace RKIWeb {
             byteMessageToSend = Common.getByteArray(modelMsg);
             data = byteMessageToSend;
 
-            ret_code = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("4D")[0], Common.getByteArray("29")[0],
+            ret_code = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x4D, 0x29,
                                                     byteMessageToSend, ref responseData, messageLength, isTest, "");
 
 
@@ -2549,7 +2549,7 @@ namespace RKIWeb {
             byte[] certCKDBytes = Common.getByteArray(certCKDstring);
             data = certCKDBytes;
             int messageLength = 0;
-            ret_code = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("4D")[0], Common.getByteArray("41")[0],
+            ret_code = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x4D, 0x41,
                                                     certCKDBytes, ref responseData, messageLength, isTest, "");
             if (ret_code != RETURN_CODE.RETURN_CODE_DO_SUCCESS) {
                 strOutputLog += "Certificate exchange unsuccessful. . .\r\n";
@@ -2575,7 +2575,7 @@ namespace RKIWeb {
 
             byteMessageToSend = Common.getByteArray(modelMsg);
             data = byteMessageToSend;
-            ret_code = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("4D")[0], Common.getByteArray("24")[0],
+            ret_code = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x4D, 0x24,
                                                     byteMessageToSend, ref responseData, messageLength, isTest, "");
 
             string stringResponse = Common.getHexStringFromBytes(responseData);
@@ -2631,7 +2631,7 @@ namespace RKIWeb {
             byteMessageToSend = Common.getByteArray(modelMsg);
             data = byteMessageToSend;
 
-            ret_code = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("4D")[0], Common.getByteArray("29")[0],
+            ret_code = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x4D, 0x29,
                                                     byteMessageToSend, ref responseData, messageLength, isTest, "");
 
 
