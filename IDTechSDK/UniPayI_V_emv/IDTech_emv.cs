@@ -16,8 +16,8 @@ namespace UniPayI_V_emv
 
 		public static string DLL_Version()
 		{
-			var assembly = System.Diagnostics.FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetExecutingAssembly().Location);
-			string ret = String.Format("{0} V{1}", assembly.ProductName, assembly.FileVersion);
+			var versionInfo = System.Diagnostics.FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetExecutingAssembly().Location);
+			string ret = String.Format("{0} V{1}", versionInfo.ProductName, versionInfo.FileVersion);
 
 			return ret;
 		}
@@ -1514,13 +1514,13 @@ namespace UniPayI_V_emv
 			byte[] cmd = new byte[0];
 
 			int length = list.Length;
-			int a = length & 0x00FF;
-			int b = (length >> 8) & 0x00FF;
+			int lengthLow = length & 0x00FF;
+			int lengthHigh = (length >> 8) & 0x00FF;
 
 			cmd = Common.grsiP2Command(0x85, 0x00, 
 				Common.getByteArray(
-					a.ToString("X2") +
-					b.ToString("X2") +
+					lengthLow.ToString("X2") +
+					lengthHigh.ToString("X2") +
 					Common.getHexStringFromBytes(list)
 					)
 				);
@@ -2319,25 +2319,25 @@ namespace UniPayI_V_emv
 			byte[] lcdCommand = new byte[0];
 			byte[] cmd = new byte[0];
 			StringBuilder builder = new StringBuilder();
-			string sStr = selection.ToString("X2");
-			string stStr = ((int)type).ToString("X2");
+			string selectionHex = selection.ToString("X2");
+			string typeHex = ((int)type).ToString("X2");
 
 			if (type == EMV_LCD_DISPLAY_MODE.DISPLAY_MENU_SELECT)
 			{
-				builder.Append(":27"+stStr);
+				builder.Append(":27"+typeHex);
 			}
 			else
 			{
-				builder.Append(":28"+stStr+":27" + sStr);
+				builder.Append(":28"+typeHex+":27" + selectionHex);
 			}
 
 			if (type == EMV_LCD_DISPLAY_MODE.DISPLAY_MENU_SELECT)
 			{
-				cmd = Common.grsiP2Command(0x82, 0x05, Common.getByteArray(stStr));
+				cmd = Common.grsiP2Command(0x82, 0x05, Common.getByteArray(typeHex));
 			}
 			else
 			{
-				cmd = Common.grsiP2Command(0x82, 0x06, Common.getByteArray(stStr + ":27" + sStr));
+				cmd = Common.grsiP2Command(0x82, 0x06, Common.getByteArray(typeHex + ":27" + selectionHex));
 			}
 			if (cmd.Length < 12)
 				return RETURN_CODE.FAIL_GENERAL_ERROR;
@@ -2355,7 +2355,7 @@ namespace UniPayI_V_emv
 
 		public static RETURN_CODE emv_callbackResponsePIN(EMV_PIN_MODE type, byte[] KSN, byte[] PIN)
 		{
-			byte[] pin;
+			byte[] cmd;
 			byte[] data = new byte[12];
 
 			if (type != EMV_PIN_MODE.OFFLINE_PIN_ENTRY)
@@ -2397,7 +2397,7 @@ namespace UniPayI_V_emv
 				builder.Append(PIN.Length.ToString("X2") + "00" + Common.getHexStringFromBytes(PIN));
 			}
 
-			pin = Common.getByteArray("0A" + builder.ToString());
+			cmd = Common.getByteArray("0A" + builder.ToString());
 
 			builder = new StringBuilder();
 
@@ -2418,21 +2418,21 @@ namespace UniPayI_V_emv
 
 			data = Common.getByteArray(builder.ToString());
 
-			pin = Common.grsiP2Command(0x82, 0x07, data);
-			if (pin.Length < 12)
+			cmd = Common.grsiP2Command(0x82, 0x07, data);
+			if (cmd.Length < 12)
 				return RETURN_CODE.FAIL_GENERAL_ERROR;
 
 			IDTechComm idtComm = Profile.getComm(IDT_Device._deviceType, IDT_Device._connectionType);
 			if (idtComm == null)
 				return RETURN_CODE.FAIL_NOT_CONNECTED;
 
-			if (idtComm.injectEMVCommand(pin))
+			if (idtComm.injectEMVCommand(cmd))
 				return RETURN_CODE.SUCCESS;
 
 			bool ret = idtComm.pauseEMVListen();
 
-			var res = idtComm.usb_com_Write(pin);
-			IDT_Device.sendDataSentCallback(idtComm.getDeviceType(), pin, idtComm.IP);
+			var res = idtComm.usb_com_Write(cmd);
+			IDT_Device.sendDataSentCallback(idtComm.getDeviceType(), cmd, idtComm.IP);
 
 			idtComm.resumeEMVListen();
 
@@ -2446,11 +2446,11 @@ namespace UniPayI_V_emv
 			StringBuilder builder = new StringBuilder();
 
 			int len = MSR.Length;
-			byte c = (byte)((len >> 8) & 0xFFFF);
-			byte d = (byte)(len & 0xFFFF);
+			byte lenHigh = (byte)((len >> 8) & 0xFFFF);
+			byte lenLow = (byte)(len & 0xFFFF);
 
-			builder.Append(d.ToString("X2"));
-			builder.Append(c.ToString("X2"));
+			builder.Append(lenLow.ToString("X2"));
+			builder.Append(lenHigh.ToString("X2"));
 
 			builder.Append(Common.getHexStringFromBytes(MSR));
 
