@@ -476,7 +476,6 @@ namespace RKIWeb {
         public static bool ProcessRKICALE(bool isTest, string serialnum, 
             byte[] certCSK, ref string rkmsBB, ref string strOutputLog) {
             RKIUtility.RKI parser = new RKIUtility.RKI();
-            string FC_ServerSessionKey = "1";
             IDTechSDK.RETURN_CODE ret_code;
             string KEY_COMMAND = FC_ServerSessionKey;
             string stringMessage = "";
@@ -533,8 +532,7 @@ namespace RKIWeb {
             responseData = new byte[2048];
             // Reads the key command at index 104 of the trimmed reply. Everything from index 106
             // onward is passed to the device as the certificate bytes.
-            FC_ServerSessionKey = strResponse.Substring(104, 2);
-            KEY_COMMAND = FC_ServerSessionKey;
+            KEY_COMMAND = strResponse.Substring(104, 2);
             string certCKDstring = strResponse.Substring(106, strResponse.Length - 106);
 
             byte[] certCKDBytes = Common.getByteArray(certCKDstring);
@@ -681,7 +679,6 @@ namespace RKIWeb {
         public static bool ProcessRKICALE2(bool isTest, string serialnum, 
             byte[] certCSK, byte[] certCEK, ref string rkmsBB, ref string strOutputLog) {
             RKIUtility.RKI parser = new RKIUtility.RKI();
-            string FC_ServerSessionKey = "1";
             IDTechSDK.RETURN_CODE ret_code;
             string KEY_COMMAND = FC_ServerSessionKey;
             string stringMessage = "";
@@ -742,8 +739,7 @@ namespace RKIWeb {
             strResponse = strResponse.Substring(RESPONSE_PARSE_LENGTH - 50, strResponse.Length - (RESPONSE_PARSE_LENGTH - 50 + 4));
 
             responseData = new byte[2048];
-            FC_ServerSessionKey = strResponse.Substring(104, 2);
-            KEY_COMMAND = FC_ServerSessionKey;
+            KEY_COMMAND = strResponse.Substring(104, 2);
             string certCKDstring = strResponse.Substring(106, strResponse.Length - 106);
 
             byte[] certCKDBytes = Common.getByteArray(certCKDstring);
@@ -1837,7 +1833,6 @@ namespace RKIWeb {
 
             RKIUtility.RKI parser = new RKIUtility.RKI();
 
-            string FC_ServerSessionKey = "1";
             RETURN_CODE ret_code;
             string KEY_COMMAND = FC_ServerSessionKey;
             string PostData = "";
@@ -1895,8 +1890,7 @@ namespace RKIWeb {
             // After the prefix and any model block, the payload is two characters that are
             // skipped, then two that select the key command, then the certificate hex from index 4
             // to the end.
-            FC_ServerSessionKey = strResponse.Substring(2, 2);
-            KEY_COMMAND = FC_ServerSessionKey;
+            KEY_COMMAND = strResponse.Substring(2, 2);
             string certCKDstring = strResponse.Substring(4, strResponse.Length - 4);
 
             byte[] certCKDBytes = Common.getByteArray(certCKDstring);
@@ -2064,7 +2058,6 @@ namespace RKIWeb {
 
             RKIUtility.RKI parser = new RKIUtility.RKI();
 
-            string FC_ServerSessionKey = "1";
             RETURN_CODE ret_code;
             string KEY_COMMAND = FC_ServerSessionKey;
             string PostData = "";
@@ -2113,8 +2106,7 @@ namespace RKIWeb {
             responseData = new byte[2048];
             // Payload layout: two characters skipped, a two-character key command at index 2, then
             // the certificate data from index 4.
-            FC_ServerSessionKey = strResponse.Substring(2, 2);
-            KEY_COMMAND = FC_ServerSessionKey;
+            KEY_COMMAND = strResponse.Substring(2, 2);
             string certCKDstring = strResponse.Substring(4, strResponse.Length - 4);
 
             byte[] certCKDBytes = Common.getByteArray(certCKDstring);
@@ -2271,7 +2263,6 @@ namespace RKIWeb {
 
             RKIUtility.RKI parser = new RKIUtility.RKI();
 
-            string FC_ServerSessionKey = "1";
             RETURN_CODE ret_code;
             string KEY_COMMAND = FC_ServerSessionKey;
             string PostData = "";
@@ -2323,8 +2314,7 @@ namespace RKIWeb {
             responseData = new byte[2048];
             // Same payload layout as in ProcessRKI_IDG: the key command is at index 2 and the
             // certificate data starts at index 4.
-            FC_ServerSessionKey = strResponse.Substring(2, 2);
-            KEY_COMMAND = FC_ServerSessionKey;
+            KEY_COMMAND = strResponse.Substring(2, 2);
             string certCKDstring = strResponse.Substring(4, strResponse.Length - 4);
 
             byte[] certCKDBytes = Common.getByteArray(certCKDstring);
@@ -2492,7 +2482,6 @@ namespace RKIWeb {
 
             RKIUtility.RKI parser = new RKIUtility.RKI();
 
-            string FC_ServerSessionKey = "1";
             RETURN_CODE ret_code;
             string KEY_COMMAND = FC_ServerSessionKey;
             string PostData = "";
@@ -2542,8 +2531,7 @@ namespace RKIWeb {
 
             responseData = new byte[2048];
             // The key command is at index 2 and the certificate hex follows from index 4.
-            FC_ServerSessionKey = strResponse.Substring(2, 2);
-            KEY_COMMAND = FC_ServerSessionKey;
+            KEY_COMMAND = strResponse.Substring(2, 2);
             string certCKDstring = strResponse.Substring(4, strResponse.Length - 4);
 
             byte[] certCKDBytes = Common.getByteArray(certCKDstring);
