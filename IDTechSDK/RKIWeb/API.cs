@@ -538,9 +538,8 @@ namespace RKIWeb {
             byte[] certCKDBytes = Common.getByteArray(certCKDstring);
             data = certCKDBytes;
             int messageLength = 0;
-            IDTechSDK.RETURN_CODE re_returncode = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x4D, 0x41,
+            ret_code = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x4D, 0x41,
                                                     certCKDBytes, ref responseData, messageLength, isTest, "");
-            ret_code = re_returncode;
             if (ret_code != IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS) {
                 strOutputLog += "Certificate exchange unsuccessful. . .\r\n";
                 strOutputLog += "          validation response = " + String.Format("0x{0:X4}", (UInt16)ret_code) + "\r\n";
@@ -560,13 +559,12 @@ namespace RKIWeb {
 
             byteMessageToSend = Common.getByteArray(stringMessage);
             data = byteMessageToSend;
-            re_returncode = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x4D, 0x24,
+            ret_code = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x4D, 0x24,
                                                     byteMessageToSend, ref responseData, messageLength, isTest, "");
 
             stringResponse = Common.getHexStringFromBytes(responseData);
             stringMessage = stringResponse.ToUpper();
 
-            ret_code = re_returncode;
             if (ret_code != IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS) {
                 strOutputLog += "Failed to receive request response. . .\r\n";
                 strOutputLog += "          request response       = " + String.Format("0x{0:X4}", (UInt16)ret_code) + "\r\n";
@@ -626,11 +624,9 @@ namespace RKIWeb {
 
             byteMessageToSend = Common.getByteArray(stringMessage);
             data = byteMessageToSend;
-            byte[] inputData = byteMessageToSend;
-            re_returncode = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x4D, 0x29,
-                                                    inputData, ref responseData, messageLength, isTest, "");
+            ret_code = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x4D, 0x29,
+                                                    byteMessageToSend, ref responseData, messageLength, isTest, "");
 
-            ret_code = re_returncode;
             if (ret_code != IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS) {
                 strOutputLog += "Device failed on key verification command.\r\n";
                 strOutputLog += "          verify response   = " + String.Format("0x{0:X4}", (UInt16)ret_code) + "\r\n";
@@ -745,9 +741,8 @@ namespace RKIWeb {
             byte[] certCKDBytes = Common.getByteArray(certCKDstring);
             data = certCKDBytes;
             int messageLength = 0;
-            IDTechSDK.RETURN_CODE re_returncode = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x4D, 0x41,
+            ret_code = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x4D, 0x41,
                                                     certCKDBytes, ref responseData, messageLength, isTest, "");
-            ret_code = re_returncode;
             if (ret_code != IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS) {
                 strOutputLog += "Certificate exchange unsuccessful. . .\r\n";
                 strOutputLog += "          validation response = " + String.Format("0x{0:X4}", (UInt16)ret_code) + "\r\n";
@@ -767,13 +762,12 @@ namespace RKIWeb {
 
             byteMessageToSend = Common.getByteArray(stringMessage);
             data = byteMessageToSend;
-            re_returncode = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x4D, 0x24,
+            ret_code = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x4D, 0x24,
                                                     byteMessageToSend, ref responseData, messageLength, isTest, "");
 
             stringResponse = Common.getHexStringFromBytes(responseData);
             stringMessage = stringResponse.ToUpper();
 
-            ret_code = re_returncode;
             if (ret_code != IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS) {
                 strOutputLog += "Failed to receive request response. . .\r\n";
                 strOutputLog += "          request response       = " + String.Format("0x{0:X4}", (UInt16)ret_code) + "\r\n";
@@ -834,11 +828,9 @@ namespace RKIWeb {
 
             byteMessageToSend = Common.getByteArray(stringMessage);
             data = byteMessageToSend;
-            byte[] inputData = byteMessageToSend;
-            re_returncode = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x4D, 0x29,
-                                                    inputData, ref responseData, messageLength, isTest, "");
+            ret_code = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x4D, 0x29,
+                                                    byteMessageToSend, ref responseData, messageLength, isTest, "");
 
-            ret_code = re_returncode;
             if (ret_code != IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS) {
                 strOutputLog += "Device failed on key verification command.\r\n";
                 strOutputLog += "          verify response   = " + String.Format("0x{0:X4}", (UInt16)ret_code) + "\r\n";
@@ -1871,9 +1863,7 @@ namespace RKIWeb {
             int offset = RESPONSE_PARSE_LENGTH;
             int optionsize = 0;
             if (isMfg) {
-                String strsize = strResponse.Substring(offset, 2);
-                int iOptionSize = Int32.Parse(strsize);
-                optionsize = iOptionSize;
+                optionsize = Int32.Parse(strResponse.Substring(offset, 2));
                 // In manufacturing mode, a two-digit decimal length and then that many characters
                 // of model information come right after the 100-character prefix. For example,
                 // "12" at index 100 yields 12 characters from index 102, and the payload then
@@ -2091,9 +2081,7 @@ namespace RKIWeb {
             int offset = RESPONSE_PARSE_LENGTH;
             int optionsize = 0;
             if (isMfg) {
-                String strsize = strResponse.Substring(offset, 2);
-                int iOptionSize = Int32.Parse(strsize);
-                optionsize = iOptionSize;
+                optionsize = Int32.Parse(strResponse.Substring(offset, 2));
                 // The model field is only present when isMfg is true. Without it, the payload
                 // starts directly at offset 100.
                 modelInfo = strResponse.Substring(offset + 2, optionsize);
