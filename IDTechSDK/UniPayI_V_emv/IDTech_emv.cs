@@ -2229,7 +2229,6 @@ namespace UniPayI_V_emv
 
 			if (tags == null) tags = new byte[0];
 			Dictionary<string, string> dict = Common.processTLVUnencrypted(tags, false);
-			char[] charComma = new char[1] { (char)0x2E };
 			byte[] encodedTLV = Common.encodeTags(dict);
 
 			if (timeout < 0 || timeout > 60)
@@ -2460,10 +2459,10 @@ namespace UniPayI_V_emv
 			if (cmd.Length < 12)
 				return RETURN_CODE.FAIL_GENERAL_ERROR;
 
-			IDTechComm compNative = Profile.getComm(IDT_Device._deviceType, IDT_Device._connectionType);
-			if (compNative != null)
+			IDTechComm idtComm = Profile.getComm(IDT_Device._deviceType, IDT_Device._connectionType);
+			if (idtComm != null)
 			{
-				if (compNative.injectEMVCommand(cmd))
+				if (idtComm.injectEMVCommand(cmd))
 					return RETURN_CODE.SUCCESS;
 			}
 
