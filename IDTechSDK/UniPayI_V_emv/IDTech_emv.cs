@@ -1935,37 +1935,37 @@ namespace UniPayI_V_emv
 				return RETURN_CODE.FAIL_INVALID_PARAMETER_DATA;
 			}
 
-			byte[] cmd = new byte[4];
-			byte[] data = new byte[3] { 0x00, 0x00, (byte)result };
+			byte[] data = new byte[4];
+			byte[] cmd = new byte[3] { 0x00, 0x00, (byte)result };
 
 			if (pinblock != null && pinblock.Length != 0)
 			{
 				if (pinblock.Length != 8)
 					return RETURN_CODE.FAIL_INVALID_PARAMETER_DATA;
 
-				data = new byte[11] { 0x00, 0x00, (byte)result, pinblock[0], pinblock[1], pinblock[2], pinblock[3], pinblock[4], pinblock[5], pinblock[6], pinblock[7] };
+				cmd = new byte[11] { 0x00, 0x00, (byte)result, pinblock[0], pinblock[1], pinblock[2], pinblock[3], pinblock[4], pinblock[5], pinblock[6], pinblock[7] };
 			}
 
-			if (cmd.Length < 12)
+			if (data.Length < 12)
 				return RETURN_CODE.FAIL_GENERAL_ERROR;
 
 			RETURN_CODE ret = RETURN_CODE.STATUS_GENERIC_ERROR;
-			if (cmd.Length < 12)
+			if (data.Length < 12)
 				return RETURN_CODE.FAIL_GENERAL_ERROR;
 
-			ret = IDTechComm.sendCommand(cmd, ref data, false, 60000, "");
+			ret = IDTechComm.sendCommand(data, ref cmd, false, 60000, "");
 			if (ret == RETURN_CODE.SUCCESS)
 			{
-				if (data != null)
+				if (cmd != null)
 				{
-					new IDTech_parse().processReceivedData(IDT_DEVICE_Types.IDT_DEVICE_UNIPAYI_V, data, IDTechComm.currentComm());
-					Array.Clear(data, 0, data.Length);
+					new IDTech_parse().processReceivedData(IDT_DEVICE_Types.IDT_DEVICE_UNIPAYI_V, cmd, IDTechComm.currentComm());
+					Array.Clear(cmd, 0, cmd.Length);
 				}
 
-				if (data != null)
+				if (cmd != null)
 				{
 					if (IDT_Device.clearArrays)
-						Array.Clear(data, 0, data.Length);
+						Array.Clear(cmd, 0, cmd.Length);
 				}
 
 				return RETURN_CODE.SUCCESS;
@@ -1976,14 +1976,14 @@ namespace UniPayI_V_emv
 				ret = RETURN_CODE.FAIL_TIMEOUT;
 			}
 			int index = 0;
-			if (data.Length > 3)
+			if (cmd.Length > 3)
 			{
-				if (data[2] == 0xFF || data[2] == 0x51)
+				if (cmd[2] == 0xFF || cmd[2] == 0x51)
 					index = 1;
 			}
 
-			if (data != null && data.Length > 0x40 && data[4 + index] != 0x00)
-				return Common.getIDGError(data[5], data[6 + index]);
+			if (cmd != null && cmd.Length > 0x40 && cmd[4 + index] != 0x00)
+				return Common.getIDGError(cmd[5], cmd[6 + index]);
 
 
 			if (ret != RETURN_CODE.SUCCESS)
