@@ -537,9 +537,9 @@ namespace RKIWeb {
 
             byte[] certCKDBytes = Common.getByteArray(certCKDstring);
             data = certCKDBytes;
-            int messageLength = 0;
+            int timeout = 0;
             ret_code = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x4D, 0x41,
-                                                    certCKDBytes, ref responseData, messageLength, isTest, "");
+                                                    certCKDBytes, ref responseData, timeout, isTest, "");
             if (ret_code != IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS) {
                 strOutputLog += "Certificate exchange unsuccessful. . .\r\n";
                 strOutputLog += "          validation response = " + String.Format("0x{0:X4}", (UInt16)ret_code) + "\r\n";
@@ -560,7 +560,7 @@ namespace RKIWeb {
             byteMessageToSend = Common.getByteArray(stringMessage);
             data = byteMessageToSend;
             ret_code = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x4D, 0x24,
-                                                    byteMessageToSend, ref responseData, messageLength, isTest, "");
+                                                    byteMessageToSend, ref responseData, timeout, isTest, "");
 
             stringResponse = Common.getHexStringFromBytes(responseData);
             stringMessage = stringResponse.ToUpper();
@@ -625,7 +625,7 @@ namespace RKIWeb {
             byteMessageToSend = Common.getByteArray(stringMessage);
             data = byteMessageToSend;
             ret_code = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x4D, 0x29,
-                                                    byteMessageToSend, ref responseData, messageLength, isTest, "");
+                                                    byteMessageToSend, ref responseData, timeout, isTest, "");
 
             if (ret_code != IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS) {
                 strOutputLog += "Device failed on key verification command.\r\n";
@@ -740,9 +740,9 @@ namespace RKIWeb {
 
             byte[] certCKDBytes = Common.getByteArray(certCKDstring);
             data = certCKDBytes;
-            int messageLength = 0;
+            int timeout = 0;
             ret_code = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x4D, 0x41,
-                                                    certCKDBytes, ref responseData, messageLength, isTest, "");
+                                                    certCKDBytes, ref responseData, timeout, isTest, "");
             if (ret_code != IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS) {
                 strOutputLog += "Certificate exchange unsuccessful. . .\r\n";
                 strOutputLog += "          validation response = " + String.Format("0x{0:X4}", (UInt16)ret_code) + "\r\n";
@@ -763,7 +763,7 @@ namespace RKIWeb {
             byteMessageToSend = Common.getByteArray(stringMessage);
             data = byteMessageToSend;
             ret_code = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x4D, 0x24,
-                                                    byteMessageToSend, ref responseData, messageLength, isTest, "");
+                                                    byteMessageToSend, ref responseData, timeout, isTest, "");
 
             stringResponse = Common.getHexStringFromBytes(responseData);
             stringMessage = stringResponse.ToUpper();
@@ -829,7 +829,7 @@ namespace RKIWeb {
             byteMessageToSend = Common.getByteArray(stringMessage);
             data = byteMessageToSend;
             ret_code = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x4D, 0x29,
-                                                    byteMessageToSend, ref responseData, messageLength, isTest, "");
+                                                    byteMessageToSend, ref responseData, timeout, isTest, "");
 
             if (ret_code != IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS) {
                 strOutputLog += "Device failed on key verification command.\r\n";
@@ -1885,9 +1885,9 @@ namespace RKIWeb {
 
             byte[] certCKDBytes = Common.getByteArray(certCKDstring);
             data = certCKDBytes;
-            int messageLength = 0;
+            int timeout = 0;
             ret_code = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x4D, 0x41,
-                                                certCKDBytes, ref responseData, messageLength, isTest, "");
+                                                certCKDBytes, ref responseData, timeout, isTest, "");
             if (ret_code != RETURN_CODE.RETURN_CODE_DO_SUCCESS) {
                 strOutputLog += "Certificate exchange unsuccessful. . .\r\n";
                 strOutputLog += "          validation response = " + String.Format("0x{0:X4}", (UInt16)ret_code) + "\r\n";
@@ -1910,7 +1910,7 @@ namespace RKIWeb {
             byteMessageToSend = Common.getByteArray(modelMsg);
             data = byteMessageToSend;
             ret_code = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x4D, 0x24,
-                                                byteMessageToSend, ref responseData, messageLength, isTest, "");
+                                                byteMessageToSend, ref responseData, timeout, isTest, "");
 
             // Converted before the status check, so a failed reply still gets decoded but is not
             // used.
@@ -1970,7 +1970,7 @@ namespace RKIWeb {
             data = byteMessageToSend;
 
             ret_code = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x4D, 0x29,
-                                                    byteMessageToSend, ref responseData, messageLength, isTest, "");
+                                                    byteMessageToSend, ref responseData, timeout, isTest, "");
 
 
             if (ret_code == RETURN_CODE.RETURN_CODE_DO_SUCCESS) {
@@ -2099,9 +2099,9 @@ namespace RKIWeb {
 
             byte[] certCKDBytes = Common.getByteArray(certCKDstring);
             data = certCKDBytes;
-            int messageLength = 0;
+            int timeout = 0;
             ret_code = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x4D, 0x41,
-                                                certCKDBytes, ref responseData, messageLength, isTest, "");
+                                                certCKDBytes, ref responseData, timeout, isTest, "");
             if (ret_code != RETURN_CODE.RETURN_CODE_DO_SUCCESS) {
                 strOutputLog += "Certificate exchange unsuccessful. . .\r\n";
                 strOutputLog += "          validation response = " + String.Format("0x{0:X4}", (UInt16)ret_code) + "\r\n";
@@ -2124,7 +2124,7 @@ namespace RKIWeb {
             byteMessageToSend = Common.getByteArray(modelMsg);
             data = byteMessageToSend;
             ret_code = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x4D, 0x24,
-                                                byteMessageToSend, ref responseData, messageLength, isTest, "");
+                                                byteMessageToSend, ref responseData, timeout, isTest, "");
 
             string stringResponse = Common.getHexStringFromBytes(responseData);
             modelMsg = stringResponse.ToUpper();
@@ -2180,7 +2180,7 @@ namespace RKIWeb {
             data = byteMessageToSend;
 
             ret_code = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x4D, 0x29,
-                                                    byteMessageToSend, ref responseData, messageLength, isTest, "");
+                                                    byteMessageToSend, ref responseData, timeout, isTest, "");
 
 
             if (ret_code == RETURN_CODE.RETURN_CODE_DO_SUCCESS) {
@@ -2307,9 +2307,9 @@ namespace RKIWeb {
 
             byte[] certCKDBytes = Common.getByteArray(certCKDstring);
             data = certCKDBytes;
-            int messageLength = 0;
+            int timeout = 0;
             ret_code = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x4D, 0x41,
-                                                    certCKDBytes, ref responseData, messageLength, isTest, "");
+                                                    certCKDBytes, ref responseData, timeout, isTest, "");
             if (ret_code != RETURN_CODE.RETURN_CODE_DO_SUCCESS) {
                 strOutputLog += "Certificate exchange unsuccessful. . .\r\n";
                 strOutputLog += "          validation response = " + String.Format("0x{0:X4}", (UInt16)ret_code) + "\r\n";
@@ -2337,7 +2337,7 @@ namespace RKIWeb {
             byteMessageToSend = Common.getByteArray(modelMsg);
             data = byteMessageToSend;
             ret_code = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x4D, 0x24,
-                                                    byteMessageToSend, ref responseData, messageLength, isTest, "");
+                                                    byteMessageToSend, ref responseData, timeout, isTest, "");
 
             string stringResponse = Common.getHexStringFromBytes(responseData);
             modelMsg = stringResponse.ToUpper();
@@ -2396,7 +2396,7 @@ namespace RKIWeb {
             data = byteMessageToSend;
 
             ret_code = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x4D, 0x29,
-                                                    byteMessageToSend, ref responseData, messageLength, isTest, "");
+                                                    byteMessageToSend, ref responseData, timeout, isTest, "");
 
 
 
@@ -2524,9 +2524,9 @@ namespace RKIWeb {
 
             byte[] certCKDBytes = Common.getByteArray(certCKDstring);
             data = certCKDBytes;
-            int messageLength = 0;
+            int timeout = 0;
             ret_code = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x4D, 0x41,
-                                                    certCKDBytes, ref responseData, messageLength, isTest, "");
+                                                    certCKDBytes, ref responseData, timeout, isTest, "");
             if (ret_code != RETURN_CODE.RETURN_CODE_DO_SUCCESS) {
                 strOutputLog += "Certificate exchange unsuccessful. . .\r\n";
                 strOutputLog += "          validation response = " + String.Format("0x{0:X4}", (UInt16)ret_code) + "\r\n";
@@ -2552,7 +2552,7 @@ namespace RKIWeb {
             byteMessageToSend = Common.getByteArray(modelMsg);
             data = byteMessageToSend;
             ret_code = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x4D, 0x24,
-                                                    byteMessageToSend, ref responseData, messageLength, isTest, "");
+                                                    byteMessageToSend, ref responseData, timeout, isTest, "");
 
             string stringResponse = Common.getHexStringFromBytes(responseData);
             modelMsg = stringResponse.ToUpper();
@@ -2608,7 +2608,7 @@ namespace RKIWeb {
             data = byteMessageToSend;
 
             ret_code = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(0x4D, 0x29,
-                                                    byteMessageToSend, ref responseData, messageLength, isTest, "");
+                                                    byteMessageToSend, ref responseData, timeout, isTest, "");
 
 
 
