@@ -515,8 +515,7 @@ namespace RKIWeb {
             }
 
             string saCode = strResponse.Substring(0, 2);
-            string successCode = "89";
-            if (saCode != successCode) {
+            if (saCode != SuccessCode) {
                 strOutputLog = strOutputLog + RefusalText(strResponse, RESPONSE_PARSE_LENGTH) + "\r\n";
                 strOutputLog = strOutputLog + "Failed to communicate with the RKICALE web server.";
                 return false;
@@ -587,9 +586,8 @@ namespace RKIWeb {
             }
 
             saCode = strResponse.Substring(0, 2);
-            successCode = "89";
 
-            bool checkResult = saCode != successCode;
+            bool checkResult = saCode != SuccessCode;
             if (checkResult) {
                 strOutputLog = strOutputLog + strResponse + "\r\n";
                 strOutputLog = strOutputLog + "Failed to receive key from RKI server.";
@@ -652,8 +650,7 @@ namespace RKIWeb {
             }
 
             saCode = strResponse.Substring(0, 2);
-            successCode = "89";
-            checkResult = saCode != successCode;
+            checkResult = saCode != SuccessCode;
             if (checkResult) {
                 strOutputLog = strOutputLog + strResponse + "\r\n";
                 return false;
@@ -721,8 +718,7 @@ namespace RKIWeb {
             // this becomes Substring(0, 2). The offset only changes the result when a quote
             // survives in the text.
             string saCode = strResponse.Substring(strResponse.IndexOf("\"") + 1, 2);
-            string successCode = "89";
-            if (saCode != successCode) {
+            if (saCode != SuccessCode) {
                 strOutputLog = strOutputLog + RefusalText(strResponse, RESPONSE_PARSE_LENGTH) + "\r\n";
                 strOutputLog = strOutputLog + "Failed to communicate with the RKICALE web server.";
                 return false;
@@ -791,9 +787,8 @@ namespace RKIWeb {
             }
 
             saCode = strResponse.Substring(0, 2);
-            successCode = "89";
 
-            bool checkResult = saCode != successCode;
+            bool checkResult = saCode != SuccessCode;
             if (checkResult) {
                 strOutputLog = strOutputLog + strResponse + "\r\n";
                 strOutputLog = strOutputLog + "Failed to receive key from RKI server.";
@@ -858,8 +853,7 @@ namespace RKIWeb {
             // The closing exchange of this variant reads the status past an optional leading
             // quote. ProcessRKICALE reads it from index 0.
             saCode = strResponse.Substring(strResponse.IndexOf("\"") + 1, 2);
-            successCode = "89";
-            checkResult = saCode != successCode;
+            checkResult = saCode != SuccessCode;
             if (checkResult) {
                 strOutputLog = strOutputLog + strResponse + "\r\n";
                 return false;
@@ -1222,7 +1216,7 @@ namespace RKIWeb {
 
             // "89" at the start means success. The text after it is passed straight to the reader
             // as the next command's data.
-            if (strMessage.Substring(0, 2) != "89") {
+            if (strMessage.Substring(0, 2) != SuccessCode) {
                 strOutputLog = strOutputLog + strMessage + "\r\n";
                 return false;
 
@@ -1254,7 +1248,7 @@ namespace RKIWeb {
 
             // Any non-89 status at this step is logged as a server timeout, not as the server's
             // own text.
-            if (strMessage.Substring(0, 2) != "89") {
+            if (strMessage.Substring(0, 2) != SuccessCode) {
                 strOutputLog = strOutputLog + "Server timeout. Try again...\r\n";
                 return false;
 
@@ -1283,7 +1277,7 @@ namespace RKIWeb {
                 return false;
             }
 
-            if (strMessage.Substring(0, 2) != "89") {
+            if (strMessage.Substring(0, 2) != SuccessCode) {
                 strOutputLog = strOutputLog + strMessage.Substring(2, strMessage.Length - 2) + "\r\n";
                 return false;
 
@@ -1330,7 +1324,7 @@ namespace RKIWeb {
                 return false;
             }
 
-            if (strMessage.Substring(0, 2) != "89") {
+            if (strMessage.Substring(0, 2) != SuccessCode) {
                 strOutputLog = strOutputLog + strMessage + "\r\n";
                 return false;
 
@@ -1359,7 +1353,7 @@ namespace RKIWeb {
                 return false;
             }
 
-            if (strMessage.Substring(0, 2) != "89") {
+            if (strMessage.Substring(0, 2) != SuccessCode) {
                 strOutputLog = strOutputLog + "Server timeout. Try again...\r\n";
                 return false;
 
@@ -1387,7 +1381,7 @@ namespace RKIWeb {
                 return false;
             }
 
-            if (strMessage.Substring(0, 2) != "89") {
+            if (strMessage.Substring(0, 2) != SuccessCode) {
                 strOutputLog = strOutputLog + strMessage.Substring(2, strMessage.Length - 2) + "\r\n";
                 return false;
 
@@ -1475,7 +1469,7 @@ namespace RKIWeb {
                 }
 
                 // ProcessRKI_LegacyAPI has already stripped the quotes, so the status is at index 0.
-                if (msgdata.Substring(0, 2) != "89") {
+                if (msgdata.Substring(0, 2) != SuccessCode) {
                     strOutputLog += "Server timeout. Try again...\r\n";
                     return false;
                 }
@@ -1523,7 +1517,7 @@ namespace RKIWeb {
                     return false;
                 }
 
-                if (msgdata.Substring(0, 2) != "89") {
+                if (msgdata.Substring(0, 2) != SuccessCode) {
                     strOutputLog += "Server timeout. Try again...\r\n";
                     return false;
                 }
@@ -1566,7 +1560,7 @@ namespace RKIWeb {
                     return false;
                 }
 
-                if (msgdata.Substring(0, 2) != "89") {
+                if (msgdata.Substring(0, 2) != SuccessCode) {
                     strOutputLog += msgdata.Substring(2, msgdata.Length - 2) + "\r\n";
                     return false;
                 }
@@ -1650,7 +1644,7 @@ namespace RKIWeb {
                 }
 
                 // The legacy service's status is at index 0; the quotes were stripped.
-                if (msgdata.Substring(0, 2) != "89") {
+                if (msgdata.Substring(0, 2) != SuccessCode) {
                     strOutputLog += msgdata.Substring(2, msgdata.Length - 2) + "\r\n";
                     return false;
                 }
@@ -1692,7 +1686,7 @@ namespace RKIWeb {
                     return false;
                 }
 
-                if (msgdata.Substring(0, 2) != "89") {
+                if (msgdata.Substring(0, 2) != SuccessCode) {
                     strOutputLog += msgdata.Substring(2, msgdata.Length - 2) + "\r\n";
                     return false;
                 }
@@ -1749,7 +1743,7 @@ namespace RKIWeb {
             }
 
             // The status is read at index 0, as in the other legacy flows.
-            if (strResponse.Substring(0, 2) != "89") {
+            if (strResponse.Substring(0, 2) != SuccessCode) {
                 strOutputLog = strOutputLog + strResponse + "\r\n";
                 return false;
 
@@ -1779,7 +1773,7 @@ namespace RKIWeb {
                 return false;
             }
 
-            if (strResponse.Substring(0, 2) != "89") {
+            if (strResponse.Substring(0, 2) != SuccessCode) {
                 strOutputLog = strOutputLog + strResponse + "\r\n";
                 return false;
 
@@ -1806,7 +1800,7 @@ namespace RKIWeb {
                 return false;
             }
 
-            if (strResponse.Substring(0, 2) != "89") {
+            if (strResponse.Substring(0, 2) != SuccessCode) {
                 strOutputLog = strOutputLog + strResponse.Substring(2, strResponse.Length - 2) + "\r\n";
                 return false;
 
@@ -1853,7 +1847,7 @@ namespace RKIWeb {
             string saCode = strResponse.Substring(0, 2);
             // A non-89 status is returned as RETURN_CODE_RECEIVED_TIMEOUT so callers can tell a
             // service refusal from a transport failure.
-            if (saCode != "89") {
+            if (saCode != SuccessCode) {
                 strOutputLog = strResponse + "\r\n";
                 return RETURN_CODE.RETURN_CODE_RECEIVED_TIMEOUT;
             }
@@ -1935,7 +1929,7 @@ namespace RKIWeb {
 
 
             saCode = strResponse.Substring(0, 2);
-            if ( saCode!= "89") {
+            if (saCode != SuccessCode) {
                 strOutputLog += strResponse + "\r\n";
                 return RETURN_CODE.RETURN_CODE_RECEIVED_TIMEOUT;
             }
@@ -1999,7 +1993,7 @@ namespace RKIWeb {
             }
 
             saCode = strResponse.Substring(0, 2);
-            if (saCode != "89") {
+            if (saCode != SuccessCode) {
                 // A reply of 100 characters or fewer has no reference block to cut and is logged
                 // whole.
                 strOutputLog += RefusalText(strResponse, RESPONSE_PARSE_LENGTH) + "\r\n";
@@ -2071,7 +2065,7 @@ namespace RKIWeb {
             }
 
             string saCode = strResponse.Substring(0, 2);
-            if (saCode != "89") {
+            if (saCode != SuccessCode) {
                 strOutputLog = strResponse + "\r\n";
                 return RETURN_CODE.RETURN_CODE_RECEIVED_TIMEOUT;
             }
@@ -2147,7 +2141,7 @@ namespace RKIWeb {
 
 
             saCode = strResponse.Substring(0, 2);
-            if (saCode != "89") {
+            if (saCode != SuccessCode) {
                 strOutputLog += strResponse + "\r\n";
                 return RETURN_CODE.RETURN_CODE_RECEIVED_TIMEOUT;
             }
@@ -2211,7 +2205,7 @@ namespace RKIWeb {
             }
 
             saCode = strResponse.Substring(0, 2);
-            if (saCode != "89") {
+            if (saCode != SuccessCode) {
                 strOutputLog += RefusalText(strResponse, RESPONSE_PARSE_LENGTH) + "\r\n";
                 return RETURN_CODE.RETURN_CODE_RECEIVED_TIMEOUT;
             }
@@ -2275,7 +2269,7 @@ namespace RKIWeb {
             }
 
             string saCode = strResponse.Substring(0, 2);
-            if (saCode != "89") {
+            if (saCode != SuccessCode) {
                 strOutputLog = strResponse + "\r\n";
                 return RETURN_CODE.RETURN_CODE_RECEIVED_TIMEOUT;
             }
@@ -2362,7 +2356,7 @@ namespace RKIWeb {
 
 
             saCode = strResponse.Substring(0, 2);
-            if (saCode != "89") {
+            if (saCode != SuccessCode) {
                 strOutputLog += strResponse + "\r\n";
                 return RETURN_CODE.RETURN_CODE_RECEIVED_TIMEOUT;
             }
@@ -2427,7 +2421,7 @@ namespace RKIWeb {
             }
 
             saCode = strResponse.Substring(0, 2);
-            if (saCode != "89") {
+            if (saCode != SuccessCode) {
                 strOutputLog += RefusalText(strResponse, RESPONSE_PARSE_LENGTH) + "\r\n";
                 return RETURN_CODE.RETURN_CODE_RECEIVED_TIMEOUT;
             }
@@ -2494,7 +2488,7 @@ namespace RKIWeb {
             }
 
             string saCode = strResponse.Substring(0, 2);
-            if (saCode != "89") {
+            if (saCode != SuccessCode) {
                 strOutputLog = strResponse + "\r\n";
                 return RETURN_CODE.RETURN_CODE_RECEIVED_TIMEOUT;
             }
@@ -2577,7 +2571,7 @@ namespace RKIWeb {
 
 
             saCode = strResponse.Substring(0, 2);
-            if (saCode != "89") {
+            if (saCode != SuccessCode) {
                 strOutputLog += strResponse + "\r\n";
                 return RETURN_CODE.RETURN_CODE_RECEIVED_TIMEOUT;
             }
@@ -2639,7 +2633,7 @@ namespace RKIWeb {
             }
 
             saCode = strResponse.Substring(0, 2);
-            if (saCode != "89") {
+            if (saCode != SuccessCode) {
                 strOutputLog += RefusalText(strResponse, RESPONSE_PARSE_LENGTH) + "\r\n";
                 return RETURN_CODE.RETURN_CODE_RECEIVED_TIMEOUT;
             }
@@ -2725,7 +2719,7 @@ namespace RKIWeb {
             // -1 and the +1 makes this read from index 0. A reply that still holds a quote is read
             // from just past the first quote instead.
             string saCode = strResponse.Substring(strResponse.IndexOf("\"") + 1, 2);
-            if (saCode != "89") {
+            if (saCode != SuccessCode) {
                 strOutputLog = strOutputLog + RefusalText(strResponse, 12) + "\r\n";
                 strOutputLog = strOutputLog + "Failed";
 
@@ -2863,7 +2857,7 @@ namespace RKIWeb {
             }
 
             saCode = modelMsg.Substring(0, 2);
-            if (saCode != "89") {
+            if (saCode != SuccessCode) {
                 strOutputLog = strOutputLog + "Web website, " + modelMsg + "\r\n";
                 return RETURN_CODE.RETURN_CODE_RECEIVED_TIMEOUT;
             }
@@ -2929,7 +2923,7 @@ namespace RKIWeb {
             // The status is read from the first two characters, or from just after the first quote
             // if one is present. Only "89" lets the flow go on to extract the identifier.
             saCode = strHostVerifyResult.Substring(strHostVerifyResult.IndexOf("\"") + 1, 2);
-            if (saCode != "89") {
+            if (saCode != SuccessCode) {
                 strOutputLog = strOutputLog + "Funtion ID, webservice, " + strHostVerifyResult + "\r\n";
                 return RETURN_CODE.RETURN_CODE_RECEIVED_TIMEOUT;
             }
@@ -2992,7 +2986,7 @@ namespace RKIWeb {
             // With no quote present, this reads characters 0 and 1.
             string saCode = strResponse.Substring(strResponse.IndexOf("\"") + 1, 2);
 
-            if (saCode != "89") {
+            if (saCode != SuccessCode) {
                 strOutputLog = strOutputLog + RefusalText(strResponse, RESPONSE_PARSE_LENGTH) + "\r\n";
                 strOutputLog = strOutputLog + "Failed";
                 return RETURN_CODE.RETURN_CODE_RECEIVED_TIMEOUT;
@@ -3104,7 +3098,7 @@ namespace RKIWeb {
 
             // Quote-tolerant status read, the same as on the other NGA2 exchanges.
             saCode = strMessage.Substring(strMessage.IndexOf("\"") + 1, 2);
-            if (saCode != "89") {
+            if (saCode != SuccessCode) {
                 strOutputLog = strOutputLog + strMessage + "\r\n";
                 return RETURN_CODE.RETURN_CODE_RECEIVED_TIMEOUT;
             }
@@ -3160,7 +3154,7 @@ namespace RKIWeb {
             // from index 0.
             saCode = strHostVerifyResult.Substring(strHostVerifyResult.IndexOf("\"") + 1, 2);
 
-            if (saCode != "89") {
+            if (saCode != SuccessCode) {
                 strOutputLog = strOutputLog + "Host website, " + strHostVerifyResult + "\r\n";
                 return RETURN_CODE.RETURN_CODE_RECEIVED_TIMEOUT;
             }
