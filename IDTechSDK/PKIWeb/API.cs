@@ -40,7 +40,7 @@ namespace PKIWeb {
             try {
                 AuthAPISvc.Invoke(WebServiceAuth.PARM_ADDCERTJOB);
             } catch (Exception ex) {
-                errString = ex.Message.ToString();
+                errString = ex.Message;
             } finally {
                 AuthAPISvc.PostInvoke();
             }
@@ -65,7 +65,7 @@ namespace PKIWeb {
             try {
                 webSvc.Invoke(WebParamCASigning.PARM_PKISIGNING);
             } catch (Exception ex) {
-                errString = ex.Message.ToString() + " (signing service)";
+                errString = ex.Message + " (signing service)";
             } finally {
                 webSvc.PostInvoke();
             }
@@ -90,7 +90,7 @@ namespace PKIWeb {
             try {
                 webSvcProduction.Invoke(WebParamCASigning.PARM_PKISIGNING);
             } catch (Exception ex) {
-                errString = ex.Message.ToString();
+                errString = ex.Message;
             } finally {
                 webSvcProduction.PostInvoke();
             }
@@ -115,7 +115,7 @@ namespace PKIWeb {
             try {
                 webSvc.Invoke(WebParamCASigning.PARM_PKISIGNING_SINGLE);
             } catch (Exception ex) {
-                errString = ex.Message.ToString();
+                errString = ex.Message;
             } finally {
                 webSvc.PostInvoke();
             }
@@ -140,7 +140,7 @@ namespace PKIWeb {
             try {
                 webSvc.Invoke(WebParamCASigning.PARM_PKISIGNING_MFGCOMMANDSIGNING);
             } catch (Exception ex) {
-                errString = ex.Message.ToString();
+                errString = ex.Message;
             } finally {
                 webSvc.PostInvoke();
             }
@@ -212,7 +212,7 @@ namespace PKIWeb {
                     }
                 }
             } catch (Exception ex) {
-                response = response + "\n" + ex.Message.ToString();
+                response = response + "\n" + ex.Message;
                 sign_StatusCode = RETURN_CODE.RETURN_CODE_ERROR;
             }
             return sign_StatusCode;
@@ -287,7 +287,7 @@ namespace PKIWeb {
                     }
                 }
             } catch (Exception ex) {
-                response = "00-88-88-88-CB" + ex.Message.ToString();
+                response = "00-88-88-88-CB" + ex.Message;
                 sign_StatusCode = RETURN_CODE.RETURN_CODE_ERROR;
             }
             return sign_StatusCode;
@@ -333,7 +333,7 @@ namespace PKIWeb {
                     }
                 }
             } catch (Exception ex) {
-                response = "00-88-88-88-CB" + ex.Message.ToString();
+                response = "00-88-88-88-CB" + ex.Message;
                 sign_StatusCode = RETURN_CODE.RETURN_CODE_ERROR;
             }
             return sign_StatusCode;
@@ -411,7 +411,7 @@ namespace PKIWeb {
                 }
 
             } catch (Exception ex) {
-                response = "00-88-88-88-CB" + ex.Message.ToString();
+                response = "00-88-88-88-CB" + ex.Message;
                 sign_StatusCode = RETURN_CODE.RETURN_CODE_ERROR;
             }
             
@@ -464,7 +464,7 @@ namespace PKIWeb {
                 }
 
             } catch (Exception ex) {
-                response = "00-88-88-88-CB" + ex.Message.ToString();
+                response = "00-88-88-88-CB" + ex.Message;
                 sign_StatusCode = RETURN_CODE.RETURN_CODE_ERROR;
             }
 
@@ -529,7 +529,7 @@ namespace PKIWeb {
                 }
 
             } catch (Exception ex) {
-                response = "00-88-88-88-CB" + ex.Message.ToString();
+                response = "00-88-88-88-CB" + ex.Message;
                 sign_StatusCode = RETURN_CODE.RETURN_CODE_ERROR;
             }
             return sign_StatusCode;
@@ -581,7 +581,7 @@ namespace PKIWeb {
                     }
                 }
             } catch (Exception ex) {
-                response = "00-88-88-88-CB" + ex.Message.ToString();
+                response = "00-88-88-88-CB" + ex.Message;
                 sign_StatusCode = RETURN_CODE.RETURN_CODE_ERROR;
             }
             return sign_StatusCode;
@@ -635,7 +635,7 @@ namespace PKIWeb {
                     }
                 }
             } catch (Exception ex) {
-                response = "00-88-88-88-CB" + ex.Message.ToString();
+                response = "00-88-88-88-CB" + ex.Message;
                 sign_StatusCode = RETURN_CODE.RETURN_CODE_ERROR;
             }
 
@@ -684,7 +684,7 @@ namespace PKIWeb {
                 }
 
             } catch (Exception ex) {
-                response = "00-88-88-88-CB" + ex.Message.ToString();
+                response = "00-88-88-88-CB" + ex.Message;
                 sign_StatusCode = RETURN_CODE.RETURN_CODE_ERROR;
             }
 

@@ -48,7 +48,7 @@ namespace PKIWeb
             }
             catch (Exception ex)
             {
-                errString = ex.Message.ToString();
+                errString = ex.Message;
 
             }
             finally
@@ -224,7 +224,7 @@ namespace PKIWeb
             catch (Exception ex)
             {
 
-                response = "ERROR: " + ex.Message.ToString();
+                response = "ERROR: " + ex.Message;
                 
             }// catch
 
@@ -412,7 +412,7 @@ namespace PKIWeb
             catch (WebException webEx)
             {
 
-                responseText = webServiceURI + "\nERROR: " + webEx.Message.ToString();
+                responseText = webServiceURI + "\nERROR: " + webEx.Message;
                 if (webEx.Status == WebExceptionStatus.ProtocolError)
                 {
                     using (var sr = new StreamReader(webEx.Response.GetResponseStream()))

@@ -17,7 +17,7 @@ namespace PKIWeb
             {
                 // Cert call
                 string webServiceResult = "";
-                string operatorName = Environment.UserDomainName.ToString() + "\\" + Environment.UserName.ToString();
+                string operatorName = Environment.UserDomainName + "\\" + Environment.UserName;
 
                 // Cert Request
                 PKIService.CertService certservice = new PKIService.CertService();
@@ -63,7 +63,7 @@ namespace PKIWeb
             }
             catch (Exception ex)
             {
-                response = "ERROR: " + ex.Message.ToString();
+                response = "ERROR: " + ex.Message;
                 result = RETURN_CODE.RETURN_CODE_FAIL;
             }
 

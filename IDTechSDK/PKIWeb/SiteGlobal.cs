@@ -14,7 +14,7 @@ namespace PKIWeb
             
             // Test settings
 
-            SiteGlobal.SiteUserName                 = System.Environment.UserDomainName.ToString() + "\\" + System.Environment.UserName.ToString();
+            SiteGlobal.SiteUserName                 = System.Environment.UserDomainName + "\\" + System.Environment.UserName;
             SiteGlobal.IDTechSecurityKey            = "YOUR_SECURITY_KEY"; // do not change
 
             SiteGlobal.WebSvcURI_Auth    = "https://pki-test.example:16000/MiddlewareV4/VTSvr"; // test server

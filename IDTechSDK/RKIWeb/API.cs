@@ -135,7 +135,7 @@ namespace RKIWeb {
                 }
             }
             catch (WebException WE) {
-                responseText = WE.Message.ToString();
+                responseText = WE.Message;
                 // ProtocolError means the server answered with an HTTP error status. In that case
                 // its body replaces the exception message, so the caller logs the server's own
                 // reason.
@@ -212,7 +212,7 @@ namespace RKIWeb {
                 }
             }
             catch (WebException WE) {
-                responseText = WE.Message.ToString();
+                responseText = WE.Message;
                 String strResponse = "";
                 if (WE.Status == WebExceptionStatus.ProtocolError) {
                     using (StreamReader reader = 
@@ -292,7 +292,7 @@ namespace RKIWeb {
                 }
             }
             catch (WebException WE) {
-                responseText = WE.Message.ToString();
+                responseText = WE.Message;
                 String strResponse = "";
                 if (WE.Status == WebExceptionStatus.ProtocolError) {
                     using (StreamReader reader =
@@ -347,7 +347,7 @@ namespace RKIWeb {
                 }
             }
             catch (WebException WE) {
-                responseText = WE.Message.ToString();
+                responseText = WE.Message;
                 String strResponse = "";
                 if (WE.Status == WebExceptionStatus.ProtocolError) {
                     using (StreamReader reader =
@@ -410,7 +410,7 @@ namespace RKIWeb {
                 }
             }
             catch (WebException WE) {
-                responseText = WE.Message.ToString();
+                responseText = WE.Message;
                 if (WE.Status == WebExceptionStatus.ProtocolError) {
                     using (StreamReader reader =
                         new StreamReader(WE.Response.GetResponseStream())) {
@@ -455,7 +455,7 @@ namespace RKIWeb {
                 }
             }
             catch (WebException WE) {
-                responseText = WE.Message.ToString();
+                responseText = WE.Message;
                 if (WE.Status == WebExceptionStatus.ProtocolError) {
                     using (StreamReader reader = 
                         new StreamReader(WE.Response.GetResponseStream())) {
@@ -1568,7 +1568,7 @@ namespace RKIWeb {
                 strOutputLog += "Symmetric RKI Process Finished!\r\n";
             }
             catch (System.Exception e) {
-                strOutputLog += e.Message.ToString();
+                strOutputLog += e.Message;
             }
 
             return result;
@@ -1699,7 +1699,7 @@ namespace RKIWeb {
 
             }
             catch (System.Exception e) {
-                strOutputLog += e.Message.ToString();
+                strOutputLog += e.Message;
             }
 
             return result;
