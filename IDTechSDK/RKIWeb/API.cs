@@ -475,7 +475,6 @@ namespace RKIWeb {
         /// </summary>
         public static bool ProcessRKICALE(bool isTest, string serialnum, 
             byte[] certCSK, ref string rkmsBB, ref string strOutputLog) {
-            RKIUtility.RKI parser = new RKIUtility.RKI();
             IDTechSDK.RETURN_CODE ret_code;
             string KEY_COMMAND = FC_ServerSessionKey;
             string stringMessage = "";
@@ -671,7 +670,6 @@ namespace RKIWeb {
         /// </summary>
         public static bool ProcessRKICALE2(bool isTest, string serialnum, 
             byte[] certCSK, byte[] certCEK, ref string rkmsBB, ref string strOutputLog) {
-            RKIUtility.RKI parser = new RKIUtility.RKI();
             IDTechSDK.RETURN_CODE ret_code;
             string KEY_COMMAND = FC_ServerSessionKey;
             string stringMessage = "";
@@ -1182,7 +1180,6 @@ namespace RKIWeb {
             strOutputLog = "";
             string KEY_COMMAND = "";
             byte[] sResult = new byte[4096];
-            byte[] Null_array = new byte[512];
             // The reader is asked for its key request data first. The hex reply is forwarded to
             // the service, after the "4901" prefix and the serial number.
             IDTechSDK.RETURN_CODE returncode = IDTechSDK.IDTechComm.sendCommand(Common.getByteArray("4A01"),
@@ -1297,7 +1294,6 @@ namespace RKIWeb {
             strOutputLog = "";
             string KEY_COMMAND = "";
             byte[] sResult = new byte[4096];
-            byte[] Null_array = new byte[512];
             // Same sequence as ProcessRKISYM_NGA, using the 50xx command family.
             IDTechSDK.RETURN_CODE returncode = IDTechSDK.IDTechComm.sendCommand(Common.getByteArray("5001"),
                                         ref sResult, true, "");
@@ -1431,8 +1427,6 @@ namespace RKIWeb {
                         IDTechSDK.IDTechComm.calcNextNGA = IsNextLRC;
                     }
                 }
-
-                RKIUtility.RKI parser = new RKIUtility.RKI();
 
                 msgnoneheader = "5101";
                 RETURN_CODE returncode;
@@ -1717,7 +1711,6 @@ namespace RKIWeb {
             strOutputLog = "";
             string KEY_COMMAND = "";
             byte[] sResult = new byte[4096];
-            byte[] Null_array = new byte[512];
             IDTechSDK.RETURN_CODE returncode = IDTechSDK.IDTechComm.sendCommand(Common.getByteArray("56"),
                                         ref sResult, true, "");
             if (returncode != RETURN_CODE.RETURN_CODE_DO_SUCCESS) {
@@ -1816,8 +1809,6 @@ namespace RKIWeb {
         /// </summary>
         private static RETURN_CODE ProcessRKI_IDG(bool isTest, bool isMfg, String serialnum, string stringCSK, 
             ref string rkmsBB, ref string strOutputLog) {
-
-            RKIUtility.RKI parser = new RKIUtility.RKI();
 
             RETURN_CODE ret_code;
             string KEY_COMMAND = FC_ServerSessionKey;
@@ -2040,8 +2031,6 @@ namespace RKIWeb {
         private static RETURN_CODE ProcessRKI_IDG_URL(bool isTest, bool isMfg, String serialnum, string stringCSK, 
             ref string rkmsBB, ref string strOutputLog, ref string webURL) {
 
-            RKIUtility.RKI parser = new RKIUtility.RKI();
-
             RETURN_CODE ret_code;
             string KEY_COMMAND = FC_ServerSessionKey;
             string PostData = "";
@@ -2242,8 +2231,6 @@ namespace RKIWeb {
         /// </summary>
         private static RETURN_CODE ProcessRKI_IDG2(bool isTest, bool isMfg, 
             String serialnum, string stringCSK, string stringCEK, ref string rkmsBB, ref string strOutputLog) {
-
-            RKIUtility.RKI parser = new RKIUtility.RKI();
 
             RETURN_CODE ret_code;
             string KEY_COMMAND = FC_ServerSessionKey;
@@ -2461,8 +2448,6 @@ namespace RKIWeb {
         private static RETURN_CODE ProcessRKI_IDG2_URL(bool isTest, bool isMfg, 
             String serialnum, string stringCSK, string stringCEK, 
             ref string rkmsBB, ref string strOutputLog, ref string webURL) {
-
-            RKIUtility.RKI parser = new RKIUtility.RKI();
 
             RETURN_CODE ret_code;
             string KEY_COMMAND = FC_ServerSessionKey;
