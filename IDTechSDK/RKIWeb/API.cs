@@ -586,8 +586,7 @@ namespace RKIWeb {
 
             saCode = strResponse.Substring(0, 2);
 
-            bool checkResult = saCode != SuccessCode;
-            if (checkResult) {
+            if (saCode != SuccessCode) {
                 strOutputLog = strOutputLog + strResponse + "\r\n";
                 strOutputLog = strOutputLog + "Failed to receive key from RKI server.";
                 return false;
@@ -649,8 +648,7 @@ namespace RKIWeb {
             }
 
             saCode = strResponse.Substring(0, 2);
-            checkResult = saCode != SuccessCode;
-            if (checkResult) {
+            if (saCode != SuccessCode) {
                 strOutputLog = strOutputLog + strResponse + "\r\n";
                 return false;
             }
@@ -786,8 +784,7 @@ namespace RKIWeb {
 
             saCode = strResponse.Substring(0, 2);
 
-            bool checkResult = saCode != SuccessCode;
-            if (checkResult) {
+            if (saCode != SuccessCode) {
                 strOutputLog = strOutputLog + strResponse + "\r\n";
                 strOutputLog = strOutputLog + "Failed to receive key from RKI server.";
                 return false;
@@ -851,8 +848,7 @@ namespace RKIWeb {
             // The closing exchange of this variant reads the status past an optional leading
             // quote. ProcessRKICALE reads it from index 0.
             saCode = strResponse.Substring(strResponse.IndexOf("\"") + 1, 2);
-            checkResult = saCode != SuccessCode;
-            if (checkResult) {
+            if (saCode != SuccessCode) {
                 strOutputLog = strOutputLog + strResponse + "\r\n";
                 return false;
             }
